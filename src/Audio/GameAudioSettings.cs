@@ -3,15 +3,6 @@ using UnityEngine;
 
 namespace WeldeRia.Audio
 {
-    public enum VoiceMode
-    {
-        /// <summary>
-        /// Saved as its int, so the order of these members must stay as it is.
-        /// </summary>
-        VoiceActivation,
-        PushToTalk,
-    }
-
     /// <summary>
     /// The volume of each mixer group and the microphone settings, saved once for the whole game
     /// in PlayerPrefs. Whoever owns an AudioMixer reads these and pushes them into the mixer.

@@ -4,7 +4,8 @@ namespace WeldeRia.Audio
     public enum VoiceMode
     {
         /// <summary>
-        /// Members take byte-free int values by order: VoiceActivation 0, PushToTalk 1.
+        /// Saved as its int, so the order of these members must stay as it is:
+        /// VoiceActivation 0, PushToTalk 1.
         /// </summary>
         VoiceActivation,
         PushToTalk,

@@ -581,7 +581,7 @@ namespace WeldeRia.Bots
             if (transform.position.y < -20f) Teleport(m_Home);
 
             var shift = WeldeRia.Digging.ShiftManager.Instance;
-            if (shift != null && shift.Current != ShiftPhase.Shift)
+            if (shift != null && shift.Current != ShiftManager.Phase.Work)
             {
                 Stand();
                 return;
@@ -691,10 +691,10 @@ namespace WeldeRia.Bots
                 return;
             }
 
-            // Pieces are chosen in this order: the rock already in the bucket; any rock but None
-            // for an empty bucket; then Earth.
+            // Pieces are chosen in this order: the rock already in the bucket; any valid rock for
+            // an empty bucket; then Earth.
             if ((stack.Count > 0 && FindPieces(nav, piece => piece.Rock == stack.Rock))
-                || (stack.Count == 0 && FindPieces(nav, piece => piece.Rock != RockType.None))
+                || (stack.Count == 0 && FindPieces(nav, piece => RockTypeExtensions.IsValid((byte)piece.Rock)))
                 || FindPieces(nav, piece => piece.Rock == RockType.Earth))
             {
                 return;

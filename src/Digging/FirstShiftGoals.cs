@@ -77,7 +77,7 @@ namespace WeldeRia.Digging
 
             // Once a shift is running, the guide stays silent.
             var shift = ShiftManager.Instance;
-            if (shift != null && shift.Current != ShiftPhase.Idle)
+            if (shift != null && shift.Current != ShiftManager.Phase.Ready)
                 return null;
 
             var inferred = Infer(player);

@@ -1,18 +1,25 @@
 namespace WeldeRia.Digging
 {
     /// <summary>Things a miner can pick up and use.</summary>
-    public enum ItemType
+    // What a player can hold in a hand.
+    public enum ItemType : byte
     {
+        /// <summary>
+        /// Values are written out, so reordering members keeps each number.
+        /// </summary>
+        None = 0,
         /// <summary>Digs earth.</summary>
-        Shovel,
+        Shovel = 1,
         /// <summary>Digs coal, and peat from the second tier.</summary>
-        Pickaxe,
-        /// <summary>Digs every rock.</summary>
-        Drill,
+        Pickaxe = 2,
         /// <summary>
         /// Carried by a collector: how much rock it gathers at a time.
         /// </summary>
-        Bucket
+        Bucket = 3,
+        Scanner = 4,
+        /// <summary>Digs every rock.</summary>
+        Drill = 5,
+        Pouch = 6,
     }
 
     /// <summary>

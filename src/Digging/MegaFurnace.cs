@@ -216,7 +216,7 @@ namespace WeldeRia.Digging
         public float SecondsLeft => IsSpawned ? shifts.SecondsLeft : 0;
 
         /// <summary>Within the last moments of a shift still short of its quota: what the fire gutters for.</summary>
-        public bool IsStarving => IsSpawned && shifts.Current == ShiftKind.Day && !shifts.QuotaMet && shifts.SecondsLeft <= lowSeconds;
+        public bool IsStarving => IsSpawned && shifts.Current == ShiftManager.Phase.Work && !shifts.QuotaMet && shifts.SecondsLeft <= lowSeconds;
 
         /// <summary>Seconds of the suction current, whatever shift it began in.</summary>
         float SuctionTime => IsSucking ? shifts.PhaseTime : 0;

@@ -1,8 +1,10 @@
 namespace WeldeRia.Digging
 {
     /// <summary>The rocks a chamber is made of.</summary>
+    // What kind of rock a piece is.
     public enum RockType : byte
     {
+        // Values follow declaration order, so inserting a kind shifts later ones.
         /// <summary>Barren ground; only the shovel and the drill dig it.</summary>
         Earth,
         /// <summary>The main fuel in the mine.</summary>

@@ -44,43 +44,6 @@ namespace WeldeRia.Digging
         }
     }
 
-    /// <summary>An item that lies on the floor.</summary>
-    [Serializable]
-    public struct SavedItem
-    {
-        public SavedStack stack;
-        public Vector3 position;
-        public Quaternion rotation;
-    }
-
-    /// <summary>The machines: the miner, the tractor.</summary>
-    [Serializable]
-    public struct SavedMachine
-    {
-        /// <summary>0: miner, 1: tractor.</summary>
-        public int kind;
-        public Vector3 position;
-        public Quaternion rotation;
-        /// <summary>The miner's one bucket; the tractor's six of the bed.</summary>
-        public SavedStack[] contents;
-        /// <summary>
-        /// Only miners use the name; a tractor's stays null.
-        /// </summary>
-        public string name;
-    }
-
-    /// <summary>One survivor's hand, by keeping id.</summary>
-    [Serializable]
-    public struct SavedInventory
-    {
-        public string playerId;
-        /// <summary>
-        /// Kept as the player had it; slots always holds four stacks.
-        /// </summary>
-        public int slotCount;
-        public SavedStack[] slots;
-    }
-
     /// <summary>A stack as plain numbers, clamped back into range when read.</summary>
     [Serializable]
     public struct SavedStack
@@ -516,7 +479,7 @@ namespace WeldeRia.Digging
             ? Quaternion.identity : saved.normalized;
 
         /// <summary>The network prefab of a kind of object, found in the network config.</summary>
-        private static T FindPrefab<T>(Func<T, bool> match) where T : Component
+        internal static T FindPrefab<T>(Func<T, bool> match) where T : Component
         {
             NetworkManager nm = NetworkManager.Singleton;
             if (nm == null) return null;

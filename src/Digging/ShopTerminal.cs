@@ -361,10 +361,10 @@ namespace WeldeRia.Digging
                     // The open tier is local to each client; only the cart is shared.
                     ShowTier(found.Item);
                     break;
-                case ShopAction.Buy:
-                    // Buy sends the item's index across all tiers, not its line. The byte limits
+                case ShopAction.Add:
+                    // Add sends the item's index across all tiers, not its line. The byte limits
                     // the catalogue to 256 entries.
-                    if (IsSpawned) PressRpc(ShopAction.Buy, (byte)(m_Tier * ItemsPerTier + found.Item));
+                    if (IsSpawned) PressRpc(ShopAction.Add, (byte)(m_Tier * ItemsPerTier + found.Item));
                     break;
                 default:
                     if (IsSpawned) PressRpc(found.Action, (byte)found.Item);

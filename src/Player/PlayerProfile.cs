@@ -82,6 +82,13 @@ namespace WeldeRia.Player
 
                 if (pendingSpace)
                 {
+                    // A space needs room for the letter after it, or the name would end one past
+                    // the limit.
+                    if (builder.Length >= MaxNicknameLength - 1)
+                    {
+                        break;
+                    }
+
                     builder.Append(' ');
                 }
 

@@ -235,7 +235,7 @@ namespace WeldeRia.UI
 
             // The key shows only until the kind is learned. Warnings never count as learned, so
             // they keep it.
-            bool key = hint.Key != Key.None && !learned;
+            bool key = hint.Key != HintKey.None && !learned;
 
             if (hint.Kind == m_ShownKind && hint.Text == m_ShownText && key == m_ShownKey)
             {

@@ -121,7 +121,7 @@ namespace WeldeRia.UI
             var tier = m_Board.OpenTier + 1;
             if (tier >= 3) return;
 
-            m_Title.text = "Задания: уровень «" + tier.TierName() + "»";
+            m_Title.text = "Задания: уровень «" + ItemTypeExtensions.TierName(tier) + "»";
             var line = 0;
             // The fingerprint is tier * 100000 plus all progress values, so a tier change also
             // alters it. Tier 1 with progress 7 gives 100007.

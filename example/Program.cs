@@ -1,0 +1,9 @@
+namespace WeldeRia.Example
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+        }
+    }
+}

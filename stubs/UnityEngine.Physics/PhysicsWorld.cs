@@ -1,0 +1,411 @@
+// Stand-in only, no Unity counterpart: the plain physics world behind Physics.Simulate: the
+// registry of colliders and bodies, kinematic moves, gravity and velocity, wheels, pushing bodies
+// out of what they overlap (resting on it, carried by a kinematic body that moved), and the
+// trigger and collision messages.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    internal static class PhysicsWorld
+    {
+        private const float k_Friction = 0.6f;
+        // The cosine of the steepest slope friction holds a body on: atan(0.6), about 31°.
+        private const float k_Holds = 0.857f;
+
+        /// Bumped when every collider must read its transform again (each step).
+        internal static int Version = 1;
+        internal static readonly List<Collider> Colliders = new List<Collider>();
+        private static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
+        private static readonly HashSet<long> s_Ignored = new HashSet<long>();
+
+        private static Dictionary<long, (Collider a, Collider b)> s_Triggers = new Dictionary<long, (Collider, Collider)>();
+        private static Dictionary<long, (Collider a, Collider b)> s_TriggersNow = new Dictionary<long, (Collider, Collider)>();
+        private static HashSet<long> s_Contacts = new HashSet<long>();
+        private static HashSet<long> s_ContactsNow = new HashSet<long>();
+
+        private static readonly List<Collider> s_Live = new List<Collider>();
+        private static readonly List<Rigidbody> s_Active = new List<Rigidbody>();
+        private static readonly List<Rigidbody> s_Simulated = new List<Rigidbody>();
+        private static readonly Dictionary<Rigidbody, List<WheelCollider>> s_Wheels = new Dictionary<Rigidbody, List<WheelCollider>>();
+        private static readonly List<(Collider a, Collider b, Vector3 velocity)> s_NewContacts = new List<(Collider, Collider, Vector3)>();
+
+        internal static void Register(Collider c) => Colliders.Add(c);
+        internal static void Unregister(Collider c) => Colliders.Remove(c);
+        internal static void Register(Rigidbody b) => s_Bodies.Add(b);
+        internal static void Unregister(Rigidbody b) => s_Bodies.Remove(b);
+
+        internal static long Key(Collider a, Collider b)
+        {
+            int x = a.GetInstanceID(), y = b.GetInstanceID();
+            if (x > y)
+                (x, y) = (y, x);
+            return ((long)x << 32) | (uint)y;
+        }
+
+        internal static bool Ignored(Collider a, Collider b) => s_Ignored.Count > 0 && s_Ignored.Contains(Key(a, b));
+
+        internal static void Ignore(Collider a, Collider b, bool ignore)
+        {
+            if (ReferenceEquals(a, null) || ReferenceEquals(b, null))
+                return;
+            if (ignore)
+                s_Ignored.Add(Key(a, b));
+            else
+                s_Ignored.Remove(Key(a, b));
+        }
+
+        /// A body was placed by hand: its colliders read their pose again now.
+        internal static void Moved(Rigidbody body)
+        {
+            foreach (Collider c in Colliders)
+            {
+                if (c.m_SyncedAt == Version && c.m_Body == body)
+                    c.Refresh();
+            }
+        }
+
+        private static void RefreshBody(Rigidbody body)
+        {
+            foreach (Collider c in body.m_Colliders)
+                c.Refresh();
+        }
+
+        // ---- The step ----
+
+        internal static void Step(float dt)
+        {
+            Version++;
+            Gather();
+            MoveKinematic();
+            Integrate(dt);
+            foreach (KeyValuePair<Rigidbody, List<WheelCollider>> pair in s_Wheels)
+            {
+                if (pair.Key.m_Simulated)
+                {
+                    WheelCollider.Drive(pair.Key, pair.Value, dt);
+                    RefreshBody(pair.Key);
+                }
+            }
+            ResolveContacts(dt);
+            FindTriggers();
+            SendMessages();
+        }
+
+        /// The live colliders, read from their transforms, and the live bodies with theirs.
+        private static void Gather()
+        {
+            s_Live.Clear();
+            s_Active.Clear();
+            s_Simulated.Clear();
+            s_Wheels.Clear();
+            foreach (Rigidbody body in s_Bodies)
+            {
+                body.m_Index = -1;
+                body.m_Colliders.Clear();
+                body.m_Carries = false;
+                if (!body.Live)
+                    continue;
+                body.m_Index = s_Active.Count;
+                body.m_Simulated = !body.isKinematic && body.GetComponent<Joint>() == null;
+                s_Active.Add(body);
+                if (body.m_Simulated)
+                    s_Simulated.Add(body);
+            }
+            foreach (Collider c in Colliders)
+            {
+                if (!c.Live)
+                    continue;
+                c.Refresh();
+                s_Live.Add(c);
+                Rigidbody body = c.m_Body;
+                if (body == null || body.m_Index < 0)
+                    continue;
+                if (c is WheelCollider wheel)
+                {
+                    if (!s_Wheels.TryGetValue(body, out List<WheelCollider> list))
+                        s_Wheels[body] = list = new List<WheelCollider>();
+                    list.Add(wheel);
+                }
+                else
+                {
+                    body.m_Colliders.Add(c);
+                }
+            }
+        }
+
+        /// MovePosition and MoveRotation take effect; a kinematic body remembers its move so what
+        /// rests on it is carried along.
+        private static void MoveKinematic()
+        {
+            foreach (Rigidbody body in s_Active)
+            {
+                Transform t = body.transform;
+                body.m_StepFrom = t.position;
+                if (!body.m_HasTargetPosition && !body.m_HasTargetRotation)
+                    continue;
+                Vector3 from = t.position;
+                Quaternion fromRotation = t.rotation;
+                if (body.m_HasTargetRotation)
+                    t.rotation = body.m_TargetRotation;
+                if (body.m_HasTargetPosition)
+                    t.position = body.m_TargetPosition;
+                body.m_HasTargetPosition = body.m_HasTargetRotation = false;
+                if (body.isKinematic)
+                {
+                    body.m_Carries = true;
+                    body.m_CarryFrom = from;
+                    body.m_CarryTo = t.position;
+                    body.m_CarryTurn = t.rotation * Quaternion.Inverse(fromRotation);
+                }
+                RefreshBody(body);
+            }
+        }
+
+        /// Gravity, the forces asked for, damping, then the move.
+        private static void Integrate(float dt)
+        {
+            foreach (Rigidbody body in s_Active)
+            {
+                if (!body.m_Simulated)
+                {
+                    body.m_PendingVelocity = body.m_PendingAngular = Vector3.zero;
+                    continue;
+                }
+                Vector3 v = body.m_Velocity + body.m_PendingVelocity;
+                if (body.useGravity)
+                    v += Physics.gravity * dt;
+                Vector3 w = body.m_AngularVelocity + body.m_PendingAngular;
+                w *= 1f / (1f + 0.05f * dt);
+                if (w.magnitude > body.maxAngularVelocity)
+                    w = w.normalized * body.maxAngularVelocity;
+                body.m_PendingVelocity = body.m_PendingAngular = Vector3.zero;
+                body.m_Velocity = v;
+                body.m_AngularVelocity = w;
+                Transform t = body.transform;
+                t.position += v * dt;
+                float angle = w.magnitude * dt * Mathf.Rad2Deg;
+                if (angle > 1e-4f)
+                    t.rotation = Quaternion.AngleAxis(angle, w) * t.rotation;
+                RefreshBody(body);
+            }
+        }
+
+        private static Vector3 StepMove(Rigidbody body) =>
+            body == null || body.m_Index < 0 ? Vector3.zero : body.transform.position - body.m_StepFrom;
+
+        /// Each simulated body is pushed out of the solid colliders it overlaps. Velocity into the
+        /// contact is removed; ground below gives friction, and a kinematic body that moved this step
+        /// carries what rests on it. Two simulated bodies share the push by their masses.
+        private static void ResolveContacts(float dt)
+        {
+            s_ContactsNow.Clear();
+            s_NewContacts.Clear();
+            foreach (Rigidbody body in s_Simulated)
+            {
+                Vector3 groundNormal = Vector3.zero;
+                Rigidbody support = null;
+                Vector3 supportVelocity = Vector3.zero;
+                for (int ci = 0; ci < body.m_Colliders.Count; ci++)
+                {
+                    Collider mine = body.m_Colliders[ci];
+                    if (mine.isTrigger || mine.m_Kind == Collider.ShapeKind.None)
+                        continue;
+                    foreach (Collider other in s_Live)
+                    {
+                        Rigidbody otherBody = other.m_Body;
+                        if (other.isTrigger || other.m_Kind == Collider.ShapeKind.None || otherBody == body)
+                            continue;
+                        bool otherSimulated = otherBody != null && otherBody.m_Index >= 0 && otherBody.m_Simulated;
+                        // A pair of simulated bodies is handled once, from the first of them.
+                        if (otherSimulated && otherBody.m_Index < body.m_Index)
+                            continue;
+                        if (!mine.m_Bounds.Intersects(other.m_Bounds) || Ignored(mine, other))
+                            continue;
+                        PhysicsBox box = mine.ContactBox;
+                        Vector3 relMove = StepMove(body) - StepMove(otherBody);
+                        if (!other.Depenetrate(ref box, relMove, out Vector3 push))
+                            continue;
+                        float depth = push.magnitude;
+                        if (depth < 1e-7f)
+                            continue;
+                        Vector3 n = push / depth;
+                        // Ground no steeper than friction holds (about 31°) bears the body straight
+                        // up, so it does not creep down the slope.
+                        if (!otherSimulated && n.y >= k_Holds)
+                            push = new Vector3(0f, depth / n.y, 0f);
+                        Vector3 otherVelocity = otherSimulated ? otherBody.m_Velocity : Vector3.zero;
+                        Vector3 relative = body.m_Velocity - otherVelocity;
+                        long key = Key(mine, other);
+                        s_ContactsNow.Add(key);
+                        if (!s_Contacts.Contains(key))
+                            s_NewContacts.Add((mine, other, relative));
+                        if (otherSimulated)
+                        {
+                            float ia = 1f / body.mass, ib = 1f / otherBody.mass, share = ia / (ia + ib);
+                            body.transform.position += push * share;
+                            otherBody.transform.position -= push * (1f - share);
+                            float vn = Vector3.Dot(relative, n);
+                            if (vn < 0f)
+                            {
+                                float j = -vn / (ia + ib);
+                                body.m_Velocity += n * (j * ia);
+                                otherBody.m_Velocity -= n * (j * ib);
+                            }
+                            RefreshBody(otherBody);
+                            if (n.y > 0.5f)
+                            {
+                                groundNormal = n;
+                                support = otherBody;
+                                supportVelocity = otherBody.m_Velocity;
+                            }
+                        }
+                        else
+                        {
+                            body.transform.position += push;
+                            float vn = Vector3.Dot(body.m_Velocity, n);
+                            if (vn < 0f)
+                                body.m_Velocity -= n * vn;
+                            if (n.y > 0.5f)
+                            {
+                                groundNormal = n;
+                                supportVelocity = Vector3.zero;
+                                if (otherBody != null && otherBody.m_Carries || support == null)
+                                    support = otherBody;
+                            }
+                        }
+                        RefreshBody(body);
+                    }
+                }
+                if (groundNormal != Vector3.zero)
+                    Rest(body, groundNormal, support, supportVelocity, dt);
+            }
+            (s_Contacts, s_ContactsNow) = (s_ContactsNow, s_Contacts);
+        }
+
+        /// A body on the ground: friction slows its sliding and spinning; on a kinematic body that
+        /// moved this step it is carried along by the same move.
+        private static void Rest(Rigidbody body, Vector3 n, Rigidbody support, Vector3 supportVelocity, float dt)
+        {
+            Vector3 relative = body.m_Velocity - supportVelocity;
+            Vector3 normalPart = n * Vector3.Dot(relative, n);
+            Vector3 slide = relative - normalPart;
+            float speed = slide.magnitude;
+            float slow = k_Friction * Physics.gravity.magnitude * dt;
+            slide = speed > slow ? slide * (1f - slow / speed) : Vector3.zero;
+            body.m_Velocity = supportVelocity + normalPart + slide;
+            body.m_AngularVelocity *= Math.Max(0f, 1f - 10f * dt);
+            if (support != null && support.m_Carries)
+            {
+                Transform t = body.transform;
+                t.position = support.m_CarryTo + support.m_CarryTurn * (t.position - support.m_CarryFrom);
+                t.rotation = support.m_CarryTurn * t.rotation;
+                RefreshBody(body);
+            }
+        }
+
+        /// Trigger pairs whose bounds overlap now; at least one side has a body (or is a character
+        /// controller), as in Unity.
+        private static void FindTriggers()
+        {
+            s_TriggersNow.Clear();
+            foreach (Collider trigger in s_Live)
+            {
+                if (!trigger.isTrigger || trigger.m_Kind == Collider.ShapeKind.None)
+                    continue;
+                foreach (Collider other in s_Live)
+                {
+                    if (other == trigger || other.m_Kind == Collider.ShapeKind.None)
+                        continue;
+                    // Two triggers make one pair.
+                    if (other.isTrigger && other.GetInstanceID() < trigger.GetInstanceID())
+                        continue;
+                    Rigidbody a = trigger.m_Body, b = other.m_Body;
+                    if (a != null && a == b)
+                        continue;
+                    if (a == null && b == null && !(trigger is CharacterController) && !(other is CharacterController))
+                        continue;
+                    if (!trigger.m_Bounds.Intersects(other.m_Bounds) || Ignored(trigger, other))
+                        continue;
+                    s_TriggersNow[Key(trigger, other)] = (trigger, other);
+                }
+            }
+        }
+
+        private static readonly List<(string message, GameObject target, object argument)> s_Messages =
+            new List<(string, GameObject, object)>();
+
+        /// The messages of this step, sent once the step is done.
+        private static void SendMessages()
+        {
+            s_Messages.Clear();
+            foreach (KeyValuePair<long, (Collider a, Collider b)> pair in s_TriggersNow)
+            {
+                if (!s_Triggers.ContainsKey(pair.Key))
+                    QueueTrigger("OnTriggerEnter", pair.Value.a, pair.Value.b);
+            }
+            foreach (KeyValuePair<long, (Collider a, Collider b)> pair in s_Triggers)
+            {
+                // A collider that was disabled or destroyed leaves without a message, as in Unity.
+                if (!s_TriggersNow.ContainsKey(pair.Key) && pair.Value.a.Live && pair.Value.b.Live)
+                    QueueTrigger("OnTriggerExit", pair.Value.a, pair.Value.b);
+            }
+            (s_Triggers, s_TriggersNow) = (s_TriggersNow, s_Triggers);
+            foreach ((Collider mine, Collider other, Vector3 velocity) in s_NewContacts)
+            {
+                s_Messages.Add(("OnCollisionEnter", BodyObject(mine), new Collision(other, velocity)));
+                s_Messages.Add(("OnCollisionEnter", BodyObject(other), new Collision(mine, -velocity)));
+            }
+            foreach ((string message, GameObject target, object argument) in s_Messages.ToArray())
+                Engine.SendToObject(target, message, argument);
+        }
+
+        private static GameObject BodyObject(Collider c) => c.m_Body != null ? c.m_Body.gameObject : c.gameObject;
+
+        /// Each side hears of the other, on the collider's object and on its body's if different.
+        private static void QueueTrigger(string message, Collider a, Collider b)
+        {
+            s_Messages.Add((message, a.gameObject, b));
+            if (a.m_Body != null && a.m_Body.gameObject != a.gameObject)
+                s_Messages.Add((message, a.m_Body.gameObject, b));
+            s_Messages.Add((message, b.gameObject, a));
+            if (b.m_Body != null && b.m_Body.gameObject != b.gameObject)
+                s_Messages.Add((message, b.m_Body.gameObject, a));
+        }
+
+        // ---- Queries ----
+
+        /// Is the collider one a query with this mask and trigger rule sees? Syncs its shape.
+        internal static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction triggers)
+        {
+            if (!c.enabled || (layerMask & (1 << (c.gameObject.layer & 31))) == 0)
+                return false;
+            if (c.isTrigger && triggers == QueryTriggerInteraction.Ignore)
+                return false;
+            c.Sync();
+            return c.m_Kind != Collider.ShapeKind.None;
+        }
+
+        /// The nearest solid collider below a wheel, skipping its own body's.
+        internal static bool CastForWheel(Vector3 origin, Vector3 direction, float reach, Rigidbody body, out float distance, out Vector3 normal)
+        {
+            distance = reach;
+            normal = Vector3.up;
+            bool found = false;
+            foreach (Collider c in s_Live)
+            {
+                if (c.isTrigger || c.m_Kind == Collider.ShapeKind.None || c.m_Body == body)
+                    continue;
+                if (!PhysicsMath.RayBounds(origin, direction, c.m_Bounds, distance))
+                    continue;
+                if (c.RaycastShape(origin, direction, distance, out float t, out Vector3 n) && t <= distance)
+                {
+                    distance = t;
+                    normal = n;
+                    found = true;
+                }
+            }
+            return found;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for Unity's KeyCode (UnityEngine): the keys the game's UI Toolkit key handlers test.
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0,
+        Return = 13,
+        KeypadEnter = 271
+    }
+}
