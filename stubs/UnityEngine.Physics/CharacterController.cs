@@ -17,9 +17,9 @@ namespace UnityEngine
         private float m_SlopeLimit = 45f;
 
         [NonSerialized] private bool m_Grounded;
-        [NonSerialized] private static readonly List<Collider> s_Near = new List<Collider>();
-        [NonSerialized] private static readonly Vector3[] s_Offsets = new Vector3[8];
-        [NonSerialized] private static int s_Count;
+        private static readonly List<Collider> s_Near = new List<Collider>();
+        private static readonly Vector3[] s_Offsets = new Vector3[8];
+        private static int s_Count;
 
         public Vector3 center
         {
@@ -125,13 +125,14 @@ namespace UnityEngine
             Bounds sweep = m_Bounds;
             sweep.Encapsulate(new Bounds(m_Bounds.center + motion, m_Bounds.size));
             sweep.Expand(2f * margin);
+            Vector3 min = sweep.min, max = sweep.max;
             s_Near.Clear();
             foreach (Collider c in PhysicsWorld.Colliders)
             {
-                if (c == this || c.isTrigger || !c.enabled)
+                if (!c.enabled || c.isTrigger || ReferenceEquals(c, this))
                     continue;
                 c.Sync();
-                if (c.m_Kind == ShapeKind.None || !c.m_Bounds.Intersects(sweep) || !c.Live)
+                if (!c.Touches(min, max) || c.m_Kind == ShapeKind.None || !c.Live)
                     continue;
                 if (c.transform.IsChildOf(transform) || PhysicsWorld.Ignored(this, c))
                     continue;

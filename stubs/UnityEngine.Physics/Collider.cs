@@ -20,13 +20,15 @@ namespace UnityEngine
         [NonSerialized] internal int m_SyncedAt = -1;
         [NonSerialized] internal Rigidbody m_Body;
         [NonSerialized] internal Bounds m_Bounds;
+        [NonSerialized] internal Vector3 m_Min, m_Max;
+        [NonSerialized] internal int m_Stamp;
         [NonSerialized] internal ShapeKind m_Kind;
         [NonSerialized] internal PhysicsBox m_Box;
         [NonSerialized] internal Vector3 m_P0, m_P1;
         [NonSerialized] internal float m_ShapeRadius;
         [NonSerialized] internal TriangleTree m_Tree;
 
-        [NonSerialized] private static readonly List<int> s_Triangles = new List<int>();
+        private static readonly List<int> s_Triangles = new List<int>();
 
         public bool enabled
         {
@@ -82,7 +84,13 @@ namespace UnityEngine
             m_SyncedAt = PhysicsWorld.Version;
             m_Body = attachedRigidbody;
             ReadShape();
+            m_Min = m_Bounds.min;
+            m_Max = m_Bounds.max;
         }
+
+        /// Does the synced world box meet the box min..max?
+        internal bool Touches(Vector3 min, Vector3 max) =>
+            m_Min.x <= max.x && m_Max.x >= min.x && m_Min.y <= max.y && m_Max.y >= min.y && m_Min.z <= max.z && m_Max.z >= min.z;
 
         /// Reads the world shape from the transform.
         internal virtual void ReadShape()
@@ -178,6 +186,10 @@ namespace UnityEngine
                     m_Tree.Overlapping(box, s_Triangles);
                     foreach (int k in s_Triangles)
                     {
+                        // Both ends further than r on one side of the triangle's plane: apart.
+                        float da = Vector3.Dot(a - m_Tree.A[k], m_Tree.N[k]), db = Vector3.Dot(b - m_Tree.A[k], m_Tree.N[k]);
+                        if (da > r && db > r || da < -r && db < -r)
+                            continue;
                         if (PhysicsMath.SegmentTriangle(a, b, m_Tree.A[k], m_Tree.B[k], m_Tree.C[k]) <= r * r)
                             return true;
                     }

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Physics (UnityEngine): gravity, the ray and overlap queries against the
 // colliders' real shapes, IgnoreCollision, and the plain step the engine runs after FixedUpdate.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -49,11 +50,14 @@ namespace UnityEngine
                 return false;
             Vector3 d = direction / length;
             float best = maxDistance;
+            // The box the ray sweeps (all space for an endless ray), for a first cheap test.
+            Vector3 end = origin + d * Math.Min(maxDistance, 1e7f);
+            Vector3 min = PhysicsMath.Min(origin, end), max = PhysicsMath.Max(origin, end);
             Collider bestCollider = null;
             Vector3 bestNormal = Vector3.zero;
             foreach (Collider c in PhysicsWorld.Colliders)
             {
-                if (!PhysicsWorld.Accepts(c, layerMask, triggers) || !PhysicsMath.RayBounds(origin, d, c.m_Bounds, best) || !c.Live)
+                if (!PhysicsWorld.Accepts(c, layerMask, triggers, min, max) || !PhysicsMath.RayBounds(origin, d, c.m_Bounds, best) || !c.Live)
                     continue;
                 if (c.RaycastShape(origin, d, best, out float t, out Vector3 normal) && t <= best)
                 {
@@ -98,11 +102,10 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            var area = new Bounds();
-            area.SetMinMax(PhysicsMath.Min(start, end) - Vector3.one * radius, PhysicsMath.Max(start, end) + Vector3.one * radius);
+            Vector3 min = PhysicsMath.Min(start, end) - Vector3.one * radius, max = PhysicsMath.Max(start, end) + Vector3.one * radius;
             foreach (Collider c in PhysicsWorld.Colliders)
             {
-                if (PhysicsWorld.Accepts(c, layerMask, queryTriggerInteraction) && c.m_Bounds.Intersects(area) && c.Live
+                if (PhysicsWorld.Accepts(c, layerMask, queryTriggerInteraction, min, max) && c.Live
                     && c.OverlapsCapsule(start, end, radius))
                     return true;
             }
@@ -115,9 +118,10 @@ namespace UnityEngine
         {
             PhysicsBox box = PhysicsBox.Oriented(center, orientation, halfExtents);
             Bounds area = box.Bounds;
+            Vector3 min = area.min, max = area.max;
             foreach (Collider c in PhysicsWorld.Colliders)
             {
-                if (PhysicsWorld.Accepts(c, layerMask, queryTriggerInteraction) && c.m_Bounds.Intersects(area) && c.Live
+                if (PhysicsWorld.Accepts(c, layerMask, queryTriggerInteraction, min, max) && c.Live
                     && c.OverlapsBox(box))
                     return true;
             }
@@ -127,12 +131,12 @@ namespace UnityEngine
         private static void FindInSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction triggers, int limit)
         {
             s_Found.Clear();
-            var area = new Bounds(position, Vector3.one * (2f * radius));
+            Vector3 min = position - Vector3.one * radius, max = position + Vector3.one * radius;
             foreach (Collider c in PhysicsWorld.Colliders)
             {
                 if (s_Found.Count >= limit)
                     return;
-                if (PhysicsWorld.Accepts(c, layerMask, triggers) && c.m_Bounds.Intersects(area) && c.Live
+                if (PhysicsWorld.Accepts(c, layerMask, triggers, min, max) && c.Live
                     && c.OverlapsSphere(position, radius))
                     s_Found.Add(c);
             }

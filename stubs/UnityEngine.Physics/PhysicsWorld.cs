@@ -60,7 +60,7 @@ namespace UnityEngine
         {
             foreach (Collider c in Colliders)
             {
-                if (c.m_SyncedAt == Version && c.m_Body == body)
+                if (c.m_SyncedAt == Version && ReferenceEquals(c.m_Body, body))
                     c.Refresh();
             }
         }
@@ -79,6 +79,7 @@ namespace UnityEngine
             Gather();
             MoveKinematic();
             Integrate(dt);
+            BuildGrid();
             foreach (KeyValuePair<Rigidbody, List<WheelCollider>> pair in s_Wheels)
             {
                 if (pair.Key.m_Simulated)
@@ -203,24 +204,27 @@ namespace UnityEngine
             s_NewContacts.Clear();
             foreach (Rigidbody body in s_Simulated)
             {
-                Vector3 groundNormal = Vector3.zero;
-                Rigidbody support = null;
-                Vector3 supportVelocity = Vector3.zero;
+                body.m_GroundNormal = Vector3.zero;
+                body.m_Support = null;
+            }
+            foreach (Rigidbody body in s_Simulated)
+            {
                 for (int ci = 0; ci < body.m_Colliders.Count; ci++)
                 {
                     Collider mine = body.m_Colliders[ci];
                     if (mine.isTrigger || mine.m_Kind == Collider.ShapeKind.None)
                         continue;
-                    foreach (Collider other in s_Live)
+                    Near(mine.m_Min, mine.m_Max, s_Others);
+                    foreach (Collider other in s_Others)
                     {
                         Rigidbody otherBody = other.m_Body;
-                        if (other.isTrigger || other.m_Kind == Collider.ShapeKind.None || otherBody == body)
+                        if (other.isTrigger || ReferenceEquals(otherBody, body))
                             continue;
                         bool otherSimulated = otherBody != null && otherBody.m_Index >= 0 && otherBody.m_Simulated;
                         // A pair of simulated bodies is handled once, from the first of them.
                         if (otherSimulated && otherBody.m_Index < body.m_Index)
                             continue;
-                        if (!mine.m_Bounds.Intersects(other.m_Bounds) || Ignored(mine, other))
+                        if (!mine.Touches(other.m_Min, other.m_Max) || Ignored(mine, other))
                             continue;
                         PhysicsBox box = mine.ContactBox;
                         Vector3 relMove = StepMove(body) - StepMove(otherBody);
@@ -254,11 +258,9 @@ namespace UnityEngine
                             }
                             RefreshBody(otherBody);
                             if (n.y > 0.5f)
-                            {
-                                groundNormal = n;
-                                support = otherBody;
-                                supportVelocity = otherBody.m_Velocity;
-                            }
+                                OnGround(body, n, otherBody);
+                            else if (n.y < -0.5f)
+                                OnGround(otherBody, -n, body);
                         }
                         else
                         {
@@ -267,26 +269,35 @@ namespace UnityEngine
                             if (vn < 0f)
                                 body.m_Velocity -= n * vn;
                             if (n.y > 0.5f)
-                            {
-                                groundNormal = n;
-                                supportVelocity = Vector3.zero;
-                                if (otherBody != null && otherBody.m_Carries || support == null)
-                                    support = otherBody;
-                            }
+                                OnGround(body, n, otherBody);
                         }
                         RefreshBody(body);
                     }
                 }
-                if (groundNormal != Vector3.zero)
-                    Rest(body, groundNormal, support, supportVelocity, dt);
+            }
+            foreach (Rigidbody body in s_Simulated)
+            {
+                if (body.m_GroundNormal != Vector3.zero)
+                    Rest(body, dt);
             }
             (s_Contacts, s_ContactsNow) = (s_ContactsNow, s_Contacts);
         }
 
+        /// Notes what a body rests on; a kinematic body that moved is kept over anything else.
+        private static void OnGround(Rigidbody body, Vector3 n, Rigidbody support)
+        {
+            body.m_GroundNormal = n;
+            if (body.m_Support == null || !body.m_Support.m_Carries)
+                body.m_Support = support;
+        }
+
         /// A body on the ground: friction slows its sliding and spinning; on a kinematic body that
         /// moved this step it is carried along by the same move.
-        private static void Rest(Rigidbody body, Vector3 n, Rigidbody support, Vector3 supportVelocity, float dt)
+        private static void Rest(Rigidbody body, float dt)
         {
+            Vector3 n = body.m_GroundNormal;
+            Rigidbody support = body.m_Support;
+            Vector3 supportVelocity = support != null && support.m_Simulated ? support.m_Velocity : Vector3.zero;
             Vector3 relative = body.m_Velocity - supportVelocity;
             Vector3 normalPart = n * Vector3.Dot(relative, n);
             Vector3 slide = relative - normalPart;
@@ -313,9 +324,10 @@ namespace UnityEngine
             {
                 if (!trigger.isTrigger || trigger.m_Kind == Collider.ShapeKind.None)
                     continue;
-                foreach (Collider other in s_Live)
+                Near(trigger.m_Min, trigger.m_Max, s_Others);
+                foreach (Collider other in s_Others)
                 {
-                    if (other == trigger || other.m_Kind == Collider.ShapeKind.None)
+                    if (ReferenceEquals(other, trigger))
                         continue;
                     // Two triggers make one pair.
                     if (other.isTrigger && other.GetInstanceID() < trigger.GetInstanceID())
@@ -325,7 +337,7 @@ namespace UnityEngine
                         continue;
                     if (a == null && b == null && !(trigger is CharacterController) && !(other is CharacterController))
                         continue;
-                    if (!trigger.m_Bounds.Intersects(other.m_Bounds) || Ignored(trigger, other))
+                    if (!trigger.Touches(other.m_Min, other.m_Max) || Ignored(trigger, other))
                         continue;
                     s_TriggersNow[Key(trigger, other)] = (trigger, other);
                 }
@@ -375,15 +387,18 @@ namespace UnityEngine
 
         // ---- Queries ----
 
-        /// Is the collider one a query with this mask and trigger rule sees? Syncs its shape.
-        internal static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction triggers)
+        /// Is the collider one a query with this mask and trigger rule sees, near the box min..max?
+        /// Syncs its shape.
+        internal static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction triggers, Vector3 min, Vector3 max)
         {
-            if (!c.enabled || (layerMask & (1 << (c.gameObject.layer & 31))) == 0)
+            if (!c.enabled)
+                return false;
+            c.Sync();
+            if (!c.Touches(min, max) || c.m_Kind == Collider.ShapeKind.None)
                 return false;
             if (c.isTrigger && triggers == QueryTriggerInteraction.Ignore)
                 return false;
-            c.Sync();
-            return c.m_Kind != Collider.ShapeKind.None;
+            return (layerMask & (1 << (c.gameObject.layer & 31))) != 0;
         }
 
         /// The nearest solid collider below a wheel, skipping its own body's.
@@ -392,9 +407,11 @@ namespace UnityEngine
             distance = reach;
             normal = Vector3.up;
             bool found = false;
-            foreach (Collider c in s_Live)
+            Vector3 end = origin + direction * reach;
+            Near(PhysicsMath.Min(origin, end), PhysicsMath.Max(origin, end), s_Candidates);
+            foreach (Collider c in s_Candidates)
             {
-                if (c.isTrigger || c.m_Kind == Collider.ShapeKind.None || c.m_Body == body)
+                if (c.isTrigger || c.m_Body == body)
                     continue;
                 if (!PhysicsMath.RayBounds(origin, direction, c.m_Bounds, distance))
                     continue;
@@ -407,5 +424,114 @@ namespace UnityEngine
             }
             return found;
         }
+
+        // ---- A grid of the step's colliders, so each body meets only those near it ----
+
+        private const float k_Cell = 2f;
+        // Colliders are filed with this margin, as bodies move a little after the grid is made.
+        private const float k_Margin = 0.5f;
+        private const int k_MostCells = 64;
+        private static readonly Dictionary<long, List<Collider>> s_Grid = new Dictionary<long, List<Collider>>();
+        private static readonly List<List<Collider>> s_Filled = new List<List<Collider>>();
+        private static readonly List<Collider> s_Big = new List<Collider>();
+        private static readonly List<Collider> s_Candidates = new List<Collider>();
+        private static readonly List<Collider> s_Others = new List<Collider>();
+        private static int s_Stamp;
+
+        private static void BuildGrid()
+        {
+            foreach (List<Collider> cell in s_Filled)
+                cell.Clear();
+            s_Filled.Clear();
+            s_Big.Clear();
+            if (s_Grid.Count > 50000)
+                s_Grid.Clear();
+            foreach (Collider c in s_Live)
+            {
+                if (c.m_Kind == Collider.ShapeKind.None)
+                    continue;
+                Cells(c.m_Min - Vector3.one * k_Margin, c.m_Max + Vector3.one * k_Margin, out int x0, out int y0, out int z0, out int x1, out int y1, out int z1);
+                if ((long)(x1 - x0 + 1) * (y1 - y0 + 1) * (z1 - z0 + 1) > k_MostCells)
+                {
+                    s_Big.Add(c);
+                    continue;
+                }
+                for (int x = x0; x <= x1; x++)
+                {
+                    for (int y = y0; y <= y1; y++)
+                    {
+                        for (int z = z0; z <= z1; z++)
+                        {
+                            long key = CellKey(x, y, z);
+                            if (!s_Grid.TryGetValue(key, out List<Collider> cell))
+                                s_Grid[key] = cell = new List<Collider>();
+                            if (cell.Count == 0)
+                                s_Filled.Add(cell);
+                            cell.Add(c);
+                        }
+                    }
+                }
+            }
+        }
+
+        /// The step's colliders whose boxes meet min..max now, each once.
+        private static void Near(Vector3 min, Vector3 max, List<Collider> into)
+        {
+            into.Clear();
+            s_Stamp++;
+            foreach (Collider c in s_Big)
+            {
+                if (c.Touches(min, max))
+                    into.Add(c);
+            }
+            Cells(min, max, out int x0, out int y0, out int z0, out int x1, out int y1, out int z1);
+            if ((long)(x1 - x0 + 1) * (y1 - y0 + 1) * (z1 - z0 + 1) > k_MostCells)
+            {
+                // A large box: every filed collider is looked at.
+                foreach (Collider c in s_Live)
+                {
+                    if (c.m_Kind != Collider.ShapeKind.None && c.m_Stamp != s_Stamp && !s_Big.Contains(c) && c.Touches(min, max))
+                    {
+                        c.m_Stamp = s_Stamp;
+                        into.Add(c);
+                    }
+                }
+                return;
+            }
+            for (int x = x0; x <= x1; x++)
+            {
+                for (int y = y0; y <= y1; y++)
+                {
+                    for (int z = z0; z <= z1; z++)
+                    {
+                        if (!s_Grid.TryGetValue(CellKey(x, y, z), out List<Collider> cell))
+                            continue;
+                        foreach (Collider c in cell)
+                        {
+                            if (c.m_Stamp == s_Stamp)
+                                continue;
+                            c.m_Stamp = s_Stamp;
+                            if (c.Touches(min, max))
+                                into.Add(c);
+                        }
+                    }
+                }
+            }
+        }
+
+        private static void Cells(Vector3 min, Vector3 max, out int x0, out int y0, out int z0, out int x1, out int y1, out int z1)
+        {
+            x0 = Cell(min.x);
+            y0 = Cell(min.y);
+            z0 = Cell(min.z);
+            x1 = Cell(max.x);
+            y1 = Cell(max.y);
+            z1 = Cell(max.z);
+        }
+
+        private static int Cell(float v) => (int)Math.Floor(Mathf.Clamp(v / k_Cell, -1e6f, 1e6f));
+
+        private static long CellKey(int x, int y, int z) =>
+            ((long)(x & 0x1FFFFF) << 42) | ((long)(y & 0x1FFFFF) << 21) | (uint)(z & 0x1FFFFF);
     }
 }

@@ -32,6 +32,8 @@ namespace UnityEngine
         [NonSerialized] internal bool m_Carries;
         [NonSerialized] internal Vector3 m_CarryFrom, m_CarryTo;
         [NonSerialized] internal Quaternion m_CarryTurn;
+        [NonSerialized] internal Vector3 m_GroundNormal;
+        [NonSerialized] internal Rigidbody m_Support;
 
         public float mass
         {

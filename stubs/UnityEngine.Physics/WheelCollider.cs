@@ -18,7 +18,6 @@ namespace UnityEngine
         [NonSerialized] private float m_Rpm;
         [NonSerialized] private float m_Spin;
         [NonSerialized] private Vector3 m_Forward;
-        [NonSerialized] private Vector3 m_HitNormal;
         [NonSerialized] private float m_SubstepSpeed;
         [NonSerialized] private int m_StepsBelow, m_StepsAbove;
 
@@ -85,7 +84,7 @@ namespace UnityEngine
         internal static void Drive(Rigidbody body, List<WheelCollider> wheels, float dt)
         {
             Transform bodyTransform = body.transform;
-            float lift = 0f, upright = 0f;
+            float lift = 0f;
             int grounded = 0;
             Vector3 normal = Vector3.zero;
             foreach (WheelCollider w in wheels)
@@ -97,9 +96,7 @@ namespace UnityEngine
                 if (!w.m_Grounded)
                     continue;
                 w.m_HitDistance = distance;
-                w.m_HitNormal = hitNormal;
                 lift += (w.m_Radius + w.m_SuspensionDistance * 0.5f - distance) * Math.Max(0.1f, -down.y);
-                upright += Math.Max(0.1f, -down.y);
                 normal += hitNormal;
                 grounded++;
             }

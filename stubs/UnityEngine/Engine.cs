@@ -110,6 +110,34 @@ namespace UnityEngine
             Random.InitState(12345);
             InputSystem.InputState.Clear();
             s_Context.Clear();
+            RunLoadMethods();
+        }
+
+        /// <summary>What Unity does as the game loads: the [RuntimeInitializeOnLoadMethod] statics run.</summary>
+        private static void RunLoadMethods()
+        {
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                if (assembly.IsDynamic || !ReferencesEngine(assembly))
+                    continue;
+                foreach (Type type in assembly.GetTypes())
+                foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)))
+                        method.Invoke(null, null);
+                }
+            }
+        }
+
+        private static bool ReferencesEngine(Assembly assembly)
+        {
+            string engine = typeof(Engine).Assembly.GetName().Name;
+            foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+            {
+                if (reference.Name == engine)
+                    return true;
+            }
+            return false;
         }
 
         /// Completes on the next frame: Awaitable.NextFrameAsync.
