@@ -114,27 +114,17 @@ namespace WeldeRia.Example
         }
 
         /// <summary>
-        /// The radiance cascades over the block, centred on a viewer in the hall until a player
-        /// exists, with the hall's dome on the block's +X face. The flashlight and its bounce
-        /// stand in the hall, shining at the rock face; in the game they ride on the player's head.
+        /// The radiance cascades over the block, centred on the menu camera until a player exists
+        /// (linked in Scene.Link), with the hall's dome on the block's +X face.
         /// </summary>
         private void BuildCaveLight()
         {
             GameObject gi = Make("RadianceCascadesGI", null, Vector3.zero, typeof(RadianceCascadesGI));
-            Wire(gi.GetComponent<RadianceCascadesGI>(),
+            CaveLight = Wire(gi.GetComponent<RadianceCascadesGI>(),
                 "cube", Cube,
                 "shader", Shader.Find("Hidden/WeldeRia/RadianceCascades"),
                 "volumeWriter", new ComputeShader("GIVolumeWrite", "WriteBox"),
-                "fallbackViewer", Make("Viewer", gi.transform, new Vector3(70f, 1.6f, 32f)).transform,
                 "dome", Make("HallDome", gi.transform, new Vector3(64f, 0f, 32f)).transform);
-
-            GameObject flashlight = Make("Flashlight", null, new Vector3(70f, 1.6f, 32f), typeof(Light), typeof(BounceLight));
-            flashlight.transform.rotation = Quaternion.Euler(0f, 270f, 0f);
-            var spot = flashlight.GetComponent<Light>();
-            spot.type = LightType.Spot;
-            var bounce = Make("Bounce", flashlight.transform, Vector3.zero, typeof(Light)).GetComponent<Light>();
-            bounce.type = LightType.Point;
-            Wire(flashlight.GetComponent<BounceLight>(), "source", spot, "bounce", bounce);
         }
 
         private void BuildScanMarkers()

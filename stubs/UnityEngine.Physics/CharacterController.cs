@@ -13,6 +13,7 @@ namespace UnityEngine
         private Vector3 m_Center;
         private float m_Radius = 0.5f;
         private float m_Height = 2f;
+        // Unity's defaults: steps up to 0.3 m are climbed; ground steeper than 45° is a wall.
         private float m_StepOffset = 0.3f;
         private float m_SlopeLimit = 45f;
 
@@ -37,19 +38,6 @@ namespace UnityEngine
         {
             get => m_Height;
             set => m_Height = value;
-        }
-
-        public float stepOffset
-        {
-            get => m_StepOffset;
-            set => m_StepOffset = value;
-        }
-
-        /// Degrees: ground steeper than this is a wall.
-        public float slopeLimit
-        {
-            get => m_SlopeLimit;
-            set => m_SlopeLimit = value;
         }
 
         /// Whether the last Move ended standing on something.
@@ -83,7 +71,7 @@ namespace UnityEngine
             for (int i = 0; i < s_Count; i++)
                 s_Offsets[i] = s_Count == 1 ? p0 : Vector3.Lerp(p0, p1, i / (float)(s_Count - 1));
 
-            GatherNear(start, motion, r + climbMax + k_GroundProbe);
+            GatherNear(motion, r + climbMax + k_GroundProbe);
 
             var flags = CollisionFlags.None;
             bool grounded = m_Grounded;
@@ -120,7 +108,7 @@ namespace UnityEngine
         }
 
         /// The solid colliders near the move, other than this controller's own object and children.
-        private void GatherNear(Vector3 start, Vector3 motion, float margin)
+        private void GatherNear(Vector3 motion, float margin)
         {
             Bounds sweep = m_Bounds;
             sweep.Encapsulate(new Bounds(m_Bounds.center + motion, m_Bounds.size));

@@ -348,7 +348,7 @@ namespace UnityEngine
                         Vector3 q = PhysicsMath.ClosestOnTriangle(c, a, m_Tree.B[k], m_Tree.C[k]);
                         float d = (c - q).magnitude;
                         Vector3 p;
-                        if (side * now < 0f && (PhysicsMath.ClosestOnTriangle(before, a, m_Tree.B[k], m_Tree.C[k]) - q).sqrMagnitude < 4f * r * r)
+                        if (side * now < 0f && Crosses(before, c, a, m_Tree.B[k], m_Tree.C[k]))
                         {
                             // Crossed the face during the move: back out to the side it came from.
                             Vector3 face = side >= 0f ? n : -n;
@@ -376,6 +376,14 @@ namespace UnityEngine
                 }
             }
             return false;
+        }
+
+        /// Does the move from a to b pass through triangle t0 t1 t2?
+        private static bool Crosses(Vector3 a, Vector3 b, Vector3 t0, Vector3 t1, Vector3 t2)
+        {
+            Vector3 d = b - a;
+            float len = d.magnitude;
+            return len > 1e-7f && PhysicsMath.RayTriangle(a, d / len, t0, t1, t2, out float t) && t <= len;
         }
     }
 

@@ -6,13 +6,6 @@ namespace UnityEngine
 {
     public class Joint : Component
     {
-        private Rigidbody m_ConnectedBody;
-
-        public Rigidbody connectedBody
-        {
-            get => m_ConnectedBody;
-            set => m_ConnectedBody = value;
-        }
     }
 
     public class ConfigurableJoint : Joint

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Physics (UnityEngine): gravity, the ray and overlap queries against the
+// Stand-in for Unity's Physics (UnityEngine): the ray and overlap queries against the
 // colliders' real shapes, IgnoreCollision, and the plain step the engine runs after FixedUpdate.
 using System;
 using System.Collections.Generic;
@@ -12,7 +12,7 @@ namespace UnityEngine
 
         private static readonly List<Collider> s_Found = new List<Collider>();
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        internal static readonly Vector3 Gravity = new Vector3(0f, -9.81f, 0f);
 
         /// One physics step: Engine.Step calls it once a frame, after FixedUpdate.
         internal static void Simulate(float dt) => PhysicsWorld.Step(dt);
@@ -22,10 +22,6 @@ namespace UnityEngine
             => PhysicsWorld.Ignore(collider1, collider2, ignore);
 
         // ---- Rays ----
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, out _);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -73,13 +69,6 @@ namespace UnityEngine
         }
 
         // ---- Overlaps ----
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            FindInSphere(position, radius, layerMask, queryTriggerInteraction, int.MaxValue);
-            return s_Found.ToArray();
-        }
 
         /// Fills results with the colliders touching the sphere, as many as fit; returns how many.
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,

@@ -299,9 +299,10 @@ namespace UnityEngine
         }
 
         /// Does the ray (unit direction) meet the box within maxT? Starting inside counts.
-        public static bool RayBounds(Vector3 o, Vector3 d, Bounds b, float maxT)
+        public static bool RayBounds(Vector3 o, Vector3 d, Bounds b, float maxT) => RayBox(o, d, b.min, b.max, maxT);
+
+        public static bool RayBox(Vector3 o, Vector3 d, Vector3 min, Vector3 max, float maxT)
         {
-            Vector3 min = b.min, max = b.max;
             float tmin = 0f, tmax = maxT;
             for (int i = 0; i < 3; i++)
             {
@@ -513,9 +514,7 @@ namespace UnityEngine
             while (top > 0)
             {
                 Node node = m_Nodes[m_Stack[--top]];
-                var box = new Bounds();
-                box.SetMinMax(node.Min, node.Max);
-                if (!PhysicsMath.RayBounds(o, d, box, t))
+                if (!PhysicsMath.RayBox(o, d, node.Min, node.Max, t))
                     continue;
                 if (node.Count > 0)
                 {

@@ -135,7 +135,7 @@ namespace UnityEngine
             }
         }
 
-        /// MovePosition and MoveRotation take effect; a kinematic body remembers its move so what
+        /// MovePosition takes effect; a kinematic body remembers its move so what
         /// rests on it is carried along.
         private static void MoveKinematic()
         {
@@ -143,21 +143,15 @@ namespace UnityEngine
             {
                 Transform t = body.transform;
                 body.m_StepFrom = t.position;
-                if (!body.m_HasTargetPosition && !body.m_HasTargetRotation)
+                if (!body.m_HasTargetPosition)
                     continue;
                 Vector3 from = t.position;
-                Quaternion fromRotation = t.rotation;
-                if (body.m_HasTargetRotation)
-                    t.rotation = body.m_TargetRotation;
-                if (body.m_HasTargetPosition)
-                    t.position = body.m_TargetPosition;
-                body.m_HasTargetPosition = body.m_HasTargetRotation = false;
+                t.position = body.m_TargetPosition;
+                body.m_HasTargetPosition = false;
                 if (body.isKinematic)
                 {
                     body.m_Carries = true;
-                    body.m_CarryFrom = from;
-                    body.m_CarryTo = t.position;
-                    body.m_CarryTurn = t.rotation * Quaternion.Inverse(fromRotation);
+                    body.m_CarryShift = t.position - from;
                 }
                 RefreshBody(body);
             }
@@ -174,8 +168,7 @@ namespace UnityEngine
                     continue;
                 }
                 Vector3 v = body.m_Velocity + body.m_PendingVelocity;
-                if (body.useGravity)
-                    v += Physics.gravity * dt;
+                v += Physics.Gravity * dt;
                 Vector3 w = body.m_AngularVelocity + body.m_PendingAngular;
                 w *= 1f / (1f + 0.05f * dt);
                 if (w.magnitude > body.maxAngularVelocity)
@@ -184,12 +177,41 @@ namespace UnityEngine
                 body.m_Velocity = v;
                 body.m_AngularVelocity = w;
                 Transform t = body.transform;
-                t.position += v * dt;
+                t.position += Sweep(body, v * dt);
                 float angle = w.magnitude * dt * Mathf.Rad2Deg;
                 if (angle > 1e-4f)
                     t.rotation = Quaternion.AngleAxis(angle, w) * t.rotation;
                 RefreshBody(body);
             }
+        }
+
+        /// The move, cut short before a solid collider a fast body would pass through in one step.
+        private static Vector3 Sweep(Rigidbody body, Vector3 move)
+        {
+            float length = move.magnitude;
+            if (body.m_Colliders.Count == 0 || length < 1e-4f)
+                return move;
+            bool any = false;
+            Bounds all = default;
+            float thinnest = float.MaxValue;
+            foreach (Collider c in body.m_Colliders)
+            {
+                if (c.isTrigger || c.m_Kind == Collider.ShapeKind.None)
+                    continue;
+                Vector3 half = c.ContactBox.Half;
+                thinnest = Math.Min(thinnest, Math.Min(half.x, Math.Min(half.y, half.z)));
+                if (any)
+                    all.Encapsulate(c.m_Bounds);
+                else
+                    all = c.m_Bounds;
+                any = true;
+            }
+            if (!any || length <= thinnest)
+                return move;
+            Vector3 direction = move / length;
+            if (!Cast(all.center, direction, length + thinnest, body, false, out float distance, out _))
+                return move;
+            return direction * Math.Max(0f, Math.Min(length, distance - thinnest));
         }
 
         private static Vector3 StepMove(Rigidbody body) =>
@@ -267,7 +289,15 @@ namespace UnityEngine
                             body.transform.position += push;
                             float vn = Vector3.Dot(body.m_Velocity, n);
                             if (vn < 0f)
-                                body.m_Velocity -= n * vn;
+                            {
+                                // The speed into the contact is lost, and on impact friction takes its
+                                // share of the sliding speed with it (resting friction is in Rest).
+                                Vector3 v = body.m_Velocity - n * vn;
+                                Vector3 slide = v - n * Vector3.Dot(v, n);
+                                float impact = Math.Max(0f, -vn - Physics.Gravity.magnitude * dt);
+                                float speed = slide.magnitude, cut = impact * k_Friction;
+                                body.m_Velocity = speed > cut ? v - slide * (cut / speed) : v - slide;
+                            }
                             if (n.y > 0.5f)
                                 OnGround(body, n, otherBody);
                         }
@@ -302,15 +332,13 @@ namespace UnityEngine
             Vector3 normalPart = n * Vector3.Dot(relative, n);
             Vector3 slide = relative - normalPart;
             float speed = slide.magnitude;
-            float slow = k_Friction * Physics.gravity.magnitude * dt;
+            float slow = k_Friction * Physics.Gravity.magnitude * dt;
             slide = speed > slow ? slide * (1f - slow / speed) : Vector3.zero;
             body.m_Velocity = supportVelocity + normalPart + slide;
             body.m_AngularVelocity *= Math.Max(0f, 1f - 10f * dt);
             if (support != null && support.m_Carries)
             {
-                Transform t = body.transform;
-                t.position = support.m_CarryTo + support.m_CarryTurn * (t.position - support.m_CarryFrom);
-                t.rotation = support.m_CarryTurn * t.rotation;
+                body.transform.position += support.m_CarryShift;
                 RefreshBody(body);
             }
         }
@@ -403,14 +431,23 @@ namespace UnityEngine
 
         /// The nearest solid collider below a wheel, skipping its own body's.
         internal static bool CastForWheel(Vector3 origin, Vector3 direction, float reach, Rigidbody body, out float distance, out Vector3 normal)
+            => Cast(origin, direction, reach, body, true, out distance, out normal);
+
+        /// The nearest solid collider along the ray of this step, skipping the body's own.
+        private static bool Cast(Vector3 origin, Vector3 direction, float reach, Rigidbody body, bool gridMade, out float distance, out Vector3 normal)
         {
             distance = reach;
             normal = Vector3.up;
             bool found = false;
-            Vector3 end = origin + direction * reach;
-            Near(PhysicsMath.Min(origin, end), PhysicsMath.Max(origin, end), s_Candidates);
-            foreach (Collider c in s_Candidates)
+            if (gridMade)
             {
+                Vector3 end = origin + direction * reach;
+                Near(PhysicsMath.Min(origin, end), PhysicsMath.Max(origin, end), s_Candidates);
+            }
+            foreach (Collider c in gridMade ? s_Candidates : s_Live)
+            {
+                if (c.m_Kind == Collider.ShapeKind.None)
+                    continue;
                 if (c.isTrigger || c.m_Body == body)
                     continue;
                 if (!PhysicsMath.RayBounds(origin, direction, c.m_Bounds, distance))

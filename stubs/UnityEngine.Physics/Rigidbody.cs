@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         private float m_Mass = 1f;
         private bool m_IsKinematic;
-        private bool m_UseGravity = true;
         private Vector3 m_CenterOfMass;
         private bool m_CenterOfMassSet;
         private int m_SolverIterations = 6;
@@ -20,9 +19,8 @@ namespace UnityEngine
         // Velocity changes asked for since the last step (forces already turned into a change).
         [NonSerialized] internal Vector3 m_PendingVelocity;
         [NonSerialized] internal Vector3 m_PendingAngular;
-        [NonSerialized] internal bool m_HasTargetPosition, m_HasTargetRotation;
+        [NonSerialized] internal bool m_HasTargetPosition;
         [NonSerialized] internal Vector3 m_TargetPosition;
-        [NonSerialized] internal Quaternion m_TargetRotation;
 
         // Step state kept by PhysicsWorld.
         [NonSerialized] internal readonly List<Collider> m_Colliders = new List<Collider>();
@@ -30,8 +28,7 @@ namespace UnityEngine
         [NonSerialized] internal bool m_Simulated;
         [NonSerialized] internal Vector3 m_StepFrom;
         [NonSerialized] internal bool m_Carries;
-        [NonSerialized] internal Vector3 m_CarryFrom, m_CarryTo;
-        [NonSerialized] internal Quaternion m_CarryTurn;
+        [NonSerialized] internal Vector3 m_CarryShift;
         [NonSerialized] internal Vector3 m_GroundNormal;
         [NonSerialized] internal Rigidbody m_Support;
 
@@ -45,12 +42,6 @@ namespace UnityEngine
         {
             get => m_IsKinematic;
             set => m_IsKinematic = value;
-        }
-
-        public bool useGravity
-        {
-            get => m_UseGravity;
-            set => m_UseGravity = value;
         }
 
         public Vector3 linearVelocity
@@ -118,12 +109,6 @@ namespace UnityEngine
         {
             m_TargetPosition = position;
             m_HasTargetPosition = true;
-        }
-
-        public void MoveRotation(Quaternion rotation)
-        {
-            m_TargetRotation = rotation;
-            m_HasTargetRotation = true;
         }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)

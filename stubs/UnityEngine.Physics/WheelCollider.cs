@@ -10,6 +10,7 @@ namespace UnityEngine
     public class WheelCollider : Collider
     {
         private float m_Radius = 0.5f;
+        // How far the wheel may hang below its centre (Unity's default); it rests halfway down.
         private float m_SuspensionDistance = 0.3f;
 
         [NonSerialized] private float m_SteerAngle, m_MotorTorque, m_BrakeTorque;
@@ -18,20 +19,11 @@ namespace UnityEngine
         [NonSerialized] private float m_Rpm;
         [NonSerialized] private float m_Spin;
         [NonSerialized] private Vector3 m_Forward;
-        [NonSerialized] private float m_SubstepSpeed;
-        [NonSerialized] private int m_StepsBelow, m_StepsAbove;
 
         public float radius
         {
             get => m_Radius;
             set => m_Radius = Math.Max(1e-3f, value);
-        }
-
-        /// How far the wheel may hang below its centre; it rests halfway down.
-        public float suspensionDistance
-        {
-            get => m_SuspensionDistance;
-            set => m_SuspensionDistance = Math.Max(0f, value);
         }
 
         /// Degrees about the wheel's up axis; positive turns right.
@@ -65,12 +57,9 @@ namespace UnityEngine
             quat = t.rotation * Quaternion.Euler(0f, m_SteerAngle, 0f) * Quaternion.Euler(m_Spin, 0f, 0f);
         }
 
-        /// Kept only: the plain model takes one step a frame.
+        /// Nothing to set: the plain model takes one step a frame.
         public void ConfigureVehicleSubsteps(float speedThreshold, int stepsBelowThreshold, int stepsAboveThreshold)
         {
-            m_SubstepSpeed = speedThreshold;
-            m_StepsBelow = stepsBelowThreshold;
-            m_StepsAbove = stepsAboveThreshold;
         }
 
         internal override void ReadShape()
