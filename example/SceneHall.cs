@@ -15,8 +15,8 @@ namespace WeldeRia.Example
             { "Лопата", "Кирка", "Бур", "Ведро", "Сканер", "Подсумок", "Робот-шахтёр", "Трактор" };
         private static readonly ItemType[] k_LineItems =
             { ItemType.Shovel, ItemType.Pickaxe, ItemType.Drill, ItemType.Bucket, ItemType.Scanner, ItemType.Pouch };
-        private const int k_BotLine = 6;
-        private const int k_TractorLine = 7;
+        private const int BotLine = 6;
+        private const int TractorLine = 7;
 
         /// <summary>
         /// What each tier sells on each line, in dollars; 0: not sold there. Tools of the first
@@ -310,13 +310,13 @@ namespace WeldeRia.Example
                 if (k_Prices[tier, line] == 0)
                     continue;
                 entry.price = k_Prices[tier, line];
-                if (line == k_BotLine)
+                if (line == BotLine)
                 {
                     entry.machine = BotPrefab.GetComponent<NetworkObject>();
                     entry.spots = botSpots;
                     entry.note = "Сам собирает куски породы в ведро и везёт его на ленту Мегапечи.";
                 }
-                else if (line == k_TractorLine)
+                else if (line == TractorLine)
                 {
                     entry.machine = TractorPrefab.GetComponent<NetworkObject>();
                     entry.spots = tractorSpots;
