@@ -60,7 +60,7 @@ namespace WeldeRia.Example
 
             Make("VoiceChat", null, default, typeof(VoiceChat));
             Wire(Make("Mixer", null, default, typeof(AudioMixerVolumes)).GetComponent<AudioMixerVolumes>(),
-                "mixer", new AudioMixer());
+                "mixer", Mixer = new AudioMixer());
         }
     }
 }

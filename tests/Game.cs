@@ -69,5 +69,15 @@ namespace WeldeRia.Tests
             Assert.Equal(ShiftManager.Phase.Work, ShiftManager.Instance.Current);
             return player;
         }
+
+        /// <summary>Turns the local miner's view onto a point with the mouse (0.12 degrees a pixel).</summary>
+        public void LookAt(Vector3 point)
+        {
+            Transform view = CoopPlayer.Local.View.transform;
+            Vector3 from = view.forward, to = (point - view.position).normalized;
+            float yaw = Mathf.DeltaAngle(Mathf.Atan2(from.x, from.z) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+            float pitch = (MathF.Asin(to.y) - MathF.Asin(from.y)) * Mathf.Rad2Deg;
+            Run(FormattableString.Invariant($"look {yaw / 0.12f} {pitch / 0.12f}"));
+        }
     }
 }

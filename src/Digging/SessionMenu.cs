@@ -198,6 +198,7 @@ namespace WeldeRia.Digging
             if (continueSaved && !SaveSlots.TryRead(slot, out data, out bool broken))
             {
                 ShowSlots();
+                SetInteractable(true);
                 SetStatus("Слот " + slot + " не удалось прочитать");
                 return;
             }
