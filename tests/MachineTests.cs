@@ -202,6 +202,8 @@ namespace WeldeRia.Tests
             // A kick tips the head, and its spring brings it back.
             Transform view = player.View.transform;
             Assert.Equal(0f, Tilt(view));
+            // The shake setting is kept for the whole run; another test may have lowered it.
+            CameraJuice.Intensity = 1f;
             CameraJuice.Local.Kick(new Vector3(5f, 0f, 0f));
             game.Run("wait 0.1");
             Assert.InRange(view.localEulerAngles.x, 1f, 5f);
