@@ -77,6 +77,7 @@ namespace WeldeRia.Example
             go.layer = PieceLayer;
             go.transform.localScale = Vector3.one * size;
             go.GetComponent<MeshFilter>().sharedMesh = CubeMesh;
+            Knocks(go);
             Network.AddNetworkPrefab(go);
             return Wire(go.GetComponent<ResourcePiece>(), "rock", rock);
         }

@@ -299,6 +299,7 @@ namespace WeldeRia.Example
                     tiers[tier] = Box("Tier" + tier, go.transform, Vector3.zero, size, false).GetComponent<MeshRenderer>();
                 Wire(item, "tierModels", tiers);
             }
+            Knocks(go);
             SetLayerDeep(go.transform, DroppedItemLayer);
             return item;
         }

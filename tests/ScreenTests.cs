@@ -159,6 +159,18 @@ namespace WeldeRia.Tests
         }
 
         [Fact]
+        public void ADroppedToolKnocksWhenItLands()
+        {
+            Game game = Game.Start();
+            game.StartShift();
+            game.Run("press G", "wait 0.2");
+            AudioSource knock = WorldItem.All.First(i => i.Item == ItemType.Shovel).GetComponent<AudioSource>();
+            Assert.False(knock.isPlaying);
+            game.Run("wait 0.6");
+            Assert.True(knock.isPlaying);
+        }
+
+        [Fact]
         public void AButtonClicksAndSoundsOnceWhenThePointerComesOverIt()
         {
             Game game = Game.Start();
