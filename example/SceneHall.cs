@@ -100,10 +100,13 @@ namespace WeldeRia.Example
             GameObject go = Make("MegaFurnace", null, new Vector3(88f, 0f, 40f), typeof(NetworkObject), typeof(MegaFurnace));
             Furnace = go.GetComponent<MegaFurnace>();
             Transform t = go.transform;
+            // The intake fills the mouth between the belt's end and the firebox, over the belt's
+            // height: a bucket is paid as it rides off the end, not while still on the belt, where
+            // its bot, seeing it empty, could find no way to it.
             var intake = go.AddComponent<BoxCollider>();
             intake.isTrigger = true;
-            intake.center = new Vector3(0f, 1.3f, 0f);
-            intake.size = new Vector3(1.6f, 1.4f, 1.6f);
+            intake.center = new Vector3(0.5f, 1.3f, 0f);
+            intake.size = new Vector3(1f, 1.4f, 1.6f);
 
             // The firebox stands just past the belt's end, so an emptied bucket drops to the floor
             // between the two, where a bot can fetch it.

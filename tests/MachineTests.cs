@@ -42,6 +42,10 @@ namespace WeldeRia.Tests
             WaitUntil(game, () => MegaFurnace.Instance.Money > 0, 20);
             Assert.Equal(17, MegaFurnace.Instance.Money);
             Assert.True(bot.Bucket.IsEmpty);
+            // Paid as it leaves the belt, the bucket drops to the floor at its end; with no
+            // pieces about, only its wait at the belt sends the bot to fetch it back.
+            WaitUntil(game, () => bot.Bucket.Item == ItemType.Bucket, 10);
+            Assert.DoesNotContain(WorldItem.All, item => item.Item == ItemType.Bucket);
             WaitUntil(game, () => Vector3.Distance(bot.transform.position, bot.Home) < 1f, 20);
 
             // Two metres in front of it, looking down at it: its tag shows, and E opens the rename window.

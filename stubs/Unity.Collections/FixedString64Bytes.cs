@@ -20,11 +20,6 @@ namespace Unity.Collections
             m_Value = source;
         }
 
-        public static implicit operator FixedString64Bytes(string source) => new FixedString64Bytes(source);
-
-        /// Length in UTF-8 bytes.
-        public int Length => Encoding.UTF8.GetByteCount(m_Value ?? "");
-
         public bool IsEmpty => string.IsNullOrEmpty(m_Value);
 
         /// Takes as many whole characters of the text as fit.
@@ -47,7 +42,5 @@ namespace Unity.Collections
         public bool Equals(FixedString64Bytes other) => ToString() == other.ToString();
         public override bool Equals(object obj) => obj is FixedString64Bytes other && Equals(other);
         public override int GetHashCode() => ToString().GetHashCode();
-        public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
     }
 }

@@ -21,10 +21,7 @@ namespace Unity.Netcode
         [field: NonSerialized] public bool IsSpawned { get; private set; }
 
         public bool IsServer => Listening && NetworkManager.IsServer;
-        public bool IsClient => Listening && NetworkManager.IsClient;
-        public bool IsHost => Listening && NetworkManager.IsHost;
         public bool IsOwner => Listening && HasNetworkObject && m_NetworkObject.IsOwner;
-        public bool IsLocalPlayer => Listening && HasNetworkObject && m_NetworkObject.IsLocalPlayer;
         public ulong OwnerClientId => HasNetworkObject ? m_NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
         public ulong NetworkObjectId => HasNetworkObject ? m_NetworkObject.NetworkObjectId : 0;
 

@@ -10,18 +10,14 @@ namespace Unity.Netcode
         public enum EventType : byte
         {
             Add,
-            Insert,
-            Remove,
             RemoveAt,
             Value,
-            Clear,
-            Full
+            Clear
         }
 
         public EventType Type;
         public T Value;
         public T PreviousValue;
-        public int Index;
     }
 
     public class NetworkList<T> : NetworkVariableBase, IEnumerable<T> where T : unmanaged, IEquatable<T>
@@ -49,7 +45,7 @@ namespace Unity.Netcode
                 T previous = m_List[index];
                 m_List[index] = value;
                 if (!previous.Equals(value))
-                    Raise(NetworkListEvent<T>.EventType.Value, value, index, previous);
+                    Raise(NetworkListEvent<T>.EventType.Value, value, previous);
             }
         }
 
@@ -58,7 +54,7 @@ namespace Unity.Netcode
             if (!CanWrite())
                 return;
             m_List.Add(item);
-            Raise(NetworkListEvent<T>.EventType.Add, item, m_List.Count - 1);
+            Raise(NetworkListEvent<T>.EventType.Add, item);
         }
 
         public void RemoveAt(int index)
@@ -67,7 +63,7 @@ namespace Unity.Netcode
                 return;
             T removed = m_List[index];
             m_List.RemoveAt(index);
-            Raise(NetworkListEvent<T>.EventType.RemoveAt, removed, index);
+            Raise(NetworkListEvent<T>.EventType.RemoveAt, removed);
         }
 
         public void Clear()
@@ -75,7 +71,7 @@ namespace Unity.Netcode
             if (!CanWrite())
                 return;
             m_List.Clear();
-            Raise(NetworkListEvent<T>.EventType.Clear, default, 0);
+            Raise(NetworkListEvent<T>.EventType.Clear, default);
         }
 
         public bool Contains(T item) => m_List.Contains(item);
@@ -86,9 +82,9 @@ namespace Unity.Netcode
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        private void Raise(NetworkListEvent<T>.EventType type, T value, int index, T previous = default)
+        private void Raise(NetworkListEvent<T>.EventType type, T value, T previous = default)
         {
-            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = type, Value = value, Index = index, PreviousValue = previous });
+            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = type, Value = value, PreviousValue = previous });
         }
     }
 }

@@ -14,16 +14,13 @@ namespace Unity.Netcode
 
         public NetworkConfig NetworkConfig = new NetworkConfig();
 
-        public event Action OnServerStarted;
         public event Action OnClientStarted;
         /// Raised with true when the stopped client was the host's.
         public event Action<bool> OnClientStopped;
-        public event Action<ulong> OnClientConnectedCallback;
         /// No other client ever connects, so nothing raises it here.
         public event Action<ulong> OnClientDisconnectCallback;
 
         [NonSerialized] private readonly Dictionary<ulong, NetworkClient> m_Clients = new Dictionary<ulong, NetworkClient>();
-        [NonSerialized] private readonly List<ulong> m_ClientIds = new List<ulong>();
         /// The spawned objects in the order they spawned.
         [NonSerialized] private readonly List<NetworkObject> m_Spawned = new List<NetworkObject>();
         [NonSerialized] private ulong m_NextObjectId = 1;
@@ -41,7 +38,6 @@ namespace Unity.Netcode
 
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => m_Clients;
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
-        public IReadOnlyList<ulong> ConnectedClientsIds => m_ClientIds;
 
         /// Seconds since the host started, on the engine clock.
         public NetworkTime ServerTime => new NetworkTime(IsListening ? Time.time - m_StartTime : 0.0);
@@ -81,9 +77,8 @@ namespace Unity.Netcode
             IsClient = true;
             IsListening = true;
             m_StartTime = Time.time;
-            var host = new NetworkClient { ClientId = ServerClientId };
+            var host = new NetworkClient();
             m_Clients[ServerClientId] = host;
-            m_ClientIds.Add(ServerClientId);
 
             // The objects placed in the scene come first: active ones, never spawned at run time.
             foreach (NetworkObject placed in FindObjectsByType<NetworkObject>(FindObjectsSortMode.None))
@@ -102,17 +97,8 @@ namespace Unity.Netcode
                     playerObject.SpawnInternal(ServerClientId, false, true);
             }
 
-            OnServerStarted?.Invoke();
             OnClientStarted?.Invoke();
-            OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
-        }
-
-        /// There is no transport: another machine's host cannot be reached.
-        public bool StartClient()
-        {
-            Debug.LogError("[Netcode] No transport: a client cannot connect to another machine.");
-            return false;
         }
 
         /// Despawns everything (run-time spawns are destroyed, placed ones stay) and stops.
@@ -136,7 +122,6 @@ namespace Unity.Netcode
                 m_Spawned.Clear();
                 SpawnManager.SpawnedObjects.Clear();
                 m_Clients.Clear();
-                m_ClientIds.Clear();
                 IsListening = false;
                 IsServer = false;
                 IsClient = false;
@@ -176,7 +161,6 @@ namespace Unity.Netcode
     /// A connected client and its player object.
     public class NetworkClient
     {
-        public ulong ClientId;
         public NetworkObject PlayerObject;
     }
 
@@ -192,6 +176,5 @@ namespace Unity.Netcode
 
         /// Seconds since the server started.
         public double Time => m_Time;
-        public float TimeAsFloat => (float)m_Time;
     }
 }

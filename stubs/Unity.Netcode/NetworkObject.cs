@@ -22,7 +22,6 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => m_Manager != null ? m_Manager : NetworkManager.Singleton;
 
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsLocalPlayer => IsPlayerObject && IsOwner;
 
         /// Spawns the object on the network, owned by the server.
         public void Spawn(bool destroyWithScene = false)

@@ -6,8 +6,7 @@ namespace Unity.Netcode
 {
     public enum NetworkVariableReadPermission
     {
-        Everyone,
-        Owner
+        Everyone
     }
 
     public enum NetworkVariableWritePermission
@@ -19,7 +18,6 @@ namespace Unity.Netcode
     /// What network variables and lists share: permissions and the behaviour that holds them.
     public abstract class NetworkVariableBase
     {
-        public readonly NetworkVariableReadPermission ReadPerm;
         public readonly NetworkVariableWritePermission WritePerm;
 
         /// Set when the holding behaviour spawns.
@@ -27,7 +25,6 @@ namespace Unity.Netcode
 
         protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
         {
-            ReadPerm = readPerm;
             WritePerm = writePerm;
         }
 

@@ -7,13 +7,9 @@ namespace Unity.Netcode
     public enum SendTo
     {
         Owner,
-        NotOwner,
         Server,
         NotServer,
-        Me,
-        NotMe,
-        Everyone,
-        ClientsAndHost
+        Everyone
     }
 
     public enum RpcDelivery
@@ -25,12 +21,10 @@ namespace Unity.Netcode
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
     {
-        public readonly SendTo Target;
         public RpcDelivery Delivery = RpcDelivery.Reliable;
 
         public RpcAttribute(SendTo target)
         {
-            Target = target;
         }
     }
 

@@ -4,14 +4,9 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         private int m_Samples;
-        private int m_Channels;
         private int m_Frequency;
 
         private AudioClip() { }
-
-        public int samples => m_Samples;
-        public int channels => m_Channels;
-        public int frequency => m_Frequency;
 
         /// Seconds: samples per channel over the sample rate.
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
@@ -19,7 +14,7 @@ namespace UnityEngine
         /// Unity's way to make a clip in code; the start uses it to make clips of a given length.
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            var clip = new AudioClip { m_Samples = lengthSamples, m_Channels = channels, m_Frequency = frequency };
+            var clip = new AudioClip { m_Samples = lengthSamples, m_Frequency = frequency };
             clip.name = name;
             return clip;
         }

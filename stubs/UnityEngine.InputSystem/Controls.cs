@@ -8,12 +8,10 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal bool m_Down;
         internal bool m_Pressed;
-        internal bool m_Released;
         internal bool m_OneFrame;
 
         public virtual bool isPressed => m_Down;
         public virtual bool wasPressedThisFrame => m_Pressed;
-        public virtual bool wasReleasedThisFrame => m_Released;
 
         internal void Set(bool down, bool oneFrame)
         {
@@ -21,15 +19,13 @@ namespace UnityEngine.InputSystem.Controls
                 return;
             m_Down = down;
             m_Pressed |= down;
-            m_Released |= !down;
             m_OneFrame = down && oneFrame;
         }
 
-        /// The frame's flags go; a one-frame press lets go, to be seen released next frame.
+        /// The frame's flags go; a one-frame press lets go.
         internal void EndFrame()
         {
             m_Pressed = false;
-            m_Released = false;
             if (m_OneFrame)
                 Set(false, false);
         }
@@ -39,13 +35,10 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal KeyControl(Key key)
         {
-            keyCode = key;
         }
-
-        public Key keyCode { get; }
     }
 
-    /// Down while any of its keys is down: the keyboard's anyKey, and shiftKey over both shifts.
+    /// Down while any of its keys is down: the keyboard's anyKey.
     public class AnyKeyControl : ButtonControl
     {
         private readonly IReadOnlyList<ButtonControl> m_Keys;
@@ -57,7 +50,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public override bool isPressed => Any(k => k.isPressed);
         public override bool wasPressedThisFrame => Any(k => k.wasPressedThisFrame);
-        public override bool wasReleasedThisFrame => !isPressed && Any(k => k.wasReleasedThisFrame);
 
         private bool Any(System.Func<ButtonControl, bool> test)
         {

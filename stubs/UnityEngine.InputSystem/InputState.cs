@@ -1,5 +1,5 @@
 // Stand-in only, no Unity counterpart: the start's and the tests' input driver. It sets keys, mouse
-// buttons, movement and scroll for the coming frame; Engine.Step calls EndFrame at the end of each
+// buttons and movement for the coming frame; Engine.Step calls EndFrame at the end of each
 // frame, which clears the frame's flags, lets go of one-frame presses and zeroes movement and scroll.
 using System;
 
@@ -20,8 +20,6 @@ namespace UnityEngine.InputSystem
 
         /// Moves the mouse by the pixels over the next frame; moves before one frame add up.
         public static void MoveMouse(Vector2 delta) => Mouse.current.delta.m_Value += delta;
-
-        public static void Scroll(Vector2 delta) => Mouse.current.scroll.m_Value += delta;
 
         /// A key by its Input System name, any case ("E", "digit1", "Enter", "LeftShift"); a lone
         /// digit names its digit key.
@@ -46,12 +44,12 @@ namespace UnityEngine.InputSystem
         public static void Clear()
         {
             foreach (var control in Keyboard.current.allKeys)
-                control.m_Down = control.m_Pressed = control.m_Released = control.m_OneFrame = false;
+                control.m_Down = control.m_Pressed = control.m_OneFrame = false;
             Mouse mouse = Mouse.current;
             for (int i = 0; i < 3; i++)
             {
                 var control = mouse.Button(i);
-                control.m_Down = control.m_Pressed = control.m_Released = control.m_OneFrame = false;
+                control.m_Down = control.m_Pressed = control.m_OneFrame = false;
             }
             mouse.delta.m_Value = Vector2.zero;
             mouse.scroll.m_Value = Vector2.zero;

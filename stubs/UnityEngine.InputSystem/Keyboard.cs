@@ -14,7 +14,6 @@ namespace UnityEngine.InputSystem
             foreach (Key key in all)
                 m_Keys[(int)key] = new KeyControl(key);
             anyKey = new AnyKeyControl(m_Keys);
-            shiftKey = new AnyKeyControl(new ButtonControl[] { leftShiftKey, rightShiftKey });
         }
 
         /// The one keyboard of the machine.
@@ -25,30 +24,17 @@ namespace UnityEngine.InputSystem
         internal KeyControl[] allKeys => m_Keys;
 
         public AnyKeyControl anyKey { get; }
-        public ButtonControl shiftKey { get; }
 
         public KeyControl aKey => this[Key.A];
-        public KeyControl cKey => this[Key.C];
         public KeyControl dKey => this[Key.D];
         public KeyControl eKey => this[Key.E];
         public KeyControl fKey => this[Key.F];
         public KeyControl gKey => this[Key.G];
-        public KeyControl hKey => this[Key.H];
-        public KeyControl qKey => this[Key.Q];
-        public KeyControl rKey => this[Key.R];
         public KeyControl sKey => this[Key.S];
-        public KeyControl vKey => this[Key.V];
         public KeyControl wKey => this[Key.W];
-        public KeyControl digit1Key => this[Key.Digit1];
-        public KeyControl digit2Key => this[Key.Digit2];
-        public KeyControl digit3Key => this[Key.Digit3];
-        public KeyControl digit4Key => this[Key.Digit4];
         public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl numpadEnterKey => this[Key.NumpadEnter];
         public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
     }
 }

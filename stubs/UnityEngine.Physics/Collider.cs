@@ -1,4 +1,4 @@
-// Stand-in for Unity's Collider, BoxCollider, SphereCollider and CapsuleCollider (UnityEngine):
+// Stand-in for Unity's Collider and BoxCollider (UnityEngine):
 // shapes in the object's world pose, with bounds, layers, triggers and the tests the queries and
 // the plain simulation run against them.
 using System;
@@ -410,79 +410,6 @@ namespace UnityEngine
             m_Kind = ShapeKind.Box;
             m_Box = PhysicsBox.Oriented(t.TransformPoint(m_Center), t.rotation, Vector3.Scale(m_Size, t.lossyScale) * 0.5f);
             m_Bounds = m_Box.Bounds;
-        }
-    }
-
-    public class SphereCollider : Collider
-    {
-        private Vector3 m_Center;
-        private float m_Radius = 0.5f;
-
-        public Vector3 center
-        {
-            get => m_Center;
-            set => m_Center = value;
-        }
-
-        public float radius
-        {
-            get => m_Radius;
-            set => m_Radius = value;
-        }
-
-        internal override void ReadShape()
-        {
-            Transform t = transform;
-            Vector3 s = t.lossyScale;
-            Vector3 c = t.TransformPoint(m_Center);
-            SetCapsule(c, c, Math.Abs(m_Radius) * Math.Max(Math.Abs(s.x), MaxAbs(s.y, s.z)));
-        }
-    }
-
-    public class CapsuleCollider : Collider
-    {
-        private Vector3 m_Center;
-        private float m_Radius = 0.5f;
-        private float m_Height = 2f;
-        private int m_Direction = 1;
-
-        public Vector3 center
-        {
-            get => m_Center;
-            set => m_Center = value;
-        }
-
-        public float radius
-        {
-            get => m_Radius;
-            set => m_Radius = value;
-        }
-
-        public float height
-        {
-            get => m_Height;
-            set => m_Height = value;
-        }
-
-        /// The axis the capsule lies along: 0 X, 1 Y, 2 Z.
-        public int direction
-        {
-            get => m_Direction;
-            set => m_Direction = value;
-        }
-
-        internal override void ReadShape()
-        {
-            Transform t = transform;
-            Vector3 s = t.lossyScale;
-            int dir = Mathf.Clamp(m_Direction, 0, 2);
-            Vector3 local = dir == 0 ? Vector3.right : dir == 1 ? Vector3.up : Vector3.forward;
-            float along = Math.Abs(PhysicsMath.Get(s, dir));
-            float across = dir == 0 ? MaxAbs(s.y, s.z) : dir == 1 ? MaxAbs(s.x, s.z) : MaxAbs(s.x, s.y);
-            float r = Math.Abs(m_Radius) * across;
-            float half = Math.Max(0f, m_Height * along * 0.5f - r);
-            Vector3 c = t.TransformPoint(m_Center), axis = t.rotation * local;
-            SetCapsule(c - axis * half, c + axis * half, r);
         }
     }
 }

@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
@@ -16,12 +16,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         private int m_Mask;
-
-        public int value
-        {
-            get => m_Mask;
-            set => m_Mask = value;
-        }
 
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int mask) => new LayerMask { m_Mask = mask };
@@ -44,35 +38,16 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-
-        /// The body's transform when the collider belongs to one, else the collider's, as in Unity.
-        public Transform transform
-        {
-            get
-            {
-                Rigidbody body = rigidbody;
-                if (body != null)
-                    return body.transform;
-                return m_Collider != null ? m_Collider.transform : null;
-            }
-        }
     }
 
-    /// A new contact, as OnCollisionEnter receives it: what was hit, seen from the receiver.
+    /// A new contact, as OnCollisionEnter receives it, seen from the receiver.
     public class Collision
     {
-        private readonly Collider m_Collider;
-
-        internal Collision(Collider other, Vector3 relativeVelocity)
+        internal Collision(Vector3 relativeVelocity)
         {
-            m_Collider = other;
             this.relativeVelocity = relativeVelocity;
         }
 
         public Vector3 relativeVelocity { get; }
-        public Collider collider => m_Collider;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public GameObject gameObject => m_Collider != null ? m_Collider.gameObject : null;
     }
 }

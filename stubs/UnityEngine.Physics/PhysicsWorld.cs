@@ -393,8 +393,8 @@ namespace UnityEngine
             (s_Triggers, s_TriggersNow) = (s_TriggersNow, s_Triggers);
             foreach ((Collider mine, Collider other, Vector3 velocity) in s_NewContacts)
             {
-                s_Messages.Add(("OnCollisionEnter", BodyObject(mine), new Collision(other, velocity)));
-                s_Messages.Add(("OnCollisionEnter", BodyObject(other), new Collision(mine, -velocity)));
+                s_Messages.Add(("OnCollisionEnter", BodyObject(mine), new Collision(velocity)));
+                s_Messages.Add(("OnCollisionEnter", BodyObject(other), new Collision(-velocity)));
             }
             foreach ((string message, GameObject target, object argument) in s_Messages.ToArray())
                 Engine.SendToObject(target, message, argument);

@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3 }
 
     public static class Graphics
     {

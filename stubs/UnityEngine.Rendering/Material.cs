@@ -13,8 +13,6 @@ namespace UnityEngine
         private List<int> m_Ids = new List<int>();
         private List<object> m_Values = new List<object>();
 
-        public int Count => m_Ids.Count;
-
         public void Set(int id, object value)
         {
             int i = m_Ids.IndexOf(id);
@@ -43,12 +41,6 @@ namespace UnityEngine
         };
 
         public Vector4 GetVector(int id) => Get(id) is Vector4 v ? v : Vector4.zero;
-
-        public Color GetColor(int id)
-        {
-            Vector4 v = GetVector(id);
-            return new Color(v.x, v.y, v.z, v.w);
-        }
 
         /// An array keeps the length of its first set, as Unity does: a longer array is cut to
         /// it, and a shorter one leaves the elements past its end as they were.
@@ -79,8 +71,6 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private static readonly int k_Color = Shader.PropertyToID("_Color");
-
         private Shader m_Shader;
         private PropertySheet m_Properties = new PropertySheet();
 
@@ -92,28 +82,6 @@ namespace UnityEngine
             name = shader != null ? shader.name : "";
         }
 
-        public Material(Material source)
-        {
-            m_Shader = source.m_Shader;
-            m_Properties.CopyFrom(source.m_Properties);
-            name = source.name;
-        }
-
-        public Shader shader
-        {
-            get => m_Shader;
-            set => m_Shader = value;
-        }
-
-        public Color color
-        {
-            get => GetColor(k_Color);
-            set => SetColor(k_Color, value);
-        }
-
-        /// The pass the last SetPass chose (stand-in only, for the draw that follows).
-        [NonSerialized] internal int m_Pass = -1;
-
         public void SetFloat(int nameID, float value) => m_Properties.Set(nameID, value);
         public void SetInt(int nameID, int value) => m_Properties.Set(nameID, value);
         public void SetVector(int nameID, Vector4 value) => m_Properties.Set(nameID, value);
@@ -121,18 +89,11 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => m_Properties.Set(nameID, value);
         public void SetVectorArray(int nameID, Vector4[] values) => m_Properties.SetArray(nameID, values);
 
-        public float GetFloat(int nameID) => m_Properties.GetFloat(nameID);
-        public int GetInt(int nameID) => (int)m_Properties.GetFloat(nameID);
-        public Vector4 GetVector(int nameID) => m_Properties.GetVector(nameID);
-        public Color GetColor(int nameID) => m_Properties.GetColor(nameID);
-        public Texture GetTexture(int nameID) => m_Properties.Get(nameID) as Texture;
-
-        /// Makes this material's pass the one the next Graphics.DrawProceduralNow uses.
+        /// Makes this material the one the next Graphics.DrawProceduralNow uses.
         public bool SetPass(int pass)
         {
             if (pass < 0)
                 return false;
-            m_Pass = pass;
             Graphics.s_Material = this;
             return true;
         }
@@ -141,10 +102,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertySheet m_Properties = new PropertySheet();
-
-        public bool isEmpty => m_Properties.Count == 0;
-
-        public void Clear() => m_Properties.Clear();
 
         public void SetFloat(int nameID, float value) => m_Properties.Set(nameID, value);
         public void SetTexture(int nameID, Texture value) => m_Properties.Set(nameID, value);

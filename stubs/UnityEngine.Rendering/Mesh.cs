@@ -12,7 +12,6 @@ namespace UnityEngine
         // A channel that was never set (or was cleared) is null.
         private Vector3[] m_Normals;
         private Color32[] m_Colors32;
-        private Color[] m_Colors;
         private int[][] m_Indices = { Array.Empty<int>() };
         private MeshTopology[] m_Topologies = { MeshTopology.Triangles };
         private IndexFormat m_IndexFormat = IndexFormat.UInt16;
@@ -65,31 +64,13 @@ namespace UnityEngine
             {
                 if (m_Colors32 != null)
                     return (Color32[])m_Colors32.Clone();
-                return m_Colors != null ? Array.ConvertAll(m_Colors, c => (Color32)c) : Array.Empty<Color32>();
+                return Array.Empty<Color32>();
             }
             set
             {
                 if (!Fits(value, "colors32"))
                     return;
                 m_Colors32 = Kept(value);
-                m_Colors = null;
-            }
-        }
-
-        public Color[] colors
-        {
-            get
-            {
-                if (m_Colors != null)
-                    return (Color[])m_Colors.Clone();
-                return m_Colors32 != null ? Array.ConvertAll(m_Colors32, c => (Color)c) : Array.Empty<Color>();
-            }
-            set
-            {
-                if (!Fits(value, "colors"))
-                    return;
-                m_Colors = Kept(value);
-                m_Colors32 = null;
             }
         }
 
@@ -137,18 +118,11 @@ namespace UnityEngine
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
             => SetIndexArray((int[])triangles.Clone(), MeshTopology.Triangles, submesh, calculateBounds);
 
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true)
-            => SetIndexArray(indices.ToArray(), topology, submesh, calculateBounds);
-
-        /// A hint for meshes rebuilt often; nothing to do here.
-        public void MarkDynamic() { }
-
         public void Clear(bool keepVertexLayout = true)
         {
             m_Vertices = Array.Empty<Vector3>();
             m_Normals = null;
             m_Colors32 = null;
-            m_Colors = null;
             for (int i = 0; i < m_Indices.Length; i++)
                 m_Indices[i] = Array.Empty<int>();
             m_Bounds = default;
@@ -183,10 +157,6 @@ namespace UnityEngine
                 m_BlendShapes.Add(shapeName);
         }
 
-        /// Stand-in only: the vertex and index arrays without a copy, for the physics stand-ins.
-        internal Vector3[] SharedVertices => m_Vertices;
-        internal int[] SharedIndices(int submesh) => m_Indices[submesh];
-
         private void SetVertexArray(Vector3[] vertices)
         {
             if (m_IndexFormat == IndexFormat.UInt16 && vertices.Length > 65535)
@@ -201,8 +171,6 @@ namespace UnityEngine
                 Array.Resize(ref m_Normals, vertices.Length);
             if (m_Colors32 != null && m_Colors32.Length != vertices.Length)
                 Array.Resize(ref m_Colors32, vertices.Length);
-            if (m_Colors != null && m_Colors.Length != vertices.Length)
-                Array.Resize(ref m_Colors, vertices.Length);
         }
 
         /// A vertex channel must have one entry per vertex; an empty one removes the channel.

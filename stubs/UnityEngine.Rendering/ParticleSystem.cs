@@ -14,7 +14,6 @@ namespace UnityEngine
         private float m_StartLifetime = 5f;
         private int m_MaxParticles = 1000;
         private bool m_PlayOnAwake = true;
-        private bool m_EmissionEnabled = true;
         private MinMaxCurve m_RateOverTime = 10f;
 
         // Live particles, as the simulated seconds each has left.
@@ -27,8 +26,6 @@ namespace UnityEngine
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
 
-        /// True while it emits or while particles it emitted still live.
-        public bool isPlaying => m_Emitting || m_Left.Count > 0;
         public int particleCount => m_Left.Count;
 
         public void Play(bool withChildren = true)
@@ -88,7 +85,7 @@ namespace UnityEngine
             for (int i = 0; i < m_Left.Count; i++)
                 m_Left[i] -= dt;
             m_Left.RemoveAll(left => left <= 0f);
-            if (m_Emitting && m_EmissionEnabled)
+            if (m_Emitting)
             {
                 m_Owed += Math.Max(0f, m_RateOverTime.constant) * dt;
                 int whole = (int)m_Owed;
@@ -146,12 +143,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem system)
             {
                 m_System = system;
-            }
-
-            public bool enabled
-            {
-                get => m_System.m_EmissionEnabled;
-                set => m_System.m_EmissionEnabled = value;
             }
 
             public MinMaxCurve rateOverTime

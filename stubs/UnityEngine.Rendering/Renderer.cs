@@ -7,28 +7,10 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh m_Mesh;
-        // The mesh this filter made for itself through .mesh; a clone makes its own.
-        [NonSerialized] private Mesh m_Own;
 
         public Mesh sharedMesh
         {
             get => m_Mesh;
-            set => m_Mesh = value;
-        }
-
-        /// This object's own mesh: a copy of the shared one, made on first use.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Own == null || m_Own != m_Mesh)
-                {
-                    m_Own = m_Mesh != null ? Instantiate(m_Mesh) : new Mesh();
-                    m_Own.name = (m_Mesh != null ? m_Mesh.name : "") + " Instance";
-                    m_Mesh = m_Own;
-                }
-                return m_Own;
-            }
             set => m_Mesh = value;
         }
     }
@@ -38,8 +20,6 @@ namespace UnityEngine
         private bool m_Enabled = true;
         private Material[] m_Materials = Array.Empty<Material>();
         private PropertySheet m_Block = new PropertySheet();
-        // Materials this renderer copied for itself through .material; a clone makes its own.
-        [NonSerialized] private Material m_Own;
 
         public bool enabled
         {
@@ -62,24 +42,6 @@ namespace UnityEngine
         {
             get => (Material[])m_Materials.Clone();
             set => m_Materials = value != null ? (Material[])value.Clone() : Array.Empty<Material>();
-        }
-
-        /// The first material, copied for this renderer alone on first use.
-        public Material material
-        {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (shared == null)
-                    return null;
-                if (m_Own == null || m_Own != shared)
-                {
-                    m_Own = new Material(shared) { name = shared.name + " (Instance)" };
-                    sharedMaterial = m_Own;
-                }
-                return m_Own;
-            }
-            set => sharedMaterial = value;
         }
 
         /// Fills dest with this renderer's block, or clears it when none is set.
@@ -121,7 +83,5 @@ namespace UnityEngine
                 Array.Resize(ref m_Weights, count);
             m_Weights[index] = value;
         }
-
-        public float GetBlendShapeWeight(int index) => index >= 0 && index < m_Weights.Length ? m_Weights[index] : 0f;
     }
 }

@@ -44,7 +44,6 @@ namespace UnityEngine
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals.Set(nameID, value);
         public static void SetGlobalTexture(int nameID, Texture value) => s_Globals.Set(nameID, value);
 
-        public static float GetGlobalFloat(int nameID) => s_Globals.GetFloat(nameID);
         public static Vector4 GetGlobalVector(int nameID) => s_Globals.GetVector(nameID);
         public static Texture GetGlobalTexture(int nameID) => s_Globals.Get(nameID) as Texture;
     }

@@ -6,10 +6,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum RenderTextureFormat { ARGBHalf = 2, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { Default, Linear }
 
     public class Texture : Object
     {
@@ -36,9 +36,6 @@ namespace UnityEngine
             m_Width = width;
             m_Height = height;
         }
-
-        // A new Texture2D has the full mip chain.
-        internal override int mipmapCount => 1 + (int)Math.Floor(Math.Log(Math.Max(m_Width, m_Height), 2));
     }
 
     /// A colour or depth surface of a render texture, as SetRenderTarget takes it.
@@ -118,7 +115,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum TextureDimension { None = 0, Tex2D = 2, Tex3D = 3 }
+    public enum TextureDimension { Tex2D = 2, Tex3D = 3 }
 }
 
 namespace UnityEngine.Experimental.Rendering

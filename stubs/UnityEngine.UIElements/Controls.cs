@@ -30,8 +30,6 @@ namespace UnityEngine.UIElements
 
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions
@@ -92,7 +90,6 @@ namespace UnityEngine.UIElements
 
     public interface ITextEdition
     {
-        int maxLength { get; set; }
         string placeholder { get; set; }
     }
 

@@ -8,32 +8,18 @@ namespace UnityEngine.UIElements
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum PropagationPhase { None, TrickleDown, AtTarget, BubbleUp }
-    public enum MouseButton { LeftMouse, RightMouse, MiddleMouse }
-
-    [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
+    public enum MouseButton { LeftMouse }
 
     public interface IEventHandler
     {
-        void SendEvent(EventBase e);
     }
 
     public abstract class EventBase : IDisposable
     {
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
-        public PropagationPhase propagationPhase { get; internal set; }
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
 
         public void StopPropagation() => isPropagationStopped = true;
-
-        public void StopImmediatePropagation()
-        {
-            isPropagationStopped = true;
-            isImmediatePropagationStopped = true;
-        }
 
         // Pooling is not kept: GetPooled makes a fresh event, Dispose lets it go.
         public void Dispose() { }
@@ -71,32 +57,23 @@ namespace UnityEngine.UIElements
 
     public sealed class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent>
     {
-        public int pointerId { get; internal set; }
     }
 
     public sealed class KeyDownEvent : EventBase<KeyDownEvent>
     {
         public KeyCode keyCode { get; private set; }
-        public char character { get; private set; }
-        public EventModifiers modifiers { get; private set; }
-
-        public static KeyDownEvent GetPooled(char c, KeyCode keyCode, EventModifiers modifiers)
-            => new KeyDownEvent { character = c, keyCode = keyCode, modifiers = modifiers };
     }
 
     public sealed class FocusOutEvent : EventBase<FocusOutEvent>
     {
-        /// The element taking the focus, or null.
-        public Focusable relatedTarget { get; internal set; }
     }
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
         public T newValue { get; private set; }
 
         public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
-            => new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
+            => new ChangeEvent<T> { newValue = newValue };
     }
 
     /// Pointer capture: while an element holds a pointer, that pointer's events go to it.
@@ -113,8 +90,5 @@ namespace UnityEngine.UIElements
             if (handler is VisualElement e && e.panel is Panel panel)
                 panel.Release(e, pointerId);
         }
-
-        public static bool HasPointerCapture(this IEventHandler handler, int pointerId)
-            => handler is VisualElement e && e.panel is Panel panel && panel.Capturing(pointerId) == e;
     }
 }

@@ -4,19 +4,17 @@ using UnityEngine;
 
 namespace UnityEngine.UIElements
 {
-    public enum LineJoin { Miter, Bevel, Round }
-    public enum LineCap { Butt, Round }
-    public enum FillRule { NonZero, OddEven }
+    public enum LineJoin { Round }
+    public enum LineCap { Round }
+    public enum FillRule { NonZero }
 
     public class MeshGenerationContext
     {
-        internal MeshGenerationContext(VisualElement element)
+        internal MeshGenerationContext()
         {
-            visualElement = element;
             painter2D = new Painter2D();
         }
 
-        public VisualElement visualElement { get; }
         public Painter2D painter2D { get; }
     }
 

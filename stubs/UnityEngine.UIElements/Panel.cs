@@ -8,7 +8,6 @@ namespace UnityEngine.UIElements
     public interface IPanel
     {
         VisualElement visualTree { get; }
-        FocusController focusController { get; }
     }
 
     public sealed class FocusController
@@ -39,7 +38,6 @@ namespace UnityEngine.UIElements
             if (old != null)
             {
                 FocusOutEvent e = FocusOutEvent.GetPooled();
-                e.relatedTarget = element;
                 old.SendEvent(e);
             }
         }
@@ -78,7 +76,7 @@ namespace UnityEngine.UIElements
                 return;
             m_Captures[pointerId] = element;
             if (old != null)
-                SendCaptureOut(old, pointerId);
+                SendCaptureOut(old);
         }
 
         internal void Release(VisualElement element, int pointerId)
@@ -86,13 +84,12 @@ namespace UnityEngine.UIElements
             if (Capturing(pointerId) != element)
                 return;
             m_Captures.Remove(pointerId);
-            SendCaptureOut(element, pointerId);
+            SendCaptureOut(element);
         }
 
-        private static void SendCaptureOut(VisualElement element, int pointerId)
+        private static void SendCaptureOut(VisualElement element)
         {
             PointerCaptureOutEvent e = PointerCaptureOutEvent.GetPooled();
-            e.pointerId = pointerId;
             element.SendEvent(e);
         }
     }

@@ -8,13 +8,8 @@ namespace UnityEngine.UIElements
 {
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
         IVisualElementScheduledItem ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
-        IVisualElementScheduledItem Every(long intervalMs);
-        void Pause();
-        void Resume();
     }
 
     public interface IVisualElementScheduler
@@ -40,7 +35,6 @@ namespace UnityEngine.UIElements
     {
         private readonly Action m_Action;
         private long m_Delay;
-        private long m_Interval;
         internal long m_Start;
         internal bool m_Ran;
 
@@ -54,14 +48,12 @@ namespace UnityEngine.UIElements
         public VisualElement element { get; }
         public bool isActive { get; private set; }
 
-        internal long Due => m_Ran ? m_Start + m_Interval : m_Start + m_Delay;
-        internal bool Repeats => m_Interval > 0;
+        internal long Due => m_Ran ? m_Start : m_Start + m_Delay;
 
         /// Cancels a pending run and runs once, delayMs from now.
         public IVisualElementScheduledItem ExecuteLater(long delayMs)
         {
             m_Delay = delayMs;
-            m_Interval = 0;
             m_Ran = false;
             m_Start = Scheduler.Now;
             Resume();
@@ -71,12 +63,6 @@ namespace UnityEngine.UIElements
         public IVisualElementScheduledItem StartingIn(long delayMs)
         {
             m_Delay = delayMs;
-            return this;
-        }
-
-        public IVisualElementScheduledItem Every(long intervalMs)
-        {
-            m_Interval = intervalMs;
             return this;
         }
 
@@ -134,8 +120,7 @@ namespace UnityEngine.UIElements
             {
                 if (!item.isActive || item.element.panel == null || now < item.Due)
                     continue;
-                if (!item.Repeats)
-                    item.Pause();
+                item.Pause();
                 try
                 {
                     item.Run();
@@ -154,7 +139,7 @@ namespace UnityEngine.UIElements
                     continue;
                 try
                 {
-                    element.generateVisualContent(new MeshGenerationContext(element));
+                    element.generateVisualContent(new MeshGenerationContext());
                 }
                 catch (Exception e)
                 {

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Null, Auto, None }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
     public enum LengthUnit { Pixel, Percent }
@@ -23,7 +23,6 @@ namespace UnityEngine.UIElements
 
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
         public static implicit operator Length(float value) => new Length(value);
-        public override string ToString() => unit == LengthUnit.Percent ? value + "%" : value + "px";
     }
 
     public struct Translate
@@ -45,7 +44,6 @@ namespace UnityEngine.UIElements
         public Vector3 value { get; set; }
 
         public Scale(Vector2 scale) => value = new Vector3(scale.x, scale.y, 1f);
-        public Scale(Vector3 scale) => value = scale;
     }
 
     // keyword Undefined means "the value holds"; Null means "no inline value", as in Unity.
@@ -133,7 +131,6 @@ namespace UnityEngine.UIElements
         StyleEnum<DisplayStyle> display { get; set; }
         StyleEnum<Visibility> visibility { get; set; }
         StyleLength width { get; set; }
-        StyleLength height { get; set; }
         StyleLength left { get; set; }
         StyleLength top { get; set; }
         StyleTranslate translate { get; set; }
@@ -163,8 +160,6 @@ namespace UnityEngine.UIElements
         public StyleFloat opacity { get; set; } = StyleKeyword.Null;
         public StyleColor backgroundColor { get; set; } = StyleKeyword.Null;
         public StyleBackground backgroundImage { get; set; } = StyleKeyword.Null;
-
-        internal static bool IsSet(StyleKeyword keyword) => keyword != StyleKeyword.Null;
 
         /// The UXML style attribute: display, visibility, width, height, left and top; the
         /// rest is left to the style sheets, which this stand-in does not apply.

@@ -46,18 +46,15 @@ namespace UnityEngine.UIElements
             m_Callbacks.RemoveAll(c => c.Type == typeof(T) && c.Trickle == trickle && c.Handler.Equals(callback));
         }
 
-        /// Runs this element's callbacks of one phase for the event; false once it was stopped at once.
+        /// Runs this element's callbacks of one phase for the event.
         internal bool Invoke(EventBase e, bool trickle)
         {
-            e.currentTarget = this;
             Type type = e.GetType();
             foreach (Callback c in m_Callbacks.ToArray())
             {
                 if (c.Type != type || c.Trickle != trickle)
                     continue;
                 c.Invoke(e);
-                if (e.isImmediatePropagationStopped)
-                    return false;
             }
             return true;
         }
@@ -184,8 +181,6 @@ namespace UnityEngine.UIElements
             get => resolvedStyle.visibility == Visibility.Visible;
             set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
         }
-
-        public bool enabledSelf => m_EnabledSelf;
 
         public bool enabledInHierarchy
         {
@@ -322,19 +317,16 @@ namespace UnityEngine.UIElements
             var path = new List<VisualElement>();
             for (VisualElement a = target.parent; a != null; a = a.parent)
                 path.Add(a);
-            e.propagationPhase = PropagationPhase.TrickleDown;
             for (int i = path.Count - 1; i >= 0; i--)
             {
                 path[i].Invoke(e, true);
                 if (e.isPropagationStopped)
                     return;
             }
-            e.propagationPhase = PropagationPhase.AtTarget;
             if (target.Invoke(e, true))
                 target.Invoke(e, false);
             if (e.isPropagationStopped)
                 return;
-            e.propagationPhase = PropagationPhase.BubbleUp;
             foreach (VisualElement a in path)
             {
                 a.Invoke(e, false);
@@ -361,14 +353,11 @@ namespace UnityEngine.UIElements
 
         internal VisualElementStyleSheetSet(VisualElement element) => m_Element = element;
 
-        public int count => m_Element.m_StyleSheets.Count;
         public void Add(StyleSheet sheet)
         {
             if (sheet != null && !m_Element.m_StyleSheets.Contains(sheet))
                 m_Element.m_StyleSheets.Add(sheet);
         }
-        public bool Remove(StyleSheet sheet) => m_Element.m_StyleSheets.Remove(sheet);
-        public bool Contains(StyleSheet sheet) => m_Element.m_StyleSheets.Contains(sheet);
         public void Clear() => m_Element.m_StyleSheets.Clear();
     }
 

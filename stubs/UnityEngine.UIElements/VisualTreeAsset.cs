@@ -25,15 +25,6 @@ namespace UnityEngine.UIElements
             return asset;
         }
 
-        public TemplateContainer Instantiate() => CloneTree();
-
-        public TemplateContainer CloneTree()
-        {
-            var container = new TemplateContainer { name = name };
-            CloneTree(container);
-            return container;
-        }
-
         /// Adds the file's elements (and its style sheets) to the target.
         public void CloneTree(VisualElement target)
         {

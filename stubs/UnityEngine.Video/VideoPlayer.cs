@@ -14,7 +14,6 @@ namespace UnityEngine.Video
         [field: NonSerialized] public event ErrorEventHandler errorReceived;
 
         private VideoClip m_Clip;
-        private bool m_Looping;
 
         [NonSerialized] private bool m_Preparing;
         [NonSerialized] private bool m_Prepared;
@@ -32,17 +31,7 @@ namespace UnityEngine.Video
             }
         }
 
-        public bool isLooping
-        {
-            get => m_Looping;
-            set => m_Looping = value;
-        }
-
-        public bool isPrepared => m_Prepared;
         public bool isPlaying => m_Playing;
-
-        /// Seconds into the clip.
-        public double time => m_Time;
 
         /// Prepared on the next frame, then prepareCompleted; without a clip, errorReceived.
         public void Prepare()
@@ -75,10 +64,7 @@ namespace UnityEngine.Video
                 double length = m_Clip != null ? m_Clip.length : 0;
                 if (m_Time >= length)
                 {
-                    if (m_Looping && length > 0)
-                        m_Time %= length;
-                    else
-                        m_Playing = false;
+                    m_Playing = false;
                     loopPointReached?.Invoke(this);
                 }
             }

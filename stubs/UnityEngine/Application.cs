@@ -7,10 +7,6 @@ namespace UnityEngine
 {
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
-        public static event LogCallback logMessageReceived;
-
         public static bool isPlaying => true;
 
         public static string persistentDataPath
@@ -26,11 +22,9 @@ namespace UnityEngine
         }
 
         public static void Quit() => Engine.QuitRequested = true;
-
-        internal static void Logged(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {

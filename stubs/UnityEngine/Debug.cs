@@ -1,9 +1,9 @@
-// Stand-in for Unity's Debug and the log callback (UnityEngine): log lines go to the console.
+// Stand-in for Unity's Debug (UnityEngine): log lines go to the console.
 using System;
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -16,7 +16,6 @@ namespace UnityEngine
         {
             string text = message?.ToString() ?? "Null";
             Console.WriteLine(type == LogType.Log ? text : type + ": " + text);
-            Application.Logged(text, type);
         }
     }
 }

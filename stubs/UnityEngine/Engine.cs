@@ -184,13 +184,6 @@ namespace UnityEngine
             }
         }
 
-        /// Sends OnApplicationFocus and the like to every live behaviour.
-        public static void Broadcast(string message, object argument)
-        {
-            foreach (Behaviour b in LiveBehaviours())
-                Send(b, message, argument);
-        }
-
         internal static bool Send(Behaviour target, string message, object argument = null)
         {
             MethodInfo method = Find(target.GetType(), message);

@@ -11,8 +11,6 @@ namespace UnityEngine
         private bool m_ActiveSelf = true;
         private string m_Tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -23,7 +21,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
 
         public string tag
@@ -31,8 +28,6 @@ namespace UnityEngine
             get => m_Tag;
             set => m_Tag = value;
         }
-
-        public bool CompareTag(string tag) => m_Tag == tag;
 
         public bool activeSelf => m_ActiveSelf;
 

@@ -5,9 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
+    public enum FindObjectsInactive { Include }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -45,16 +45,12 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         public static void Destroy(Object obj, float t = 0f) => Engine.Destroy(obj, t);
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
 
         public static T Instantiate<T>(T original) where T : Object
             => (T)Cloner.Clone(original, null, null, null);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-            => (T)Cloner.Clone(original, parent, null, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Cloner.Clone(original, null, position, rotation);
@@ -70,12 +66,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findInactive, FindObjectsSortMode sortMode = FindObjectsSortMode.None) where T : Object
             => Find<T>(findInactive == FindObjectsInactive.Include);
-
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            T[] all = Find<T>(false);
-            return all.Length > 0 ? all[0] : null;
-        }
 
         private static T[] Find<T>(bool includeInactive) where T : Object
         {

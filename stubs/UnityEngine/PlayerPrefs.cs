@@ -35,13 +35,9 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue = "")
             => Values.TryGetValue(key, out JsonElement v) && v.ValueKind == JsonValueKind.String ? v.GetString() : defaultValue;
 
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-
         public static void SetInt(string key, int value) => Values[key] = JsonSerializer.SerializeToElement(value);
         public static void SetFloat(string key, float value) => Values[key] = JsonSerializer.SerializeToElement(value);
         public static void SetString(string key, string value) => Values[key] = JsonSerializer.SerializeToElement(value);
-
-        public static void DeleteKey(string key) => Values.Remove(key);
 
         /// Writes the values to the file; Unity also does this when the game quits.
         public static void Save() => File.WriteAllText(Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"), JsonSerializer.Serialize(Values));

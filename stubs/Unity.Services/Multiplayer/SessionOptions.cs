@@ -4,7 +4,6 @@ namespace Unity.Services.Multiplayer
 {
     public enum RelayProtocol
     {
-        Default,
         DTLS
     }
 
@@ -16,7 +15,6 @@ namespace Unity.Services.Multiplayer
     /// What create and join options share.
     public abstract class BaseSessionOptions
     {
-        internal NetworkOptions m_NetworkOptions;
     }
 
     public class SessionOptions : BaseSessionOptions
@@ -41,7 +39,6 @@ namespace Unity.Services.Multiplayer
 
         public static T WithNetworkOptions<T>(this T options, NetworkOptions networkOptions) where T : BaseSessionOptions
         {
-            options.m_NetworkOptions = networkOptions;
             return options;
         }
     }

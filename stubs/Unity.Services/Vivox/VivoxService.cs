@@ -18,14 +18,6 @@ namespace Unity.Services.Vivox
         // No microphone can be enumerated offline: only the system's default entry.
         readonly VivoxInputDevice[] m_InputDevices = { new VivoxInputDevice("Default System Device", "default") };
 
-        // The transmission mode and, for Single, the one channel that is sent to.
-        TransmissionMode m_TransmissionMode = TransmissionMode.All;
-        string m_TransmissionChannel;
-        bool m_OutputMuted;
-        int m_OutputVolume;
-        bool m_InputMuted;
-        int m_InputVolume;
-
         public event Action<string> ChannelJoined;
         public event Action<string> ChannelLeft;
         // Offline no other participant joins a channel, so this and the connection events are never raised.
@@ -67,8 +59,6 @@ namespace Unity.Services.Vivox
             m_Channels.Clear();
             IsLoggedIn = false;
             SignedInPlayerId = null;
-            m_TransmissionMode = TransmissionMode.All;
-            m_TransmissionChannel = null;
             ActiveInputDevice = null;
             InitializationState = VivoxInitializationState.Uninitialized;
         }
@@ -110,11 +100,6 @@ namespace Unity.Services.Vivox
         {
             if (channelName == null || !m_Channels.Remove(channelName))
                 return Task.CompletedTask;
-            if (m_TransmissionChannel == channelName)
-            {
-                m_TransmissionMode = TransmissionMode.None;
-                m_TransmissionChannel = null;
-            }
             ChannelLeft?.Invoke(channelName);
             return Task.CompletedTask;
         }
@@ -132,18 +117,16 @@ namespace Unity.Services.Vivox
                 return Task.FromException(new InvalidOperationException("Not logged in to Vivox."));
             if (mode == TransmissionMode.Single && (channelName == null || !m_Channels.ContainsKey(channelName)))
                 return Task.FromException(new ArgumentException("Single transmission needs a joined channel: " + channelName + ".", nameof(channelName)));
-            m_TransmissionMode = mode;
-            m_TransmissionChannel = mode == TransmissionMode.Single ? channelName : null;
             return Task.CompletedTask;
         }
 
-        public void MuteOutputDevice() => m_OutputMuted = true;
-        public void UnmuteOutputDevice() => m_OutputMuted = false;
-        public void SetOutputDeviceVolume(int value) => m_OutputVolume = value;
+        public void MuteOutputDevice() { }
+        public void UnmuteOutputDevice() { }
+        public void SetOutputDeviceVolume(int value) { }
 
-        public void MuteInputDevice() => m_InputMuted = true;
-        public void UnmuteInputDevice() => m_InputMuted = false;
-        public void SetInputDeviceVolume(int value) => m_InputVolume = value;
+        public void MuteInputDevice() { }
+        public void UnmuteInputDevice() { }
+        public void SetInputDeviceVolume(int value) { }
 
         public Task SetActiveInputDeviceAsync(VivoxInputDevice device)
         {

@@ -10,12 +10,6 @@ namespace UnityEngine
         public Vector3Int position;
         public Vector3Int size;
 
-        public BoundsInt(Vector3Int position, Vector3Int size)
-        {
-            this.position = position;
-            this.size = size;
-        }
-
         public Vector3Int min => position;
         public Vector3Int max => position + size;
 
@@ -24,7 +18,5 @@ namespace UnityEngine
             position = minPosition;
             size = maxPosition - minPosition;
         }
-
-        public override string ToString() => "Position: " + position + ", Size: " + size;
     }
 }
