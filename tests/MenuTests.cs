@@ -66,19 +66,27 @@ namespace WeldeRia.Tests
         [Fact]
         public void ANewGameHostsASessionSpawnsTheMineAndShowsTheReadyScreenWithTheCode()
         {
+            // The start's own run: the menu, a new game in slot 1, the ready screen, the shift.
             Game game = Game.Start();
-            CoopPlayer player = game.Host("slot2New");
+            string menu = game.Run("wait 2", "show");
+            Assert.Contains("[Новая игра]", menu);
+            Assert.Contains("Пусто", menu);
+            string ready = game.Run("ui slot1New", "wait 2", "show");
             Assert.True(NetworkManager.Singleton.IsHost);
             Assert.True(DigCube.Instance.IsSpawned);
-            Assert.Equal(2, SaveSlots.Active);
+            Assert.Equal(1, SaveSlots.Active);
             string code = SessionMenu.CurrentCode;
             Assert.Matches("^[A-Z0-9]{6}$", code);
             Assert.Contains(MultiplayerService.Instance.Sessions.Values, s => s.Code == code);
-            Assert.True(Vector3.Distance(new Vector3(70f, 0f, 26f), player.transform.position) < 0.01f);
-            string screen = game.Screen;
-            Assert.DoesNotContain("[MainMenu]", screen);
-            Assert.Contains("Перед сменой 1 из 7", screen);
-            Assert.Contains(code, screen);
+            Assert.True(Vector3.Distance(new Vector3(70f, 0f, 26f), CoopPlayer.Local.transform.position) < 0.01f);
+            Assert.DoesNotContain("[MainMenu]", ready);
+            Assert.Contains("Перед сменой 1 из 7", ready);
+            Assert.Contains(code, ready);
+            string shift = game.Run("press Enter", "wait 3", "show");
+            Assert.DoesNotContain("[Ready]", shift);
+            Assert.Contains("4:58", shift);
+            Assert.Contains("0 $", shift);
+            Assert.Contains("0 / 40 $", shift);
         }
 
         [Fact]
