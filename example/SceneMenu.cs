@@ -55,7 +55,7 @@ namespace WeldeRia.Example
 
             var video = intro.gameObject.AddComponent<VideoPlayer>();
             video.clip = new VideoClip(IntroSeconds);
-            Wire(intro.GetComponent<IntroPlayer>(), "video", video, "screen", new RenderTexture(1920, 1080, 0),
+            Wire(intro.GetComponent<IntroPlayer>(), "video", video, "screen", new RenderTexture(1920, 1080, 0) { name = "IntroVideo" },
                 "sound", Source(intro.gameObject));
 
             Make("VoiceChat", null, default, typeof(VoiceChat));

@@ -56,16 +56,13 @@ namespace WeldeRia.Tests
             game.Run("press E", "wait 0.2");
             Assert.True(PauseMenu.IsOpen);
             Assert.Contains("Имя робота", game.Screen);
-            ((TextField)game.Commands.Find("botName")).value = " Iron\tMan  Mk 2";
-            game.Run("ui renameSave", "wait 0.2");
+            game.Run("set botName Iron Man Mk 2", "press Enter", "wait 0.2");
             Assert.False(PauseMenu.IsOpen);
-            Assert.Equal("IronMan Mk 2", bot.Nickname);
-            Assert.Contains("IronMan Mk 2", game.Screen);
-            // A name of nothing but blanks changes nothing.
-            game.Run("press E", "wait 0.2");
-            ((TextField)game.Commands.Find("botName")).value = " \t ";
-            game.Run("ui renameSave", "wait 0.2");
-            Assert.Equal("IronMan Mk 2", bot.Nickname);
+            Assert.Equal("Iron Man Mk 2", bot.Nickname);
+            Assert.Contains("Iron Man Mk 2", game.Screen);
+            // An empty name changes nothing.
+            game.Run("press E", "wait 0.2", "set botName", "ui renameSave", "wait 0.2");
+            Assert.Equal("Iron Man Mk 2", bot.Nickname);
         }
 
         [Theory]

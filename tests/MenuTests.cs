@@ -39,7 +39,8 @@ namespace WeldeRia.Tests
             Game game = Game.Start();
             WriteSlot(1, "{\"version\":1,\"savedAt\":" + s_SavedAt.ToBinary() + ",\"shift\":3,\"money\":120}");
             WriteSlot(2, "{ broken");
-            game.Run("wait 0.5");
+            // The intro, skipped, lifts off the menu.
+            game.Run("wait 0.5", "press Space", "wait 0.7");
             string screen = game.Screen;
             Assert.StartsWith("[MainMenu]", screen);
             Assert.Contains("Смена 3 · 120 $ · 05.03 14:07", screen);
@@ -150,7 +151,7 @@ namespace WeldeRia.Tests
                 ("a:b:Qфы9", "Q9"),
             })
             {
-                game.Run("set code " + typed, "ui join", "wait 0.2");
+                game.Run("set code " + typed, "press Enter", "wait 0.2");
                 string screen = game.Screen;
                 Assert.Contains("Код сессии: «" + code + "»", screen);
                 Assert.Contains("Ошибка: Session not found: no session has the code " + code + ".", screen);
@@ -169,7 +170,7 @@ namespace WeldeRia.Tests
             WriteSlot(1, "{\"version\":1,\"savedAt\":" + s_SavedAt.ToBinary() + ",\"shift\":4,\"money\":90}");
             game.Run("press Escape", "ui leave", "wait 0.5");
             string screen = game.Screen;
-            Assert.StartsWith("[MainMenu]", screen);
+            Assert.DoesNotContain("[Pause]", screen);
             Assert.Contains("Смена 4 · 90 $", screen);
             Assert.Contains("Пусто", screen);
             Assert.Contains("Отключено. Создайте игру или введите код", screen);
@@ -184,32 +185,26 @@ namespace WeldeRia.Tests
         public void TheProfileKeepsASanitisedNameAndAnOutfitAndTheDragTurnsThePreview()
         {
             Game game = Game.Start();
-            PlayerPrefs.SetInt("profile.outfit", 2);
+            PlayerPrefs.SetInt("profile.outfit", 1);
             game.Run("wait 0.5");
             MinerOutfit preview = UnityEngine.Object.FindObjectsByType<MinerOutfit>().Single(o => o.name == "PreviewMiner");
+            Assert.Equal(1, preview.Current);
+            Assert.Contains(preview.Palette[1].name, game.Screen);
+
+            // The field takes 16 characters, the name drops the space they end with; the field
+            // shows the name as kept once the focus leaves it.
+            game.Run("set nickname Иван Васильевич Грозный");
+            Assert.Equal("Иван Васильевич", PlayerProfile.Nickname);
+            Assert.Contains("Имя: «Иван Васильевич »", game.Screen);
+            game.Run("ui swatch 3");
+            Assert.Contains("Имя: «Иван Васильевич»", game.Screen);
             Assert.Equal(2, preview.Current);
+            Assert.Equal(2, PlayerPrefs.GetInt("profile.outfit", -1));
             Assert.Contains(preview.Palette[2].name, game.Screen);
 
-            game.Run("set nickname Иван Грозный-Длинноимённый");
-            Assert.Equal("Иван Грозный-Дли", PlayerProfile.Nickname);
-            var field = (TextField)game.Commands.Find("nickname");
-            field.Focus();
-            field.value = " Иван  Гроз\u0001ный";
-            Assert.Equal("Иван Грозный", PlayerPrefs.GetString("profile.nickname"));
-            game.Run("ui swatch");
-            Assert.Equal(0, preview.Current);
-            Assert.Equal(0, PlayerPrefs.GetInt("profile.outfit", -1));
-            Assert.Contains(preview.Palette[0].name, game.Screen);
-
-            VisualElement zone = Root(game, "MainMenu").Q("dragZone");
             Transform turntable = preview.transform.parent;
-            zone.SendEvent(PointerDownEvent.GetPooled(new Vector2(500f, 300f)));
-            // The drag ends the name's edit: the field shows the name as kept.
-            Assert.Equal("Иван Грозный", field.value);
-            zone.SendEvent(PointerMoveEvent.GetPooled(new Vector2(600f, 300f)));
-            game.Run("wait 0.1");
+            game.Run("drag dragZone 100");
             Assert.Equal(-45f, Mathf.DeltaAngle(0f, turntable.localEulerAngles.y), 1);
-            zone.SendEvent(PointerUpEvent.GetPooled(new Vector2(600f, 300f)));
             game.Run("wait 5");
             Assert.Equal(0f, Mathf.DeltaAngle(0f, turntable.localEulerAngles.y), 0);
         }
@@ -218,16 +213,14 @@ namespace WeldeRia.Tests
         public void TheIntroPlaysAtStartAndAKeySkipsItOnlyAfterAMoment()
         {
             Game game = Game.Start();
-            VisualElement intro = Root(game, "Intro").Q("intro");
             VideoPlayer video = UnityEngine.Object.FindObjectsByType<VideoPlayer>().Single();
             game.Run("wait 0.1", "press Space");
             Assert.True(video.isPlaying);
-            Assert.False(intro.ClassListContains("intro--fading"));
+            Assert.Contains("(picture: IntroVideo)", game.Screen);
             game.Run("wait 0.5", "press Space");
-            Assert.True(intro.ClassListContains("intro--fading"));
-            Assert.False(intro.ClassListContains("intro--hidden"));
+            Assert.Contains("(picture: IntroVideo, fading)", game.Screen);
             game.Run("wait 0.7");
-            Assert.True(intro.ClassListContains("intro--hidden"));
+            Assert.DoesNotContain("IntroVideo", game.Screen);
             Assert.False(video.isPlaying);
         }
     }

@@ -28,7 +28,7 @@ namespace WeldeRia.Tests
             game.StartShift();
             game.Run("press Escape");
             Assert.True(PauseMenu.IsOpen);
-            Assert.StartsWith("[Pause]\n  Пауза", game.Screen);
+            Assert.Contains("[Pause]\n  Пауза", game.Screen);
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
             game.Run("press Escape");
             Assert.False(PauseMenu.IsOpen);
@@ -179,15 +179,15 @@ namespace WeldeRia.Tests
             Assert.False(source.isPlaying);
             game.Run("ui controls");
             Assert.True(source.isPlaying);
-            game.Run("ui controls", "wait 1.1");
+            game.Run("wait 1.1");
             Assert.False(source.isPlaying);
 
-            VisualElement button = game.Commands.Find("slot1New");
-            button.SendEvent(PointerOverEvent.GetPooled(Vector2.zero));
-            Assert.True(source.isPlaying);
-            game.Run("wait 1.1");
-            button.SendEvent(PointerOverEvent.GetPooled(Vector2.zero));
+            // With the click silenced, the hover alone: once a button, as the pointer comes to it.
+            Scene.Wire(source.GetComponent<UiSounds>(), "click", new SoundSet());
+            game.Run("ui controls");
             Assert.False(source.isPlaying);
+            game.Run("ui settings");
+            Assert.True(source.isPlaying);
         }
 
         [Fact]

@@ -6,7 +6,6 @@ using WeldeRia.Bots;
 using WeldeRia.Digging;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace WeldeRia.Tests
@@ -39,13 +38,11 @@ namespace WeldeRia.Tests
             => typeof(ShopTerminal).GetMethod("PressRpc", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(game.Scene.Shop, new object[] { action, (byte)item, default(RpcParams) });
 
-        /// <summary>The text of a label on the screen, by its path under the screen.</summary>
-        private static string Shown(Game game, string path)
+        /// <summary>The terminal's screen as the start's show prints it.</summary>
+        private static string Shown(Game game)
         {
-            Transform t = game.Scene.Shop.transform.Find("Screen");
-            foreach (string name in path.Split('/'))
-                t = t.Find(name);
-            return t.GetComponent<Text>().text;
+            string screen = game.Run("show");
+            return screen.Substring(screen.IndexOf("[ShopTerminal]"));
         }
 
         [Fact]
@@ -53,34 +50,35 @@ namespace WeldeRia.Tests
         {
             Game game = AtTerminal();
             Click(game, "Order");
-            Assert.StartsWith("Корзина пуста", Shown(game, "Status"));
+            Assert.Contains("Корзина пуста: сначала", Shown(game));
             // Two shovels (20 $) and a bucket (15 $), then one shovel less.
             Click(game, "Add", 0);
             Click(game, "Add", 0);
             Click(game, "Add", 3);
-            Assert.Equal("55 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Лопата · Новичок  × 2  40 $", Shown(game));
+            Assert.Contains("Итого:  55 $", Shown(game));
             Click(game, "Remove", 0);
-            Assert.Equal("35 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Итого:  35 $", Shown(game));
             Click(game, "Order");
-            Assert.StartsWith("Не хватает 35 $", Shown(game, "Status"));
+            Assert.Contains("Не хватает 35 $", Shown(game));
 
             MegaFurnace.Instance.Load(new SaveData { money = 100 });
             int items = WorldItem.All.Count;
             Click(game, "Order");
-            Assert.StartsWith("Заказ оплачен: 35 $", Shown(game, "Status"));
+            Assert.Contains("Заказ оплачен: 35 $", Shown(game));
             Assert.Equal(65, MegaFurnace.Instance.Money);
-            Assert.Equal("0 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Итого:  0 $", Shown(game));
             game.Run("wait 2");
             Assert.Equal(items + 2, WorldItem.All.Count);
             Assert.Contains(WorldItem.All, item => item.Item == ItemType.Shovel && item.transform.position.z > 10.5f);
 
             Click(game, "Add", 4);
             Click(game, "Clear");
-            Assert.Equal("0 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Итого:  0 $", Shown(game));
             // A closed tier shows its quests instead of its wares.
             Click(game, "Tab 2", 1);
-            Assert.Equal("Уровень «Среднячок» закрыт", Shown(game, "Locked/Title"));
-            Assert.True(game.Scene.Shop.transform.Find("Screen").Find("Locked").gameObject.activeSelf);
+            Assert.Contains("Уровень «Среднячок» закрыт", Shown(game));
+            Assert.DoesNotContain("Лопата", Shown(game));
         }
 
         [Fact]
@@ -89,9 +87,9 @@ namespace WeldeRia.Tests
             Game game = AtTerminal(1000, 1);
             Click(game, "Tab 2", 1);
             Click(game, "Add", 6);
-            Assert.Equal("300 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Итого:  300 $", Shown(game));
             Click(game, "Order");
-            Assert.StartsWith("Заказ оплачен: 300 $", Shown(game, "Status"));
+            Assert.Contains("Заказ оплачен: 300 $", Shown(game));
             MinerBot bot = Assert.Single(MinerBot.All);
             Assert.Equal(new Vector3(80f, 0f, 5f), bot.transform.position);
 
@@ -99,9 +97,9 @@ namespace WeldeRia.Tests
             // is refused for room first.
             for (int i = 0; i < 4; i++)
                 Click(game, "Add", 6);
-            Assert.Equal("900 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Итого:  900 $", Shown(game));
             Click(game, "Order");
-            Assert.StartsWith("Технике негде встать", Shown(game, "Status"));
+            Assert.Contains("Технике негде встать", Shown(game));
             Assert.Equal(700, MegaFurnace.Instance.Money);
             Assert.Single(MinerBot.All);
         }
@@ -112,22 +110,24 @@ namespace WeldeRia.Tests
             Game game = AtTerminal();
             // The bot's line of the second tier while it is closed.
             Send(game, ShopAction.Add, 14);
-            Assert.StartsWith("Этот уровень ещё закрыт", Shown(game, "Status"));
-            Assert.Equal("0 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Этот уровень ещё закрыт", Shown(game));
+            Assert.Contains("Итого:  0 $", Shown(game));
             // Nothing to take away, and a line the tier does not sell.
             Send(game, ShopAction.Remove, 3);
             Send(game, ShopAction.Add, 2);
-            Assert.Equal("0 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Итого:  0 $", Shown(game));
 
             for (int i = 0; i < 10; i++)
                 Click(game, "Add", 0);
-            Assert.Equal("180 $", Shown(game, "Cart/Total"));
+            Assert.Contains("Итого:  180 $", Shown(game));
 
             // From across the hall, 10 m from the screen, a press does nothing.
             CoopPlayer.Local.transform.position = new Vector3(76f, 0f, 20f);
             game.Run("wait 0.1");
             Send(game, ShopAction.Clear, 0);
-            Assert.Equal("180 $", Shown(game, "Cart/Total"));
+            CoopPlayer.Local.transform.position = new Vector3(76f, 0f, 11.5f);
+            game.Run("wait 0.1");
+            Assert.Contains("Итого:  180 $", Shown(game));
         }
     }
 }

@@ -62,6 +62,10 @@ namespace UnityEngine.UIElements
     public sealed class KeyDownEvent : EventBase<KeyDownEvent>
     {
         public KeyCode keyCode { get; private set; }
+
+        /// Stand-in only: Unity builds key events from the platform's input; the start builds
+        /// them from the pressed key.
+        public static KeyDownEvent GetPooled(KeyCode keyCode) => new KeyDownEvent { keyCode = keyCode };
     }
 
     public sealed class FocusOutEvent : EventBase<FocusOutEvent>

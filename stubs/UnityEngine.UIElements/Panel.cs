@@ -8,6 +8,7 @@ namespace UnityEngine.UIElements
     public interface IPanel
     {
         VisualElement visualTree { get; }
+        FocusController focusController { get; }
     }
 
     public sealed class FocusController
@@ -17,7 +18,7 @@ namespace UnityEngine.UIElements
 
         internal FocusController(Panel panel) => m_Panel = panel;
 
-        /// The focused element; the start sends key events to it.
+        /// The focused element; the start sends the pressed keys' down events to it.
         public Focusable focusedElement
         {
             get

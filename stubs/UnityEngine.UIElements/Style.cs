@@ -140,11 +140,12 @@ namespace UnityEngine.UIElements
         StyleBackground backgroundImage { get; set; }
     }
 
-    /// What the element ends up with: display from the inline style, else the style sheets.
+    /// What the element ends up with: display and opacity from the inline style, else the style sheets.
     public interface IResolvedStyle
     {
         DisplayStyle display { get; }
         Visibility visibility { get; }
+        float opacity { get; }
     }
 
     internal sealed class InlineStyle : IStyle
@@ -213,7 +214,19 @@ namespace UnityEngine.UIElements
                     return DisplayStyle.None;
                 if (inline.keyword != StyleKeyword.Null)
                     return DisplayStyle.Flex;
-                return StyleSheet.Display(m_Element) ?? DisplayStyle.Flex;
+                return StyleSheet.Value(m_Element, "display") == "none" ? DisplayStyle.None : DisplayStyle.Flex;
+            }
+        }
+
+        public float opacity
+        {
+            get
+            {
+                StyleFloat inline = m_Element.style.opacity;
+                if (inline.keyword == StyleKeyword.Undefined)
+                    return inline.value;
+                return float.TryParse(StyleSheet.Value(m_Element, "opacity"), System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : 1f;
             }
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for UI Toolkit's StyleSheet (UnityEngine.UIElements): a .uss file, of which only the
-// display rules are kept (selectors .class, #name, Type, *, compounds like .a.b, descendant and
-// child combinators, comma lists). Rules with pseudo-classes and all other properties are left out.
+// display and opacity rules are kept (selectors .class, #name, Type, *, compounds like .a.b,
+// descendant and child combinators, comma lists). Rules with pseudo-classes and all other
+// properties are left out; a transition takes no time.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,12 +22,15 @@ namespace UnityEngine.UIElements
         {
             public List<Compound> Parts;   // left to right
             public int Specificity;
-            public DisplayStyle Display;
+            public string Property;
+            public string Value;
         }
+
+        private static readonly string[] k_Kept = { "display", "opacity" };
 
         [NonSerialized] private readonly List<Rule> m_Rules = new List<Rule>();
 
-        /// Reads the display rules of a .uss file.
+        /// Reads the display and opacity rules of a .uss file.
         internal static StyleSheet Load(string path)
         {
             var sheet = CreateInstance<StyleSheet>();
@@ -50,20 +54,19 @@ namespace UnityEngine.UIElements
                 string selectors = text.Substring(at, open - at).Trim();
                 string body = text.Substring(open + 1, close - open - 1);
                 at = close + 1;
-                DisplayStyle? display = null;
                 foreach (string declaration in body.Split(';'))
                 {
                     int colon = declaration.IndexOf(':');
-                    if (colon > 0 && declaration.Substring(0, colon).Trim() == "display")
-                        display = declaration.Substring(colon + 1).Trim() == "none" ? DisplayStyle.None : DisplayStyle.Flex;
-                }
-                if (display == null)
-                    continue;
-                foreach (string selector in selectors.Split(','))
-                {
-                    List<Compound> parts = ParseSelector(selector.Trim(), out int specificity);
-                    if (parts != null)
-                        sheet.m_Rules.Add(new Rule { Parts = parts, Specificity = specificity, Display = display.Value });
+                    string property = colon > 0 ? declaration.Substring(0, colon).Trim() : null;
+                    if (Array.IndexOf(k_Kept, property) < 0)
+                        continue;
+                    foreach (string selector in selectors.Split(','))
+                    {
+                        List<Compound> parts = ParseSelector(selector.Trim(), out int specificity);
+                        if (parts != null)
+                            sheet.m_Rules.Add(new Rule { Parts = parts, Specificity = specificity, Property = property,
+                                Value = declaration.Substring(colon + 1).Trim() });
+                    }
                 }
             }
             return sheet;
@@ -125,22 +128,22 @@ namespace UnityEngine.UIElements
             return false;
         }
 
-        /// The display the sheets on the element and its ancestors give it: the most specific
-        /// matching rule, the later one on a tie; null when none says.
-        internal static DisplayStyle? Display(VisualElement element)
+        /// The value the sheets on the element and its ancestors give one property of it: the
+        /// most specific matching rule, the later one on a tie; null when none says.
+        internal static string Value(VisualElement element, string property)
         {
             var sheets = new List<StyleSheet>();
             for (VisualElement a = element; a != null; a = a.parent)
                 sheets.InsertRange(0, a.m_StyleSheets);
-            DisplayStyle? best = null;
+            string best = null;
             int bestSpecificity = -1;
             foreach (StyleSheet sheet in sheets)
             {
                 foreach (Rule rule in sheet.m_Rules)
                 {
-                    if (rule.Specificity >= bestSpecificity && Matches(rule.Parts, rule.Parts.Count - 1, element))
+                    if (rule.Property == property && rule.Specificity >= bestSpecificity && Matches(rule.Parts, rule.Parts.Count - 1, element))
                     {
-                        best = rule.Display;
+                        best = rule.Value;
                         bestSpecificity = rule.Specificity;
                     }
                 }
