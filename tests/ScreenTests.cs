@@ -95,12 +95,15 @@ namespace WeldeRia.Tests
             GameAudioSettings.VoiceMode = VoiceMode.PushToTalk;
             game.Run("wait 0.1");
             Assert.False(voice.IsTransmitting);
+            Assert.Empty(VivoxService.Instance.TransmittingChannels);
             InputState.SetDown(Key.V, true);
             game.Run("wait 0.1");
             Assert.True(voice.IsTransmitting);
+            Assert.Equal(new[] { channel }, VivoxService.Instance.TransmittingChannels);
             InputState.SetDown(Key.V, false);
             game.Run("wait 0.1");
             Assert.False(voice.IsTransmitting);
+            Assert.Empty(VivoxService.Instance.TransmittingChannels);
 
             game.Run("press Escape", "ui settings");
             Assert.Contains("Голосовой чат подключён. Говорите, удерживая V", game.Screen);

@@ -41,8 +41,6 @@ namespace WeldeRia.Tests
             CoopPlayer player = game.Host("slot1Continue");
             Assert.Contains("Задания: уровень «Среднячок»\n  Сдать в Мегапечь 60 кусков угля\n  50 / 60\n"
                 + "  Выполнить квоту двух смен\n  1 / 2\n  Купить в магазине 2 товара\n  1 / 2", Text(game));
-            // The first shift's guide speaks before the shift.
-            Assert.Contains("Цель\n  Чтобы взять ведро, выбросьте лопату: [1], затем [G]", Text(game));
             game.Run("press Enter", "wait 0.5");
             Deliver(game, RockType.Coal, 10);
             game.Run("wait 4");
@@ -60,6 +58,45 @@ namespace WeldeRia.Tests
             Assert.Contains("Задания выполнены: в магазине открыт уровень «Среднячок»", Text(game));
             Assert.Contains("Задания: уровень «Мастер»", Text(game));
             Assert.Contains("Заработать 1800 $ за всё время\n  8 / 1800 $", Text(game));
+        }
+
+        [Fact]
+        public void TheFirstShiftsGuideFollowsThePlayUpToThePaymentAndEnds()
+        {
+            Game game = Game.Start();
+            CoopPlayer player = game.StartShift();
+            string Goal() => ((Label)game.Commands.Find("goalText"))?.text;
+            Assert.Equal("Чтобы взять ведро, выбросьте лопату: [1], затем [G]", Goal());
+            // The shovel bares the coal behind the earth, then goes down behind the miner.
+            game.Run("hold W 1.2", "hold Mouse 0.45", "hold Mouse 0.45");
+            Vector3 at = player.transform.position, face = player.View.transform.position + player.View.transform.forward;
+            game.Run("look 1500 0", "press G", "wait 0.5");
+            Assert.Equal("Возьмите ведро [E]", Goal());
+            WorldItem bucket = WorldItem.All.Single(item => item.Item == ItemType.Bucket);
+            player.transform.position = new Vector3(71f, 0f, 30.4f);
+            game.LookAt(bucket.transform.position);
+            game.Run("press E", "wait 0.1");
+            Assert.Equal("Возьмите кирку [2] и отбейте кусок угля", Goal());
+            game.Run("press Digit2", "wait 0.1");
+            Assert.Equal("Отбейте киркой кусок угля [ЛКМ]", Goal());
+            player.transform.position = at;
+            game.LookAt(face);
+            game.Run("hold Mouse 0.45", "wait 0.5");
+            Assert.Equal("Возьмите ведро [1] и соберите куски [ЛКМ]", Goal());
+            game.Run("press Digit1", "look 0 -400", "click", "wait 2");
+            Assert.Equal("Отнесите ведро к Мегапечи и поставьте на ленту [G]", Goal());
+            player.transform.position = new Vector3(82f, 0f, 38f);
+            game.LookAt(new Vector3(82f, 0.8f, 40f));
+            game.Run("press G", "wait 0.5");
+            Assert.Equal("Включите конвейер рычагом у ленты [E]", Goal());
+            game.LookAt(new Vector3(83f, 1f, 38.5f));
+            game.Run("press E", "wait 0.5");
+            Assert.Equal("Лента везёт ведро в печь", Goal());
+            game.Run("wait 6");
+            Assert.Equal("+" + MegaFurnace.Instance.Money + " $ в квоту смены. Выполните её до конца смены!", Goal());
+            game.Run("wait 7");
+            Assert.Null(game.Commands.Find("goalText"));
+            Assert.True(TutorialProgress.FirstShiftDone);
         }
 
         [Fact]
@@ -131,7 +168,7 @@ namespace WeldeRia.Tests
             game.Run("press Enter", "wait 0.5");
             player.transform.position = new Vector3(33f, 0.1f, 30f);
             game.Run("wait 0.2");
-            Assert.Equal("E Выбраться через вентиляцию", AimHint(game));
+            Assert.Equal(escapes, AimHint(game) == "E Выбраться через вентиляцию");
             game.Run("press E", "wait 3");
             Assert.Equal((escapes, escapes), (player.IsEscaped, player.IsSwallowed));
             Assert.Equal(escapes, Text(game).Contains("Вы сбежали через вентиляцию. Кузбас корп вас больше не найдёт. Наверное."));

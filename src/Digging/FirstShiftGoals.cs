@@ -75,9 +75,10 @@ namespace WeldeRia.Digging
                 return null;
             }
 
-            // Once a shift is running, the guide stays silent.
+            // Outside the ready screen and a running shift (the report, the furnace taking the
+            // crew, the collapse), the guide stays silent.
             var shift = ShiftManager.Instance;
-            if (shift != null && shift.Current != ShiftManager.Phase.Ready)
+            if (shift != null && shift.Current != ShiftManager.Phase.Ready && shift.Current != ShiftManager.Phase.Work)
                 return null;
 
             var inferred = Infer(player);

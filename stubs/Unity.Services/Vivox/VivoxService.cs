@@ -1,7 +1,8 @@
 // Stand-in for Unity Vivox (Unity.Services.Vivox): a plain voice server stand-in that lets the
 // project's code run, offline. It initializes, logs in as the signed-in player, joins channels
 // with the player as their only participant, leaves them, and lists only the system default
-// input device. Tasks come back completed and events are raised at once, on the caller's thread.
+// input device. It keeps the devices' mute and volume and the channels transmitted into. Tasks
+// come back completed and events are raised at once, on the caller's thread.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -17,6 +18,8 @@ namespace Unity.Services.Vivox
         readonly Dictionary<string, IReadOnlyList<VivoxParticipant>> m_Channels = new Dictionary<string, IReadOnlyList<VivoxParticipant>>();
         // No microphone can be enumerated offline: only the system's default entry.
         readonly VivoxInputDevice[] m_InputDevices = { new VivoxInputDevice("Default System Device", "default") };
+        TransmissionMode m_Transmission = TransmissionMode.All;
+        string m_TransmissionChannel;
 
         public event Action<string> ChannelJoined;
         public event Action<string> ChannelLeft;
@@ -40,6 +43,17 @@ namespace Unity.Services.Vivox
         public VivoxInputDevice ActiveInputDevice { get; private set; }
 
         public VivoxGlobalAudioSettings VivoxGlobalAudioSettings { get; } = new VivoxGlobalAudioSettings();
+
+        public bool IsOutputDeviceMuted { get; private set; }
+        public int OutputDeviceVolume { get; private set; }
+        public bool IsInputDeviceMuted { get; private set; }
+        public int InputDeviceVolume { get; private set; }
+
+        /// The joined channels the player's voice goes into: all of them, the one named, or none.
+        public IReadOnlyList<string> TransmittingChannels
+            => m_Transmission == TransmissionMode.All ? new List<string>(m_Channels.Keys)
+                : m_Transmission == TransmissionMode.Single && m_Channels.ContainsKey(m_TransmissionChannel) ? new[] { m_TransmissionChannel }
+                : new string[0];
 
         public Task InitializeAsync()
         {
@@ -117,16 +131,18 @@ namespace Unity.Services.Vivox
                 return Task.FromException(new InvalidOperationException("Not logged in to Vivox."));
             if (mode == TransmissionMode.Single && (channelName == null || !m_Channels.ContainsKey(channelName)))
                 return Task.FromException(new ArgumentException("Single transmission needs a joined channel: " + channelName + ".", nameof(channelName)));
+            m_Transmission = mode;
+            m_TransmissionChannel = channelName;
             return Task.CompletedTask;
         }
 
-        public void MuteOutputDevice() { }
-        public void UnmuteOutputDevice() { }
-        public void SetOutputDeviceVolume(int value) { }
+        public void MuteOutputDevice() => IsOutputDeviceMuted = true;
+        public void UnmuteOutputDevice() => IsOutputDeviceMuted = false;
+        public void SetOutputDeviceVolume(int value) => OutputDeviceVolume = value;
 
-        public void MuteInputDevice() { }
-        public void UnmuteInputDevice() { }
-        public void SetInputDeviceVolume(int value) { }
+        public void MuteInputDevice() => IsInputDeviceMuted = true;
+        public void UnmuteInputDevice() => IsInputDeviceMuted = false;
+        public void SetInputDeviceVolume(int value) => InputDeviceVolume = value;
 
         public Task SetActiveInputDeviceAsync(VivoxInputDevice device)
         {
