@@ -22,6 +22,12 @@ namespace WeldeRia.Example
         /// <summary>Items lying in the world: MinerBot's itemMask.</summary>
         private const int DroppedItemLayer = 7;
 
+        /// <summary>
+        /// The bots' own layer, off MinerBot's obstacle and sight masks, so a bot's body never
+        /// blocks its own way or view.
+        /// </summary>
+        private const int BotLayer = 8;
+
         /// <summary>Shared by every bucket model: the item, the bot's and the tractor's bed.</summary>
         private BucketLooks m_BucketLooks;
         private Material[] m_RockPaints;
@@ -387,6 +393,7 @@ namespace WeldeRia.Example
             mover.height = 0.9f;
             mover.radius = 0.35f;
             mover.center = new Vector3(0f, 0.45f, 0f);
+            bot.layer = BotLayer;
 
             Transform visual = Make("Visual", bot.transform, Vector3.zero).transform;
             var body = Make("Body", visual, Vector3.zero, typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>();

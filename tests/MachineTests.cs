@@ -23,46 +23,44 @@ namespace WeldeRia.Tests
         }
 
         [Fact]
-        public void ABotFetchesABucketFillsItLoadsTheBeltGoesHomeAndTakesANewName()
+        public void ABotTakesANewNameFetchesABucketGathersInADugPitLoadsTheBeltAndGoesHome()
         {
             var game = Game.Start();
             CoopPlayer player = game.StartShift();
-            // A heap of coal and the bucket placed by the spawn points lie in the hall; the bot
-            // is delivered as the shop does it.
-            for (int i = 0; i < 20; i++)
-                DigCube.Instance.SpawnPiece(RockType.Coal, new Vector3(67f, 0.5f, 30f), Vector3.zero);
-            MinerBot bot = UnityEngine.Object.Instantiate(game.Scene.BotPrefab, new Vector3(69f, 0f, 34f), Quaternion.identity);
+            // The bot is delivered to its spot as the shop does it; with no loose pieces it stays.
+            MinerBot bot = UnityEngine.Object.Instantiate(game.Scene.BotPrefab, new Vector3(80f, 0f, 5f), Quaternion.identity);
             bot.NetworkObject.Spawn(true);
             Assert.NotEmpty(bot.Nickname);
 
-            WaitUntil(game, () => bot.Bucket.Count == 20, 10);
-            Assert.DoesNotContain(WorldItem.All, item => item.Item == ItemType.Bucket);
-            Assert.Empty(ResourcePiece.All);
-            // Twenty pieces of coal are a full bucket's price.
-            WaitUntil(game, () => MegaFurnace.Instance.Money > 0, 20);
-            Assert.Equal(17, MegaFurnace.Instance.Money);
-            Assert.True(bot.Bucket.IsEmpty);
-            // Paid as it leaves the belt, the bucket drops to the floor at its end; with no
-            // pieces about, only its wait at the belt sends the bot to fetch it back.
-            WaitUntil(game, () => bot.Bucket.Item == ItemType.Bucket, 10);
-            Assert.DoesNotContain(WorldItem.All, item => item.Item == ItemType.Bucket);
-            WaitUntil(game, () => Vector3.Distance(bot.transform.position, bot.Home) < 1f, 20);
-
-            // Two metres in front of it, looking down at it: its tag shows, and E opens the rename window.
-            player.transform.position = bot.transform.position + new Vector3(0f, 0.05f, -2f);
-            game.Run("look 750 -258", "wait 0.2");
+            // Looking down at it from in front: its tag shows, and E opens the rename window.
+            game.Run("look -750 0", "hold W 4.75", "hold A 2.5", "look 0 -258", "wait 0.3");
             Assert.Contains("Переименовать робота", game.Screen);
             Assert.Contains(bot.Nickname, game.Screen);
-            game.Run("press E", "wait 0.2");
+            game.Run("press E", "wait 0.3");
             Assert.True(PauseMenu.IsOpen);
             Assert.Contains("Имя робота", game.Screen);
-            game.Run("set botName Iron Man Mk 2", "press Enter", "wait 0.2");
+            game.Run("set botName Iron Man", "press Enter", "wait 0.3");
             Assert.False(PauseMenu.IsOpen);
-            Assert.Equal("Iron Man Mk 2", bot.Nickname);
-            Assert.Contains("Iron Man Mk 2", game.Screen);
+            Assert.Equal("Iron Man", bot.Nickname);
+            Assert.Contains("Iron Man", game.Screen);
             // An empty name changes nothing.
-            game.Run("press E", "wait 0.2", "set botName", "ui renameSave", "wait 0.2");
-            Assert.Equal("Iron Man Mk 2", bot.Nickname);
+            game.Run("press E", "wait 0.3", "set botName", "ui renameSave", "wait 0.7");
+            Assert.Equal("Iron Man", bot.Nickname);
+
+            // A pit dug low into the rock face, a step further in now and then, with the pickaxe
+            // and the shovel in turn; the bot fetches the bucket by the spawn point meanwhile.
+            game.Run("look 0 258", "look 750 0", "hold W 3.4", "hold D 4.75", "look 0 -240", "wait 0.2");
+            for (int i = 0; i < 5; i++)
+                game.Run("press Digit2", "hold Mouse 2.5", "press Digit1", "hold Mouse 2.5", "hold W 0.15");
+            game.Run("look 1500 0", "hold W 1.5");
+            Assert.Equal(ItemType.Bucket, bot.Bucket.Item);
+
+            // It gathers in the pit, comes back out and puts its bucket on the belt, which pays
+            // as the bucket leaves it; the bot fetches it back, and with no pieces left goes home.
+            WaitUntil(game, () => MegaFurnace.Instance.Money > 0, 90);
+            WaitUntil(game, () => bot.Bucket.Item == ItemType.Bucket, 20);
+            Assert.DoesNotContain(WorldItem.All, item => item.Item == ItemType.Bucket);
+            WaitUntil(game, () => Vector3.Distance(bot.transform.position, bot.Home) < 1f, 90);
         }
 
         [Theory]

@@ -1040,9 +1040,14 @@ namespace WeldeRia.Bots
             if (Time.time < m_NextRepath) return true;
             m_NextRepath = Time.time + repathInterval;
 
+            // A new way that still runs through the next point goes on from it, stuck time and
+            // all, so a bot held short of that point is still put on it after stuckSeconds.
+            Vector3 next = m_PathIndex < m_Path.Count ? m_Path[m_PathIndex] : transform.position;
             if (nav.FindPath(transform.position, target, reach, m_Path))
             {
-                StartPath();
+                int at = m_Path.IndexOf(next);
+                if (at < 0) StartPath();
+                else m_PathIndex = at;
                 return true;
             }
 
