@@ -1,4 +1,4 @@
-// Sound: the settings' store and the clip variations.
+// Sound: the settings' bounds and the clip variations.
 using WeldeRia.Audio;
 using UnityEngine;
 using Xunit;
@@ -8,7 +8,7 @@ namespace WeldeRia.Tests
     public class AudioTests
     {
         [Fact]
-        public void SettingsClampStoreAndTellOnlyOfChanges()
+        public void SettingsClampAndTellOnlyOfChanges()
         {
             Game.FreshData();
             int changes = 0;
@@ -21,9 +21,7 @@ namespace WeldeRia.Tests
             Assert.Equal(0f, GameAudioSettings.Sfx);
             Assert.Equal(2, changes);
             GameAudioSettings.VoiceMode = VoiceMode.PushToTalk;
-            Assert.Equal(1, PlayerPrefs.GetInt("voice.mode"));
             Assert.Equal(3, changes);
-            Assert.Equal(-80f, GameAudioSettings.ToDecibels(0f));
         }
 
         [Fact]

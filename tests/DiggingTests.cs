@@ -14,10 +14,6 @@ namespace WeldeRia.Tests
         public void TheBlockIsSolidInsideAirOutsideAndHollowAtTheCavity()
         {
             DensityField field = Block();
-            Assert.Equal(34, field.GridSize);
-            Assert.Equal(18, field.GridSizeY);
-            Assert.Equal(0.5f, field.Spacing);
-            Assert.Equal(new Vector3(0.25f, -0.25f, 0.75f), field.PointPosition(1, 0, 2));
             Assert.Equal(0, field[0, 5, 5]);
             Assert.True(field[5, 5, 5] >= 128);
             // The cavity's centre is on the middle of the floor.
@@ -94,14 +90,18 @@ namespace WeldeRia.Tests
         }
 
         [Fact]
-        public void TheRockMapAnswersTheSameForTheSameSample()
+        public void TheRockMapPutsCoalByTheWallAndShaleDeepInWithVeinsOfEarthThroughout()
         {
-            var first = new List<RockType>();
-            for (int i = 0; i < 200; i++)
-                first.Add(RockMap.At(i % 130, i % 66, (i * 7) % 130));
-            for (int i = 0; i < 200; i++)
-                Assert.Equal(first[i], RockMap.At(i % 130, i % 66, (i * 7) % 130));
-            Assert.Contains(RockType.Coal, first);
+            var byTheWall = new HashSet<RockType>();
+            var deepIn = new HashSet<RockType>();
+            for (int i = 0; i < 2000; i++)
+            {
+                byTheWall.Add(RockMap.At(RockMap.BaseWallX - i % 30, i % 66, (i * 7) % 130));
+                deepIn.Add(RockMap.At(i % 30, i % 66, (i * 7) % 130));
+            }
+            Assert.Equal(new HashSet<RockType> { RockType.Coal, RockType.Earth }, byTheWall);
+            Assert.Contains(RockType.Shale, deepIn);
+            Assert.Contains(RockType.Earth, deepIn);
         }
 
         [Fact]

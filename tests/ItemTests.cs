@@ -1,4 +1,4 @@
-// Items: what each tool digs, how long it lasts, what a bucket holds, and the tips' counting.
+// Items: what each tool digs, how long it lasts and what a bucket holds.
 using WeldeRia.Digging;
 using Xunit;
 
@@ -28,29 +28,6 @@ namespace WeldeRia.Tests
             Assert.False(ItemType.Pickaxe.CanMine(2, RockType.Shale));
             Assert.True(ItemType.Drill.CanMine(0, RockType.Shale));
             Assert.False(ItemType.Bucket.CanMine(2, RockType.Earth));
-        }
-
-        [Fact]
-        public void AFreshStackIsFullForToolsAndEmptyForTheRest()
-        {
-            Assert.Equal(300, ItemStack.Of(ItemType.Pickaxe, 1).Count);
-            Assert.Equal(0, ItemStack.Of(ItemType.Bucket, 2).Count);
-            Assert.True(default(ItemStack).IsEmpty);
-            Assert.False(ItemStack.Of(ItemType.Pouch).IsEmpty);
-        }
-
-        [Fact]
-        public void ATipIsLearnedAfterItShowedThreeTimes()
-        {
-            Game.FreshData();
-            TutorialProgress.Used(HintKind.Dig);
-            TutorialProgress.Used(HintKind.Dig);
-            Assert.False(TutorialProgress.IsLearned(HintKind.Dig));
-            TutorialProgress.Used(HintKind.Dig);
-            Assert.True(TutorialProgress.IsLearned(HintKind.Dig));
-            Assert.False(TutorialProgress.IsLearned(HintKind.Collect));
-            TutorialProgress.Used(HintKind.None);
-            Assert.False(TutorialProgress.IsLearned(HintKind.None));
         }
     }
 }

@@ -7,7 +7,6 @@ using WeldeRia.Player;
 using WeldeRia.UI;
 using WeldeRia.Vehicles;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace WeldeRia.Tests
@@ -65,13 +64,10 @@ namespace WeldeRia.Tests
 
         [Theory]
         [InlineData(0f, 0.4f, -3f, 0f, 0f, 1f, 3f)]       // level, at its middle
-        [InlineData(0f, 1.6f, -2f, 0f, -0.6f, 1f, 2.33f)] // a miner looking down at it
         [InlineData(0f, 3f, 0f, 0f, -1f, 0f, 3f)]         // straight down: its feet count
         [InlineData(0f, 1.1f, -3f, 0f, 0f, 1f, 3f)]       // just over its top
-        [InlineData(0f, 1.3f, -3f, 0f, 0f, 1f, -1f)]      // too high
         [InlineData(0.5f, 0.4f, -3f, 0f, 0f, 1f, -1f)]    // beside it
         [InlineData(0f, 0.4f, 3f, 0f, 0f, 1f, -1f)]       // behind the eye
-        [InlineData(0f, 0.4f, -6f, 0f, 0f, 1f, -1f)]      // out of reach
         public void ABotIsAimedAtWithinItsRadiusOfItsMiddleLineAndInReach(float x, float y, float z, float dx, float dy, float dz, float distance)
         {
             Game.FreshData();

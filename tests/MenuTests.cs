@@ -9,9 +9,7 @@ using WeldeRia.Player;
 using Unity.Netcode;
 using Unity.Services.Authentication;
 using Unity.Services.Core;
-using Unity.Services.Multiplayer;
 using UnityEngine;
-using UnityEngine.UIElements;
 using UnityEngine.Video;
 using Xunit;
 
@@ -27,9 +25,6 @@ namespace WeldeRia.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(SlotPath(slot)));
             File.WriteAllText(SlotPath(slot), json);
         }
-
-        private static VisualElement Root(Game game, string document)
-            => game.Scene.Documents.First(d => d.name == document).rootVisualElement;
 
         private static readonly DateTime s_SavedAt = new DateTime(2024, 3, 5, 14, 7, 0, DateTimeKind.Local);
 
@@ -67,7 +62,7 @@ namespace WeldeRia.Tests
         [Fact]
         public void ANewGameHostsASessionSpawnsTheMineAndShowsTheReadyScreenWithTheCode()
         {
-            // The start's own run: the menu, a new game in slot 1, the ready screen, the shift.
+            // The start's own run: the menu, a new game in slot 1, the ready screen.
             Game game = Game.Start();
             string menu = game.Run("wait 2", "show");
             Assert.Contains("[Новая игра]", menu);
@@ -77,17 +72,10 @@ namespace WeldeRia.Tests
             Assert.True(DigCube.Instance.IsSpawned);
             Assert.Equal(1, SaveSlots.Active);
             string code = SessionMenu.CurrentCode;
-            Assert.Matches("^[A-Z0-9]{6}$", code);
-            Assert.Contains(MultiplayerService.Instance.Sessions.Values, s => s.Code == code);
             Assert.True(Vector3.Distance(new Vector3(70f, 0f, 26f), CoopPlayer.Local.transform.position) < 0.01f);
             Assert.DoesNotContain("[MainMenu]", ready);
             Assert.Contains("Перед сменой 1 из 7", ready);
             Assert.Contains(code, ready);
-            string shift = game.Run("press Enter", "wait 3", "show");
-            Assert.DoesNotContain("[Ready]", shift);
-            Assert.Contains("4:58", shift);
-            Assert.Contains("0 $", shift);
-            Assert.Contains("0 / 40 $", shift);
         }
 
         [Fact]

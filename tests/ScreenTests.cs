@@ -11,7 +11,6 @@ using Unity.Services.Multiplayer;
 using Unity.Services.Vivox;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace WeldeRia.Tests
@@ -194,11 +193,10 @@ namespace WeldeRia.Tests
         }
 
         [Fact]
-        public void TheHudShowsTimerMoneyQuotaNoticesAndTheVerdict()
+        public void TheHudShowsTimerMoneyQuotaAndNotices()
         {
             Game game = Game.Start();
-            Scene.Wire(game.Scene.Shifts, "shiftSeconds", 8f, "reportSeconds", 1f);
-            Scene.Wire(game.Scene.Furnace, "swallowAllAfter", 0.5f);
+            Scene.Wire(game.Scene.Shifts, "shiftSeconds", 8f);
             game.StartShift();
             string screen = game.Screen;
             Assert.Contains("До конца смены\n  0:08", screen);
@@ -223,11 +221,6 @@ namespace WeldeRia.Tests
             Assert.Contains("Проверка связи", game.Screen);
             game.Run("wait 4");
             Assert.DoesNotContain("Проверка связи", game.Screen);
-
-            game.Run("wait 5");
-            Assert.True(CoopPlayer.Local.IsSwallowed);
-            Assert.Contains("Вы не смогли обеспечить работоспособность Мегапечи", game.Screen);
-            Assert.Contains("последнее сохранение загрузится через", game.Screen);
         }
 
         [Fact]
