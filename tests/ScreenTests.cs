@@ -53,6 +53,9 @@ namespace WeldeRia.Tests
             Assert.Equal(0f, GameAudioSettings.Voice);
             Assert.Equal(0.25f, CameraJuice.Intensity, 3);
             Assert.Equal(1.5f, GameAudioSettings.Microphone, 3);
+            // They reach the voice devices: the silenced voice mutes the output, the gain boosts the input.
+            Assert.True(VivoxService.Instance.IsOutputDeviceMuted);
+            Assert.Equal((false, 8), (VivoxService.Instance.IsInputDeviceMuted, VivoxService.Instance.InputDeviceVolume));
             string screen = game.Screen;
             Assert.Contains("Общая громкость: 40", screen);
             Assert.Contains("150%", screen);
