@@ -135,6 +135,17 @@ namespace WeldeRia.Tests
             Assert.True(tractor.GetBedSlot(0).IsEmpty);
             Assert.False(slot.gameObject.activeSelf);
             Assert.Equal(ItemType.Bucket, player.GetSlot(0).Item);
+
+            // Sent back to the base from the seat at a shift's end, the miner walks again.
+            player.transform.position = exit;
+            game.LookAt(tractor.Seat.position);
+            game.Run("press E", "wait 0.1");
+            Assert.Same(tractor, Tractor.DrivenBy(player.OwnerClientId));
+            player.ReturnToBaseRpc();
+            game.Run("wait 0.1");
+            Vector3 spawn = player.transform.position;
+            game.Run("hold W 0.5");
+            Assert.True(Vector3.Distance(spawn, player.transform.position) > 1f);
         }
 
         private static T Part<T>(Component root, string name) where T : Component

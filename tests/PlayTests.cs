@@ -29,6 +29,11 @@ namespace WeldeRia.Tests
             Assert.InRange(player.transform.position.x, 64.5f, 66f);
             Assert.Contains("Копать: Земля", game.Screen);
             Assert.Contains("slot--selected", SlotClasses(game, 0));
+            // G 0.8 m from the face: the shovel goes down in front of the rock, not inside it.
+            game.Run("hold W 0.1", "press G", "wait 1");
+            Vector3 dropped = WorldItem.All.Single(item => item.Item == ItemType.Shovel).transform.position;
+            Assert.False(DigCube.Instance.SolidAt(dropped + Vector3.up * 0.1f));
+            Assert.True(dropped.x > 64f);
 
             game.Run("press Digit2", "wait 0.1");
             Assert.Equal(1, player.SelectedSlot);
@@ -53,6 +58,13 @@ namespace WeldeRia.Tests
             CoopPlayer player = game.StartShift();
             DigCube cube = DigCube.Instance;
             game.Run("hold W 1.2");
+            // A swing cut short by emptying the hand lands no blow when the tool comes back.
+            game.Run("click", "wait 0.1");
+            player.TakeHeld(ItemType.Shovel, out ItemStack shovel);
+            game.Run("wait 1");
+            player.Give(shovel);
+            game.Run("wait 0.5");
+            Assert.Equal(0, cube.OperationCount);
             int triangles = cube.TriangleCount;
             game.Run("hold Mouse 0.45", "hold Mouse 0.45", "wait 0.5");
             Assert.Equal(2, cube.OperationCount);
