@@ -16,6 +16,8 @@ namespace WeldeRia.Example
             SynchronizationContext.SetSynchronizationContext(Engine.Context);
             Scene scene = Scene.Build();
             var commands = new Commands(scene, Console.Out);
+            // As the engine does, the first frame runs before anything is on the screen.
+            Engine.Step();
             string line;
             while (!Engine.QuitRequested && (line = Console.ReadLine()) != null)
                 commands.Run(line);

@@ -461,10 +461,11 @@ namespace WeldeRia.Example
             Transform steeringWheel = Make("SteeringWheel", root, new Vector3(0f, 2.45f, 0.6f)).transform;
             // X to the driver's right, Z up the rim, tipped towards the driver.
             steeringWheel.localRotation = Quaternion.Euler(-120f, 0f, 0f);
+            // Beside the seat, with room for a standing miner also in the tunnel the drill bores.
             var exits = new[]
             {
-                Make("ExitL", root, new Vector3(-1.5f, 0f, 0.1f)).transform,
-                Make("ExitR", root, new Vector3(1.5f, 0f, 0.1f)).transform,
+                Make("ExitL", root, new Vector3(-1.2f, 0f, 0.1f)).transform,
+                Make("ExitR", root, new Vector3(1.2f, 0f, 0.1f)).transform,
             };
             var headlights = new[] { Headlight("HeadlightL", root, -0.45f), Headlight("HeadlightR", root, 0.45f) };
 

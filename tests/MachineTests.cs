@@ -111,9 +111,13 @@ namespace WeldeRia.Tests
             Assert.True(tractor.HeadlightsOn);
             Assert.All(lights, light => Assert.True(light.enabled));
 
+            // Deep in its own tunnel the driver still steps out beside the seat.
+            for (int i = 0; i < 14; i++)
+                game.Run("hold W 0.5", "hold Mouse 0.5");
+            Assert.True(tractor.Seat.position.x < 63f);
             game.Run("press E", "wait 0.1");
             Assert.Null(Tractor.DrivenBy(player.OwnerClientId));
-            Vector3 exit = tractor.transform.TransformPoint(new Vector3(-1.5f, 0f, 0.1f));
+            Vector3 exit = tractor.transform.TransformPoint(new Vector3(-1.2f, 0f, 0.1f));
             Assert.True(Vector3.Distance(exit, player.transform.position) < 0.1f);
 
             // Behind the trailer, looking down at its bed: E puts the bucket in, E takes it out.
