@@ -114,6 +114,11 @@ namespace WeldeRia.Tests
             Assert.Contains("Ведро полное", game.Screen);
             game.Run("click", "wait 2");
             Assert.Equal(pieces - 2, ResourcePiece.All.Count);
+            // A bucket of coal takes no earth, and the hint does not offer it.
+            player.TakeHeld(ItemType.Bucket, out _);
+            player.Give(Bucket(RockType.Coal, 5));
+            game.Run("wait 0.1");
+            Assert.DoesNotContain("Собрать куски", game.Screen);
         }
     
         [Fact]
