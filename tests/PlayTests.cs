@@ -79,6 +79,13 @@ namespace WeldeRia.Tests
             game.Run("hold Mouse 0.45");
             Assert.Equal(2, cube.OperationCount);
             Assert.Equal(148, player.GetSlot(0).Count);
+            // Off the floor, which is no rock, it rings as well.
+            ParticleSystem sparks = Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Single(p => p.name == "ImpactSparks");
+            game.Run("look 0 -600", "wait 1");
+            int alive = sparks.particleCount;
+            game.Run("hold Mouse 0.45", "look 0 600");
+            Assert.True(sparks.particleCount > alive);
+            Assert.Equal((2, 148), (cube.OperationCount, player.GetSlot(0).Count));
 
             game.Run("press Digit2", "hold Mouse 0.45", "wait 0.2");
             Assert.Equal(3, cube.OperationCount);
