@@ -173,6 +173,11 @@ namespace WeldeRia.Tests
             Assert.Equal((escapes, escapes), (player.IsEscaped, player.IsSwallowed));
             Assert.Equal(escapes, Text(game).Contains("Вы сбежали через вентиляцию. Кузбас корп вас больше не найдёт. Наверное."));
             Assert.Equal(escapes, Text(game).Contains("[Credits]\n  Шахтёры\n  Все, кто спустился под землю"));
+            // Left while they roll, for a new game at once: it is not that player, so they fade.
+            game.Run("press Escape", "ui leave");
+            game.Host("slot2New");
+            game.Run("wait 30");
+            Assert.DoesNotContain("[Credits]", Text(game));
         }
 
         [Fact]

@@ -87,8 +87,9 @@ namespace WeldeRia.UI
             }
 
             Roll(now);
-            bool hasPlayer = player != null;
-            // The hint shows only once the roll has stopped and while a local player still exists.
+            // A new game's player is not the one who escaped.
+            bool hasPlayer = player != null && player == m_Escaped;
+            // The hint shows only once the roll has stopped and while the escaped player still exists.
             m_Hint.EnableInClassList(HintHiddenClass, !m_Ended || !hasPlayer);
             // Fading out needs both the stop and the player's absence. endHold counts from the
             // stop, so a player who left earlier sees the fade endHold after the stop.
