@@ -132,6 +132,8 @@ namespace WeldeRia.Tests
             Assert.Contains("Взять ведро из кузова", game.Screen);
             // With no free hand the bucket stays in the bed.
             Assert.True(player.Give(ItemStack.Of(ItemType.Shovel)));
+            game.Run("wait 0.1");
+            Assert.Contains("Руки заняты", game.Screen);
             game.Run("press E", "wait 0.1");
             Assert.Equal(ItemType.Bucket, tractor.GetBedSlot(0).Item);
             Assert.True(player.TakeHeld(ItemType.Shovel, out _));

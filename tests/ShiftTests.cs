@@ -246,6 +246,9 @@ namespace WeldeRia.Tests
             game.Run("wait 0.1", "click", "wait 0.1");
             Assert.Equal("Больше ячеек не бывает", AimHint(game));
             Assert.Equal((4, ItemType.Pouch), (player.SlotCount, player.GetSlot(0).Item));
+            // The tip showed twice; the warning does not count as its third showing.
+            game.Run("press G", "wait 0.1");
+            Assert.False(TutorialProgress.IsLearned(HintKind.Pouch));
         }
 
         [Fact]
