@@ -114,8 +114,12 @@ namespace WeldeRia.Tests
             game.Run("look 0 -400", "wait 0.1");
             Assert.Contains("Собрать куски", game.Screen);
 
-            game.Run("click", "wait 2");
-            Assert.Equal(20, player.GetSlot(0).Count);
+            // An empty bucket in the other hand gathers nothing while the pieces fly into the first.
+            game.Run("press Digit2");
+            player.TakeHeld(ItemType.Pickaxe, out _);
+            player.Give(Bucket(RockType.Earth, 0));
+            game.Run("press Digit1", "click", "press Digit2", "click", "wait 2", "press Digit1", "wait 0.1");
+            Assert.Equal((20, 0), (player.GetSlot(0).Count, player.GetSlot(1).Count));
             Assert.Equal(pieces - 2, ResourcePiece.All.Count);
             Assert.Contains("20 / 20", game.Screen);
             Assert.Contains("Ведро полное", game.Screen);
@@ -170,6 +174,11 @@ namespace WeldeRia.Tests
             Assert.Equal(0, onBelt.Content.Count);
             Assert.Contains("+8 $", game.Screen);
             Assert.Contains("8 / 40 $", game.Screen);
+            // 21 shale at 100 $ a full bucket: 105 $.
+            onBelt.SetContent(Bucket(RockType.Shale, 21));
+            onBelt.transform.position = new Vector3(88.5f, 1f, 40f);
+            game.Run("wait 1");
+            Assert.Equal(113, MegaFurnace.Instance.Money);
         }
 
         [Fact]

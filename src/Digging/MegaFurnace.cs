@@ -550,7 +550,8 @@ namespace WeldeRia.Digging
             }
             // Floored to whole money. One piece of earth is 5 * 0.05 = 0.25, which pays 0, but the
             // bucket is still emptied.
-            int earned = Mathf.FloorToInt(money * fraction);
+            // Divided last, so a whole sum such as 21 shale (2100 / 20) stays whole.
+            int earned = Mathf.FloorToInt(money * content.Count / 20f);
             // The bucket is emptied before anything else happens. If it touches the trigger again,
             // it now has Count 0 and returns above, so it is never paid twice.
             worldItem.SetContent(ItemStack.Of(ItemType.Bucket, content.Tier));
