@@ -92,16 +92,18 @@ namespace WeldeRia.Tests
         [Fact]
         public void TheRockMapPutsCoalByTheWallAndShaleDeepInWithVeinsOfEarthThroughout()
         {
-            var byTheWall = new HashSet<RockType>();
-            var deepIn = new HashSet<RockType>();
+            var byTheWall = new int[RockTypeExtensions.Count];
+            var deepIn = new int[RockTypeExtensions.Count];
             for (int i = 0; i < 2000; i++)
             {
-                byTheWall.Add(RockMap.At(RockMap.BaseWallX - i % 30, i % 66, (i * 7) % 130));
-                deepIn.Add(RockMap.At(i % 30, i % 66, (i * 7) % 130));
+                byTheWall[(int)RockMap.At(RockMap.BaseWallX - i % 30, i % 66, (i * 7) % 130)]++;
+                deepIn[(int)RockMap.At(i % 30, i % 66, (i * 7) % 130)]++;
             }
-            Assert.Equal(new HashSet<RockType> { RockType.Coal, RockType.Earth }, byTheWall);
-            Assert.Contains(RockType.Shale, deepIn);
-            Assert.Contains(RockType.Earth, deepIn);
+            Assert.Equal(0, byTheWall[(int)RockType.Peat] + byTheWall[(int)RockType.Shale]);
+            // Earth only in veins: most of each band is its fuel.
+            Assert.InRange(byTheWall[(int)RockType.Earth], 1, 2000 / 3);
+            Assert.InRange(deepIn[(int)RockType.Earth], 1, 2000 / 3);
+            Assert.True(deepIn[(int)RockType.Shale] > 2000 / 2);
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace WeldeRia.Tests
             Assert.DoesNotContain("Копать", game.Screen);
             game.Run("hold W 1.2");
             Assert.InRange(player.transform.position.x, 64.5f, 66f);
-            Assert.Contains("Копать: Земля", game.Screen);
+            Assert.Contains("Уголь: нужна кирка", game.Screen);
             Assert.Contains("slot--selected", SlotClasses(game, 0));
             // G 0.8 m from the face: the shovel goes down in front of the rock, not inside it.
             game.Run("hold W 0.1", "press G", "wait 1");
@@ -39,7 +39,7 @@ namespace WeldeRia.Tests
             Assert.Equal(1, player.SelectedSlot);
             Assert.Contains("slot--selected", SlotClasses(game, 1));
             Assert.DoesNotContain("slot--selected", SlotClasses(game, 0));
-            Assert.Contains("Земля: нужна лопата", game.Screen);
+            Assert.Contains("Копать: Уголь", game.Screen);
             // The third slot is locked without a pouch.
             game.Run("press Digit3");
             Assert.Equal(1, player.SelectedSlot);
@@ -47,7 +47,7 @@ namespace WeldeRia.Tests
 
             // Half a turn: the face is behind, nothing to hint at.
             game.Run("look 1500 0", "hold W 0.5");
-            Assert.DoesNotContain("Земля", game.Screen);
+            Assert.DoesNotContain("Уголь", game.Screen);
             Assert.True(player.transform.position.x > 66f);
         }
 
@@ -58,46 +58,46 @@ namespace WeldeRia.Tests
             CoopPlayer player = game.StartShift();
             DigCube cube = DigCube.Instance;
             game.Run("hold W 1.2");
-            // A swing cut short by emptying the hand lands no blow when the tool comes back.
-            game.Run("click", "wait 0.1");
-            player.TakeHeld(ItemType.Shovel, out ItemStack shovel);
-            game.Run("wait 1");
-            player.Give(shovel);
-            game.Run("wait 0.5");
-            Assert.Equal(0, cube.OperationCount);
-            int triangles = cube.TriangleCount;
-            game.Run("hold Mouse 0.45", "hold Mouse 0.45", "wait 0.5");
-            Assert.Equal(2, cube.OperationCount);
-            Assert.NotEqual(triangles, cube.TriangleCount);
-            Assert.Equal(148, player.GetSlot(0).Count);
-            Assert.Contains("148 / 150", game.Screen);
-            Assert.NotEmpty(ResourcePiece.All);
-            Assert.All(ResourcePiece.All, piece => Assert.Equal(RockType.Earth, piece.Rock));
-
-            // Coal lies behind the earth: the shovel rings off it.
+            // Coal lies in front: the shovel rings off it.
             Assert.Contains("Уголь: нужна кирка", game.Screen);
             game.Run("hold Mouse 0.45");
-            Assert.Equal(2, cube.OperationCount);
-            Assert.Equal(148, player.GetSlot(0).Count);
+            Assert.Equal((0, 150), (cube.OperationCount, player.GetSlot(0).Count));
             // Off the floor, which is no rock, it rings as well.
             ParticleSystem sparks = Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Single(p => p.name == "ImpactSparks");
             game.Run("look 0 -600", "wait 1");
             int alive = sparks.particleCount;
             game.Run("hold Mouse 0.45", "look 0 600");
             Assert.True(sparks.particleCount > alive);
-            Assert.Equal((2, 148), (cube.OperationCount, player.GetSlot(0).Count));
+            Assert.Equal((0, 150), (cube.OperationCount, player.GetSlot(0).Count));
 
-            game.Run("press Digit2", "hold Mouse 0.45", "wait 0.2");
+            // A swing cut short by emptying the hand lands no blow when the tool comes back.
+            game.Run("press Digit2", "click", "wait 0.1");
+            player.TakeHeld(ItemType.Pickaxe, out ItemStack pickaxe);
+            game.Run("wait 1");
+            player.Give(pickaxe);
+            game.Run("wait 0.5");
+            Assert.Equal(0, cube.OperationCount);
+            int triangles = cube.TriangleCount;
+            game.Run("hold Mouse 0.45", "hold Mouse 0.45", "wait 0.5");
+            Assert.Equal(2, cube.OperationCount);
+            Assert.NotEqual(triangles, cube.TriangleCount);
+            Assert.Equal(148, player.GetSlot(1).Count);
+            Assert.Contains("148 / 150", game.Screen);
+            Assert.NotEmpty(ResourcePiece.All);
+            Assert.All(ResourcePiece.All, piece => Assert.Equal(RockType.Coal, piece.Rock));
+
+            // Earth lies behind the coal: the shovel digs it.
+            game.Run("press Digit1", "hold Mouse 0.45", "wait 0.2");
             Assert.Equal(3, cube.OperationCount);
-            Assert.Equal(149, player.GetSlot(1).Count);
+            Assert.Equal(149, player.GetSlot(0).Count);
             Assert.Contains("149 / 150", game.Screen);
-            Assert.Contains(ResourcePiece.All, piece => piece.Rock == RockType.Coal);
+            Assert.Contains(ResourcePiece.All, piece => piece.Rock == RockType.Earth);
 
             // The drill bites every 0.25 s while the button is held, above the pieces in the hole.
-            player.TakeHeld(ItemType.Pickaxe, out _);
+            player.TakeHeld(ItemType.Shovel, out _);
             player.Give(ItemStack.Of(ItemType.Drill));
             game.Run("look 0 200", "hold Mouse 0.6");
-            Assert.True(player.GetSlot(1).Count <= ItemType.Drill.MaxCount() - 2);
+            Assert.True(player.GetSlot(0).Count <= ItemType.Drill.MaxCount() - 2);
             Assert.True(cube.OperationCount >= 5);
         }
 
@@ -106,28 +106,28 @@ namespace WeldeRia.Tests
         {
             Game game = Game.Start();
             CoopPlayer player = game.StartShift();
-            game.Run("hold W 1.2", "hold Mouse 0.45", "hold Mouse 0.45", "wait 1");
+            game.Run("hold W 1.2", "press Digit2", "hold Mouse 0.45", "hold Mouse 0.45", "wait 1");
             int pieces = ResourcePiece.All.Count;
             Assert.True(pieces >= 3);
-            player.TakeHeld(ItemType.Shovel, out _);
-            player.Give(Bucket(RockType.Earth, 18));
+            player.TakeHeld(ItemType.Pickaxe, out _);
+            player.Give(Bucket(RockType.Coal, 18));
             game.Run("look 0 -400", "wait 0.1");
             Assert.Contains("Собрать куски", game.Screen);
 
             // An empty bucket in the other hand gathers nothing while the pieces fly into the first.
-            game.Run("press Digit2");
-            player.TakeHeld(ItemType.Pickaxe, out _);
-            player.Give(Bucket(RockType.Earth, 0));
-            game.Run("press Digit1", "click", "press Digit2", "click", "wait 2", "press Digit1", "wait 0.1");
-            Assert.Equal((20, 0), (player.GetSlot(0).Count, player.GetSlot(1).Count));
+            game.Run("press Digit1");
+            player.TakeHeld(ItemType.Shovel, out _);
+            player.Give(Bucket(RockType.Coal, 0));
+            game.Run("press Digit2", "click", "press Digit1", "click", "wait 2", "press Digit2", "wait 0.1");
+            Assert.Equal((20, 0), (player.GetSlot(1).Count, player.GetSlot(0).Count));
             Assert.Equal(pieces - 2, ResourcePiece.All.Count);
             Assert.Contains("20 / 20", game.Screen);
             Assert.Contains("Ведро полное", game.Screen);
             game.Run("click", "wait 2");
             Assert.Equal(pieces - 2, ResourcePiece.All.Count);
-            // A bucket of coal takes no earth, and the hint does not offer it.
+            // A bucket of earth takes no coal, and the hint does not offer it.
             player.TakeHeld(ItemType.Bucket, out _);
-            player.Give(Bucket(RockType.Coal, 5));
+            player.Give(Bucket(RockType.Earth, 5));
             game.Run("wait 0.1");
             Assert.DoesNotContain("Собрать куски", game.Screen);
         }
@@ -243,17 +243,17 @@ namespace WeldeRia.Tests
             // Out of reach (7 m from the miner to the dig): nothing.
             player.transform.position = new Vector3(72f, 0f, 26f);
             game.Run("wait 0.1");
-            cube.RequestDig(hit, RockType.Earth, 0, false);
+            cube.RequestDig(hit, RockType.Coal, 0, false);
             Assert.Equal(0, cube.OperationCount);
 
             player.transform.position = new Vector3(66f, 0f, 26f);
             game.Run("wait 0.1");
-            cube.RequestDig(hit, RockType.Earth, 0, false);
+            cube.RequestDig(hit, RockType.Coal, 0, false);
             Assert.Equal(1, cube.OperationCount);
             Assert.True(cube.SolidSampleCount < solid);
-            Assert.Equal(RockType.Earth, cube.Ops[0].RockFilter);
+            Assert.Equal(RockType.Coal, cube.Ops[0].RockFilter);
             // The same dig again takes nothing more.
-            cube.RequestDig(hit, RockType.Earth, 0, false);
+            cube.RequestDig(hit, RockType.Coal, 0, false);
             Assert.Equal(1, cube.OperationCount);
             game.Run("wait 0.2");
             Assert.NotEmpty(ResourcePiece.All);

@@ -256,10 +256,10 @@ namespace WeldeRia.Tests
         {
             Game game = Game.Start();
             game.StartShift();
-            game.Run("hold W 0.8");
+            game.Run("press Digit2", "hold W 0.8");
             for (int shown = 1; shown <= 3; shown++)
             {
-                Assert.Equal("ЛКМ Копать: Земля", AimHint(game));
+                Assert.Equal("ЛКМ Копать: Уголь", AimHint(game));
                 game.Run("look 0 -500", "wait 0.2");
                 Assert.Equal("", AimHint(game));
                 game.Run("look 0 500", "wait 0.2");

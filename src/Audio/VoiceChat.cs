@@ -212,7 +212,14 @@ namespace WeldeRia.Audio
                     while (!join.IsCompleted && Time.unscaledTime < joinDeadline)
                         await Awaitable.NextFrameAsync();
 
-                    if (attempt != m_JoinAttempt) return;
+                    if (attempt != m_JoinAttempt)
+                    {
+                        // Left or moved on while the join ran: once it lands, a channel no longer
+                        // wanted is left again, so the player does not stay in it.
+                        await join;
+                        if (m_Channel != channel) await TryLeave(channel);
+                        return;
+                    }
                     // The join task is given up on here, not cancelled.
                     if (!join.IsCompleted) throw new TimeoutException(
                         $"канал не ответил за {joinTimeout:0} с");

@@ -692,10 +692,10 @@ namespace WeldeRia.Bots
             }
 
             // Pieces are chosen in this order: the rock already in the bucket; any valid rock for
-            // an empty bucket; then Earth.
+            // an empty bucket; then Earth, for an empty bucket too, as a bucket takes only its rock.
             if ((stack.Count > 0 && FindPieces(nav, piece => piece.Rock == stack.Rock))
                 || (stack.Count == 0 && FindPieces(nav, piece => RockTypeExtensions.IsValid((byte)piece.Rock)))
-                || FindPieces(nav, piece => piece.Rock == RockType.Earth))
+                || (stack.Count == 0 && FindPieces(nav, piece => piece.Rock == RockType.Earth)))
             {
                 return;
             }

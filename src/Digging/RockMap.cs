@@ -24,7 +24,7 @@ namespace WeldeRia.Digging
         private const int LowTwentiethThreshold = 72;
         private const int TwentiethThreshold = 177;
 
-        // Noise value at or below which a cell is earth, per band.
+        // Noise value at or above which a cell is earth, per band.
         private static readonly int[] k_VeinThreshold = { 150, 154, 162 };
 
         public static RockType At(int x, int y, int z)
@@ -37,7 +37,7 @@ namespace WeldeRia.Digging
             int band = Band(x, y, z);
             // Earth wins in every band. k_VeinThreshold is indexed by band, so it needs an entry
             // for each of 0, 1 and 2.
-            if (vein <= k_VeinThreshold[band]) return RockType.Earth;
+            if (vein >= k_VeinThreshold[band]) return RockType.Earth;
             if (band == 0)                   return RockType.Coal;
 
             // Within a mixed band a second noise field picks the rock.

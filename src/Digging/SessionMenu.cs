@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using WeldeRia.Audio;
 using WeldeRia.UI;
@@ -349,11 +350,14 @@ namespace WeldeRia.Digging
         /// </summary>
         static async Task LeaveStaleSessions()
         {
-            Task cleanup = LeaveStaleSessionsUnbounded();
-            // When the delay wins, cleanup keeps running in the background and its outcome is
-            // ignored.
+            CancellationTokenSource late = new CancellationTokenSource();
+            Task cleanup = LeaveStaleSessionsUnbounded(late.Token);
+            // When the delay wins, cleanup keeps running in the background, its outcome is
+            // ignored, and it removes no membership any more: the session entered next is listed
+            // too.
             if (await Task.WhenAny(cleanup, Task.Delay(StaleCleanupTimeoutMs)) != cleanup)
             {
+                late.Cancel();
                 Debug.LogWarning("[Session] Leaving stale sessions took over " + StaleCleanupTimeoutMs + " ms, going on without it.");
             }
         }
@@ -372,7 +376,7 @@ namespace WeldeRia.Digging
             return false;
         }
 
-        static async Task LeaveStaleSessionsUnbounded()
+        static async Task LeaveStaleSessionsUnbounded(CancellationToken late)
         {
             // Copied first, since leaving may change the live Sessions collection while it is
             // being enumerated.
@@ -404,6 +408,10 @@ namespace WeldeRia.Digging
             }
             foreach (string lobbyId in lobbyIds)
             {
+                if (late.IsCancellationRequested)
+                {
+                    return;
+                }
                 try
                 {
                     await LobbyService.Instance.RemovePlayerAsync(lobbyId, playerId);

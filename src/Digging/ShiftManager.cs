@@ -329,7 +329,8 @@ namespace WeldeRia.Digging
         {
             if (Instance == this) Instance = null;
 
-            m_Ready.Clear();
+            // The list is the server's to write.
+            if (IsServer) m_Ready.Clear();
 
             if (rumbleAudio != null) rumbleAudio.Stop();
         }

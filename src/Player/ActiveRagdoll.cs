@@ -510,9 +510,10 @@ namespace WeldeRia.Player
                 body.isKinematic = !simulated;
             }
 
-            // The pelvis may have moved while not simulated, so the next step must not read that
-            // as acceleration.
+            // The pelvis may have moved while not simulated, so the next steps must not read that
+            // or the velocities from before as acceleration.
             m_HasLastHips = false;
+            System.Array.Clear(m_FrameVelocityKnown, 0, BoneCount);
         }
 
         /// <summary>
