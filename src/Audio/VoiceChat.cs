@@ -125,15 +125,15 @@ namespace WeldeRia.Audio
             // nothing to unhook.
             if (!m_Subscribed) return;
 
-            var console = VivoxService.Instance;
-            console.ChannelJoined -= OnChannelJoined;
-            console.ChannelLeft -= OnChannelLeft;
-            console.ParticipantRemovedFromChannel -= OnParticipantRemoved;
-            console.AvailableInputDevicesChanged -= OnDevicesChanged;
-            console.LoggedOut -= OnLoggedOut;
-            console.ConnectionRecovering -= OnConnectionRecovering;
-            console.ConnectionRecovered -= OnConnectionRecovered;
-            console.ConnectionFailedToRecover -= OnConnectionFailedToRecover;
+            var vivox = VivoxService.Instance;
+            vivox.ChannelJoined -= OnChannelJoined;
+            vivox.ChannelLeft -= OnChannelLeft;
+            vivox.ParticipantRemovedFromChannel -= OnParticipantRemoved;
+            vivox.AvailableInputDevicesChanged -= OnDevicesChanged;
+            vivox.LoggedOut -= OnLoggedOut;
+            vivox.ConnectionRecovering -= OnConnectionRecovering;
+            vivox.ConnectionRecovered -= OnConnectionRecovered;
+            vivox.ConnectionFailedToRecover -= OnConnectionFailedToRecover;
         }
 
         void OnApplicationFocus(bool focused)
@@ -182,15 +182,15 @@ namespace WeldeRia.Audio
                 await EnsureLoggedIn();
                 if (attempt != m_JoinAttempt) return;
 
-                var console = VivoxService.Instance;
+                var vivox = VivoxService.Instance;
 
                 // A listed channel that is not marked dead is kept as is; a missing or dead one is
                 // left and joined afresh.
-                if (m_ChannelDead || !console.ActiveChannels.ContainsKey(channel))
+                if (m_ChannelDead || !vivox.ActiveChannels.ContainsKey(channel))
                 {
                     // Read before the leave, because a successful leave takes the channel out of
                     // ActiveChannels.
-                    bool stuck = console.ActiveChannels.ContainsKey(channel);
+                    bool stuck = vivox.ActiveChannels.ContainsKey(channel);
 
                     // A dead channel is left first; when a channel that is
                     // still listed cannot be left, Vivox is restarted.
@@ -206,7 +206,7 @@ namespace WeldeRia.Audio
 
                     m_ChannelDead = false;
 
-                    Task join = console.JoinGroupChannelAsync(channel, ChatCapability.AudioOnly);
+                    Task join = vivox.JoinGroupChannelAsync(channel, ChatCapability.AudioOnly);
                     // Unscaled time keeps the timeout running while the game's time scale is zero.
                     float joinDeadline = Time.unscaledTime + joinTimeout;
                     while (!join.IsCompleted && Time.unscaledTime < joinDeadline)
@@ -231,7 +231,7 @@ namespace WeldeRia.Audio
 
                 // Also covers the path that skipped the join, where the channel may have closed
                 // during login.
-                if (!console.ActiveChannels.ContainsKey(channel))
+                if (!vivox.ActiveChannels.ContainsKey(channel))
                     throw new InvalidOperationException("канал закрылся сразу после входа");
 
                 m_Connecting = false;
