@@ -206,14 +206,14 @@ namespace WeldeRia.Bots
 
                     var next = Index(nx, found, nz);
                     if (m_Mark[next] == closeMark) continue;
-                    var drop = found - iy;
+                    var rise = found - iy;
                     // A flat step costs 1 and a diagonal costs 1.4142, plus 0.5 per level changed
                     // and 0.5 more for climbing. Climbing one level costs 2; dropping three costs
                     // 2.5.
                     var cost = m_Cost[node]
                                + (diagonal ? 1.4142f : 1f)
-                               + Mathf.Abs(drop) * 0.5f
-                               + (drop > 0 ? 0.5f : 0f);
+                               + Mathf.Abs(rise) * 0.5f
+                               + (rise > 0 ? 0.5f : 0f);
                     if (m_Mark[next] == openMark && cost >= m_Cost[next]) continue;
                     m_Cost[next] = cost;
                     m_Parent[next] = node;
