@@ -302,14 +302,14 @@ namespace WeldeRia.Bots
             Vector3 fromFeet = ray.origin - feet;
             float lineDotDirection = Vector3.Dot(direction, line);
             float lineDotLine = Vector3.Dot(line, line);
-            float lineDotFrom = Vector3.Dot(direction, fromFeet);
+            float directionDotFromFeet = Vector3.Dot(direction, fromFeet);
             float lineDotFromFeet = Vector3.Dot(line, fromFeet);
 
             float denominator = lineDotLine - lineDotDirection * lineDotDirection;
             // This finds the closest points between the ray and the middle line segment. The
             // amount is clamped so the point stays between feet and top. For a ray parallel to the
             // line, such as a vertical one, the denominator is near zero and the feet are used.
-            float amount = denominator > 1e-5f ? Mathf.Clamp01((lineDotFromFeet - lineDotDirection * lineDotFrom) / denominator) : 0f;
+            float amount = denominator > 1e-5f ? Mathf.Clamp01((lineDotFromFeet - lineDotDirection * directionDotFromFeet) / denominator) : 0f;
 
             Vector3 middlePoint = feet + line * amount;
             float along = Vector3.Dot(middlePoint - ray.origin, direction);
