@@ -283,8 +283,8 @@ namespace WeldeRia.Bots
             }
 
             // When every tag is taken, any tag is picked, so two bots may share one.
-            var taken = free.Count > 0 ? free : new List<string>(s_Nicknames);
-            return taken[Random.Range(0, taken.Count)];
+            var choices = free.Count > 0 ? free : new List<string>(s_Nicknames);
+            return choices[Random.Range(0, choices.Count)];
         }
 
         /// <summary>True when the ray goes into the bot: the closest point of the ray to the bot's middle line is within
