@@ -440,19 +440,19 @@ namespace WeldeRia.Bots
             // How hard the bot runs relative to its top speed: the hum and the rattle ride on it. Smoothed, so a step
             // of the run does not make them jump.
             float rate = 1f - Mathf.Exp(-10f * delta);
-            float straight = Mathf.Max(0.1f, moveSpeed);
-            m_Speed = Mathf.Lerp(m_Speed, Mathf.Min(driven.magnitude / delta, straight), rate);
+            float topSpeed = Mathf.Max(0.1f, moveSpeed);
+            m_Speed = Mathf.Lerp(m_Speed, Mathf.Min(driven.magnitude / delta, topSpeed), rate);
 
             // The load is taken from the faster track, so a bot turning on the spot still hums and
             // rattles.
             float moving = Mathf.Max(Mathf.Abs(left), Mathf.Abs(right)) / delta;
-            m_TrackLoad = Mathf.Lerp(m_TrackLoad, Mathf.Clamp01(moving / straight), rate);
+            m_TrackLoad = Mathf.Lerp(m_TrackLoad, Mathf.Clamp01(moving / topSpeed), rate);
 
             if (visual != null)
             {
                 // Tracks on an uneven floor: a vertical wobble, stronger the faster the bot runs.
                 visual.localPosition = m_VisualRest + Vector3.up
-                    * (Mathf.Sin(Time.time * 47f) * shiver * Mathf.Clamp01(m_Speed / straight));
+                    * (Mathf.Sin(Time.time * 47f) * shiver * Mathf.Clamp01(m_Speed / topSpeed));
             }
 
             if (driveAudio == null) return;
