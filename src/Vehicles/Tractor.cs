@@ -451,7 +451,7 @@ namespace WeldeRia.Vehicles
             }
 
             float speed = Mathf.Abs(m_Speed);
-            bool grounded = IsOwner;
+            bool checkGround = IsOwner;
             for (int i = 0; wheelDust != null && i < wheelDust.Length; i++)
             {
                 ParticleSystem dust = wheelDust[i];
@@ -463,7 +463,7 @@ namespace WeldeRia.Vehicles
                 int wheel = wheels.Length - wheelDust.Length + i;
                 // Only the owner's wheel colliders are stepped with forces here, so isGrounded is
                 // consulted only there. Other machines go by speed alone.
-                bool roll = !grounded || wheel < 0 || wheel >= wheels.Length || wheels[wheel].isGrounded;
+                bool roll = !checkGround || wheel < 0 || wheel >= wheels.Length || wheels[wheel].isGrounded;
                 var emission = dust.emission;
                 emission.rateOverTime = roll && speed > dustMinSpeed
                     ? speed * dustPerSpeed : 0f;
