@@ -95,7 +95,7 @@ namespace WeldeRia.Digging
         private readonly List<int> m_Indices = new List<int>();
         private readonly Dictionary<int, int> m_EdgeCache = new Dictionary<int, int>();
         private readonly HashSet<int> m_DirtyChunks = new HashSet<int>();
-        private readonly int[] m_MachineRocks = new int[4];
+        private readonly int[] m_MachineRocks = new int[RockTypeExtensions.Count];
         private readonly Queue<ResourcePiece> m_Pieces = new Queue<ResourcePiece>();
         private readonly List<(Vector3 point, float time)> m_Predicted = new List<(Vector3, float)>();
 
@@ -104,7 +104,7 @@ namespace WeldeRia.Digging
         private int m_ChunksPerAxis;
         private int m_ChunksPerAxisY;
         private bool m_FieldPristine;
-        private readonly int[] m_OwedSamples = new int[4];
+        private readonly int[] m_OwedSamples = new int[RockTypeExtensions.Count];
 
         public int SolidSampleCount => m_Field.SolidSampleCount();
         public int OperationCount => m_Ops.Count;
