@@ -297,15 +297,15 @@ namespace WeldeRia.Digging
             // The center sits inside the rock along the surface normal. With radius 1.1 and depth
             // 0.3, it lies 0.33 m below the hit.
             Vector3 center = hit.point - hit.normal * (radius * digDepth);
-            DigOp shown = DigOp.Create(transform.InverseTransformPoint(center), radius, rock);
+            DigOp op = DigOp.Create(transform.InverseTransformPoint(center), radius, rock);
             if (showNow)
             {
-                PlayDigEffect(shown);
+                PlayDigEffect(op);
                 // Stored in world space, so it can be compared against the server's op in
                 // ConsumePrediction.
-                m_Predicted.Add((transform.TransformPoint(shown.Center), Time.time));
+                m_Predicted.Add((transform.TransformPoint(op.Center), Time.time));
             }
-            DigRpc(shown, default);
+            DigRpc(op, default);
         }
 
         private bool ConsumePrediction(Vector3 point)
