@@ -628,11 +628,11 @@ namespace WeldeRia.Digging
             // Pieces already gone leave the queue first, then the oldest are despawned.
             if (m_Pieces.Count > maxAlivePieces)
             {
-                int asked = m_Pieces.Count;
+                int queued = m_Pieces.Count;
                 // One full turn of the queue drops destroyed or despawned pieces and keeps the
                 // rest in age order. Only then are the oldest live ones despawned, so dead entries
                 // are never counted against the limit.
-                for (int i = 0; i < asked; i++)
+                for (int i = 0; i < queued; i++)
                 {
                     ResourcePiece next = m_Pieces.Dequeue();
                     if (next != null && next.IsSpawned)
