@@ -37,19 +37,19 @@ namespace WeldeRia.Digging
             vertices.Clear(); normals.Clear(); colors.Clear(); indices.Clear();
             edgeVertexCache.Clear();
 
-            int grid = field.GridSize, y_grid = field.GridSizeY;
+            int grid = field.GridSize, gridY = field.GridSizeY;
             var data = field.Data;
             Vector3Int[] corners = MarchingCubesTables.Corners;
             for (int corner = 0; corner < 8; corner++)
                 s_CornerOffset[corner] =
-                    (corners[corner].z * y_grid + corners[corner].y) * grid + corners[corner].x;
+                    (corners[corner].z * gridY + corners[corner].y) * grid + corners[corner].x;
 
             // The end bound is exclusive and each cell reads corners one step further on, so end
             // must stay at most GridSize - 1 (GridSizeY - 1 in y).
             for (int z = start.z; z < end.z; z++)
                 for (int y = start.y; y < end.y; y++)
                 {
-                    int row = (z * y_grid + y) * grid;
+                    int row = (z * gridY + y) * grid;
                     for (int x = start.x; x < end.x; x++)
                     {
                         int cell = row + x, mask = 0;
@@ -72,7 +72,7 @@ namespace WeldeRia.Digging
                             int ex = x + delta.x, ey = y + delta.y, ez = z + delta.z;
                             // Pack the edge's start point and axis into a single
                             // int key so lookups don't allocate.
-                            int key = ((ez * y_grid + ey) * grid
+                            int key = ((ez * gridY + ey) * grid
                                 + ex) * 3 + MarchingCubesTables.EdgeAxis[edgeTriangle];
 
                             if (!edgeVertexCache.TryGetValue(key, out int vertex))
@@ -87,8 +87,8 @@ namespace WeldeRia.Digging
                                 vertices.Add(Vector3.Lerp(field.PointPosition(ex, ey, ez),
                                     field.PointPosition(ox, oy, oz), t));
 
-                                Vector3 normal = Vector3.Lerp(Gradient(data, grid, y_grid, ex, ey, ez),
-                                    Gradient(data, grid, y_grid, ox, oy, oz), t);
+                                Vector3 normal = Vector3.Lerp(Gradient(data, grid, gridY, ex, ey, ez),
+                                    Gradient(data, grid, gridY, ox, oy, oz), t);
                                 // The gradient points into the rock, hence the negation. A flat
                                 // gradient falls back to up.
                                 normal = normal.sqrMagnitude > 1e-6f ? -normal.normalized : Vector3.up;
@@ -103,7 +103,7 @@ namespace WeldeRia.Digging
                                 Vector3 position = Vector3.Lerp(
                                     new Vector3(ex, ey, ez),
                                     new Vector3(ox, oy, oz), t);
-                                float openness = Openness(data, grid, y_grid, position, normal);
+                                float openness = Openness(data, grid, gridY, position, normal);
                                 colors.Add(new Color32(rock == RockType.Coal ? (byte)255 : (byte)0,
                                     (byte)Mathf.RoundToInt(openness * 255f),
                                     rock == RockType.Peat ? (byte)255 : (byte)0,
