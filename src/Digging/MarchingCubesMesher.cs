@@ -63,26 +63,26 @@ namespace WeldeRia.Digging
 
                         // Each entry is an edge index, and every three consecutive entries form
                         // one triangle.
-                        foreach (int edgeTriangle in MarchingCubesTables.Triangles[mask])
+                        foreach (int edge in MarchingCubesTables.Triangles[mask])
                         {
-                            int edge = MarchingCubesTables.EdgeA[edgeTriangle];
+                            int corner = MarchingCubesTables.EdgeA[edge];
                             // The key is taken from the edge's lower corner, so neighbouring cells
                             // that share an edge get the same key and reuse one vertex.
-                            Vector3Int delta = corners[edge];
+                            Vector3Int delta = corners[corner];
                             int ex = x + delta.x, ey = y + delta.y, ez = z + delta.z;
                             // Pack the edge's start point and axis into a single
                             // int key so lookups don't allocate.
                             int key = ((ez * gridY + ey) * grid
-                                + ex) * 3 + MarchingCubesTables.EdgeAxis[edgeTriangle];
+                                + ex) * 3 + MarchingCubesTables.EdgeAxis[edge];
 
                             if (!edgeVertexCache.TryGetValue(key, out int vertex))
                             {
-                                int otherEdge = MarchingCubesTables.EdgeB[edgeTriangle];
-                                Vector3Int endCorner = corners[otherEdge];
+                                int otherCorner = MarchingCubesTables.EdgeB[edge];
+                                Vector3Int endCorner = corners[otherCorner];
                                 int ox = x + endCorner.x, oy = y + endCorner.y, oz = z + endCorner.z;
 
                                 // Linear interpolation to the iso crossing along the edge.
-                                float t = (k_Iso - s_Density[edge]) / (s_Density[otherEdge] - s_Density[edge]);
+                                float t = (k_Iso - s_Density[corner]) / (s_Density[otherCorner] - s_Density[corner]);
                                 vertex = vertices.Count;
                                 vertices.Add(Vector3.Lerp(field.PointPosition(ex, ey, ez),
                                     field.PointPosition(ox, oy, oz), t));
@@ -95,7 +95,7 @@ namespace WeldeRia.Digging
                                 normals.Add(normal);
 
                                 // The colour takes the rock type of the edge's solid end.
-                                var rock = s_Density[edge] >= 128
+                                var rock = s_Density[corner] >= 128
                                     ? DensityField.RockAt(ex, ey, ez)
                                     : DensityField.RockAt(ox, oy, oz);
 
