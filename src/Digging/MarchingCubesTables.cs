@@ -154,7 +154,7 @@ namespace WeldeRia.Digging
                 } while (e != start);
 
                 // Wind the loop so its normal points away from the solid corners.
-                Vector3 normal = Vector3.zero, interior = Vector3.zero;
+                Vector3 normal = Vector3.zero, outward = Vector3.zero;
                 for (int i = 0; i < loop.Count; i++)
                     normal += Vector3.Cross(Mid(loop[i]), Mid(loop[(i + 1) % loop.Count]));
                 for (int i = 0; i < loop.Count; i++)
@@ -163,9 +163,9 @@ namespace WeldeRia.Digging
                     Vector3 step = Corners[b] - Corners[a];
                     // Each cut edge adds the direction from its solid corner to its empty one, so
                     // the sum points out of the rock.
-                    interior += (mask >> a & 1) != 0 ? step : -step;
+                    outward += (mask >> a & 1) != 0 ? step : -step;
                 }
-                if (Vector3.Dot(normal, interior) < 0)
+                if (Vector3.Dot(normal, outward) < 0)
                     loop.Reverse();
 
                 // Fan from the first vertex whose fan has no triangle lying
