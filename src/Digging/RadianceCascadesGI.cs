@@ -432,13 +432,13 @@ namespace WeldeRia.Digging
                 Mathf.Round(origin.y / cell) * cell,
                 Mathf.Round(origin.z / cell) * cell);
 
-            // Here n is the voxel edge in world units, not a count.
-            float n = m_Field.Spacing;
+            // The voxel edge in world units.
+            float voxel = m_Field.Spacing;
             m_Material.SetTexture(k_Volume, m_Volume);
             // The voxel size rides in w.
             m_Material.SetVector(k_VolumeOrigin,
                 new Vector4(m_VolumeOrigin.x, m_VolumeOrigin.y,
-                    m_VolumeOrigin.z, n));
+                    m_VolumeOrigin.z, voxel));
             m_Material.SetVector(k_VolumeSize,
                 new Vector4(m_MipSize[0].x, m_MipSize[0].y, m_MipSize[0].z, 0));
             m_Material.SetVector(k_TraceOrigin, origin);
@@ -472,11 +472,11 @@ namespace WeldeRia.Digging
                 // 0.9 of a step above it.
                 int level = Mathf.Clamp(cascade - 1, 0, MipCount - 1);
                 // Each cascade marches a coarser mip of the volume.
-                float step = n * (1 << level);
+                float step = voxel * (1 << level);
                 float termMax = step * (cascade == 0 ? 0.5f : 0.9f);
                 int mip = level;
                 m_Material.SetVector(k_Trace,
-                    new Vector4(level, step, mip, n * (1 << mip)));
+                    new Vector4(level, step, mip, voxel * (1 << mip)));
                 // This local hides the probes field and holds this cascade's own counts. After the
                 // loop, probes again means the cascade 0 grid.
                 var probes = CascadeProbes(cascade);
