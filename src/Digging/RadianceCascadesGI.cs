@@ -462,9 +462,9 @@ namespace WeldeRia.Digging
             // finished first.
             for (int cascade = CascadeCount - 1; cascade >= 0; --cascade)
             {
-                // Each cascade covers the interval from..first. With range 2, cascade 0 covers 0–2
+                // Each cascade covers the interval from..to. With range 2, cascade 0 covers 0–2
                 // m, 1 covers 2–8, 2 covers 8–32 and 3 covers 32–128.
-                float first = range * Mathf.Pow(4f, cascade);
+                float to = range * Mathf.Pow(4f, cascade);
                 float from = cascade == 0 ? 0f
                     : range * Mathf.Pow(4f, cascade - 1);
                 // Cascades 0 and 1 march mip 0, cascade 2 marches mip 1 and cascade 3 marches mip
@@ -487,7 +487,7 @@ namespace WeldeRia.Digging
                 // x is the directions per side, y and z are the start and end of the interval, and
                 // w is termMax.
                 m_Material.SetVector(k_Rays,
-                    new Vector4(directionsPerSide << cascade, from, first, termMax));
+                    new Vector4(directionsPerSide << cascade, from, to, termMax));
 
                 // The top cascade has nothing above it to merge. The y of _UpperRays is 0 for it
                 // and 1 for every cascade below.
