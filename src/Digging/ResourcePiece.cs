@@ -118,8 +118,8 @@ namespace WeldeRia.Digging
             // The furnace soaks up loose rock. Done after the kill floor: a
             // piece the floor has taken counts as lost. Before the collector
             // check, which returns early.
-            var oven = MegaFurnace.Instance;
-            if (oven != null && oven.PullDebris(m_Body))
+            var furnace = MegaFurnace.Instance;
+            if (furnace != null && furnace.PullDebris(m_Body))
             {
                 Release(false);
                 NetworkObject.Despawn(true);
