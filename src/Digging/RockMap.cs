@@ -83,7 +83,7 @@ namespace WeldeRia.Digging
             int edge = (wall - (end - BlendHalf)) * 255 / BlendCell;
             // The noise is stretched threefold around 128 and clamped, which makes the boundary
             // between bands sharper.
-            int mix  = System.Math.Clamp((Noise(x, y, z, BlendCell, 15767) - BaseWallX) * 3 + BaseWallX, 0, 255);
+            int mix  = System.Math.Clamp((Noise(x, y, z, BlendCell, 15767) - 128) * 3 + 128, 0, 255);
 
             return mix >= edge ? band : band + 1;
         }
