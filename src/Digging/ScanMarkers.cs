@@ -90,7 +90,7 @@ namespace WeldeRia.Digging
             if (cube != null)
             {
                 float half = width * 0.5f;
-                int marks = 0;
+                int probes = 0;
                 // Probes sit at the centres of step-sized cells. The defaults give 16 along by 4 ×
                 // 4 across, 256 probes per scan.
                 for (float along = step * 0.5f; along < length; along += step)
@@ -99,12 +99,12 @@ namespace WeldeRia.Digging
                 {
                     // Counted for every probe, hit or miss, so a probe's nudge depends only on its
                     // place in the grid.
-                    marks++;
+                    probes++;
                     // A little of each axis, reproducibly, so the marks are not
                     // seen through a perfect lattice.
-                    var p = origin + forward * (along + Nudge(marks, 1) * step)
-                                 + right * (up + Nudge(marks, 2) * step)
-                                 + down * (across + Nudge(marks, 3) * step);
+                    var p = origin + forward * (along + Nudge(probes, 1) * step)
+                                 + right * (up + Nudge(probes, 2) * step)
+                                 + down * (across + Nudge(probes, 3) * step);
 
                     // Misses are skipped. The mark goes at the position FuelAt returns, not at the
                     // probe.
