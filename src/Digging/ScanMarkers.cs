@@ -72,7 +72,7 @@ namespace WeldeRia.Digging
         /// </summary>
         public float Scan(Vector3 origin, Vector3 forward)
         {
-            // Normalized so that along, up and across measure metres.
+            // Normalized so that along, side and across measure metres.
             forward.Normalize();
 
             // Two axes across the scan direction, for the sweep's grid.
@@ -80,7 +80,7 @@ namespace WeldeRia.Digging
             // Scanning straight up or down makes the cross product vanish; world right is used
             // instead.
             right = right.sqrMagnitude > 1e-3f ? right.normalized : Vector3.right;
-            Vector3 down = Vector3.Cross(forward, right);
+            Vector3 upward = Vector3.Cross(forward, right);
 
             if (scanAudio != null) scanAudio.transform.position = origin;
             scanSound.Play(scanAudio);
@@ -94,7 +94,7 @@ namespace WeldeRia.Digging
                 // Probes sit at the centres of step-sized cells. The defaults give 16 along by 4 ×
                 // 4 across, 256 probes per scan.
                 for (float along = step * 0.5f; along < length; along += step)
-                for (float up = -half + step * 0.5f; up < half; up += step)
+                for (float side = -half + step * 0.5f; side < half; side += step)
                 for (float across = -half + step * 0.5f; across < half; across += step)
                 {
                     // Counted for every probe, hit or miss, so a probe's nudge depends only on its
@@ -103,8 +103,8 @@ namespace WeldeRia.Digging
                     // A little of each axis, reproducibly, so the marks are not
                     // seen through a perfect lattice.
                     var p = origin + forward * (along + Nudge(probes, 1) * step)
-                                 + right * (up + Nudge(probes, 2) * step)
-                                 + down * (across + Nudge(probes, 3) * step);
+                                 + right * (side + Nudge(probes, 2) * step)
+                                 + upward * (across + Nudge(probes, 3) * step);
 
                     // Misses are skipped. The mark goes at the position FuelAt returns, not at the
                     // probe.
