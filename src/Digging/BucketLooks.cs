@@ -3,7 +3,7 @@ using UnityEngine;
 namespace WeldeRia.Digging
 {
     /// <summary>What each bucket looks like, per tier, and how much rock piles up in it.</summary>
-    [CreateAssetMenuAttribute(menuName = "WeldeRia/Bucket Looks", fileName = "BucketLooks")]
+    [CreateAssetMenu(menuName = "WeldeRia/Bucket Looks", fileName = "BucketLooks")]
     public class BucketLooks : ScriptableObject
     {
         [Tooltip("One per tier, from the first; a tier past the end looks like the last.")]
