@@ -210,7 +210,7 @@ namespace WeldeRia.Digging
                     // The saved point for a miner is its Home; the object is placed 0.05 above it.
                     Vector3 at = machine.position + Vector3.up * 0.05f;
                     // Kinds other than 0 and 1 are skipped.
-                    if (machine.kind == 0)
+                    if (machine.kind == SavedMachine.Bot)
                     {
                         MinerBot prefab = FindPrefab<MinerBot>(c => true);
                         if (prefab == null) continue;
@@ -220,7 +220,7 @@ namespace WeldeRia.Digging
                         if (contents.Length > 0) miner.RestoreBucket(contents[0].ToStack());
                         miner.RestoreNickname(machine.name);
                     }
-                    else if (machine.kind == 1)
+                    else if (machine.kind == SavedMachine.Tractor)
                     {
                         Tractor prefab = FindPrefab<Tractor>(c => true);
                         if (prefab == null) continue;
@@ -389,7 +389,7 @@ namespace WeldeRia.Digging
             List<SavedMachine> machines = new List<SavedMachine>();
             foreach (MinerBot miner in UnityEngine.Object.FindObjectsByType<MinerBot>())
                 if (miner.IsSpawned)
-                    machines.Add(new SavedMachine { kind = 0, position = miner.Home,
+                    machines.Add(new SavedMachine { kind = SavedMachine.Bot, position = miner.Home,
                         rotation = miner.transform.rotation,
                         contents = new[] { SavedStack.From(miner.Bucket) }, name = miner.Nickname });
             foreach (Tractor tractor in UnityEngine.Object.FindObjectsByType<Tractor>())
@@ -399,7 +399,7 @@ namespace WeldeRia.Digging
                     SavedStack[] bed = new SavedStack[6];
                     for (int slot = 0; slot < bed.Length; slot++)
                         bed[slot] = SavedStack.From(tractor.GetBedSlot(slot));
-                    machines.Add(new SavedMachine { kind = 1, position = tractor.transform.position,
+                    machines.Add(new SavedMachine { kind = SavedMachine.Tractor, position = tractor.transform.position,
                         rotation = tractor.transform.rotation, contents = bed });
                 }
             save.machines = machines.ToArray();
