@@ -396,7 +396,7 @@ namespace WeldeRia.Digging
                 if (tractor.IsSpawned)
                 {
                     // The bed is always six slots; a tractor's name is not saved.
-                    SavedStack[] bed = new SavedStack[6];
+                    SavedStack[] bed = new SavedStack[Tractor.BedSlots];
                     for (int slot = 0; slot < bed.Length; slot++)
                         bed[slot] = SavedStack.From(tractor.GetBedSlot(slot));
                     machines.Add(new SavedMachine { kind = SavedMachine.Tractor, position = tractor.transform.position,
