@@ -24,7 +24,7 @@ namespace WeldeRia.Digging
         /// Slots are numbered 1..SaveSlotCount in element names and SaveSlots calls. The arrays
         /// below are indexed by slot - 1.
         /// </summary>
-        const int SaveSlotCount = 2;
+        const int SaveSlotCount = SaveSlots.Count;
 
         [Tooltip("Main menu document (Assets/UI/MainMenu/MainMenu.uxml). It stays enabled; the menu is hidden by style.")]
         [SerializeField] UIDocument menuDocument;
