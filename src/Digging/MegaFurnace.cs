@@ -538,7 +538,7 @@ namespace WeldeRia.Digging
             // Payment scales with pieces over 20. For example, 10 coal pays 17.5 * 0.5 = 8.75,
             // which floors to 8. A bucket holding more than 20 pieces pays more than the
             // full-bucket price.
-            float fraction = content.Count / 20f;
+            float fraction = content.Count / (float)ItemTypeExtensions.BucketCapacity;
             float money;
             bool fuel;
             switch (content.Rock)
@@ -551,7 +551,7 @@ namespace WeldeRia.Digging
             // Floored to whole money. One piece of earth is 5 * 0.05 = 0.25, which pays 0, but the
             // bucket is still emptied.
             // Divided last, so a whole sum such as 21 shale (2100 / 20) stays whole.
-            int earned = Mathf.FloorToInt(money * content.Count / 20f);
+            int earned = Mathf.FloorToInt(money * content.Count / ItemTypeExtensions.BucketCapacity);
             // The bucket is emptied before anything else happens. If it touches the trigger again,
             // it now has Count 0 and returns above, so it is never paid twice.
             worldItem.SetContent(ItemStack.Of(ItemType.Bucket, content.Tier));
