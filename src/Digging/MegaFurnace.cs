@@ -317,7 +317,7 @@ namespace WeldeRia.Digging
                     suctionDust.Stop(true);
             }
             // One number for everything that follows: how hard it pulls on top of its steady breath.
-            float fume = Pull;
+            float pull = Pull;
             float gust = Gust;
             // Fires on the frame the gust crosses 0.6 upwards. m_LastGust is updated every frame,
             // so only one kick lands per breath.
@@ -325,11 +325,11 @@ namespace WeldeRia.Digging
             m_LastGust = gust;
             if (suctionDust != null && sucking)
             {
-                float growth = 1 + (suctionDustGrowth - 1) * fume + gust;
+                float growth = 1 + (suctionDustGrowth - 1) * pull + gust;
                 var emission = suctionDust.emission;
                 emission.rateOverTimeMultiplier = m_DustRate * growth;
                 var main = suctionDust.main;
-                main.simulationSpeed = 1 + 0.5f * (suctionDustGrowth - 1) * fume + 0.5f * gust;
+                main.simulationSpeed = 1 + 0.5f * (suctionDustGrowth - 1) * pull + 0.5f * gust;
             }
             if (suctionVolume != null)
                 suctionVolume.weight = sucking ? Mathf.Clamp01(SuctionTime / Mathf.Max(0.1f, suctionVolumeRise)) : 0;
@@ -341,12 +341,12 @@ namespace WeldeRia.Digging
             var me = CoopPlayer.Local;
             if (sucking && me != null && !me.IsSwallowed)
             {
-                juice.Sustain(Mathf.Lerp(suctionShake.x, suctionShake.y, fume) + gustShake * gust);
-                juice.WidenFov(suctionFov * fume + gustFov * gust);
+                juice.Sustain(Mathf.Lerp(suctionShake.x, suctionShake.y, pull) + gustShake * gust);
+                juice.WidenFov(suctionFov * pull + gustFov * gust);
                 Vector3 toward = (mouth.position - juice.transform.position).normalized;
                 // The sign tips the head towards whichever side the mouth is on. Even at the
                 // start, 30% of the lean applies.
-                juice.Lean(-Vector3.Dot(juice.transform.right, toward) * suctionLean * (0.3f + 0.7f * fume));
+                juice.Lean(-Vector3.Dot(juice.transform.right, toward) * suctionLean * (0.3f + 0.7f * pull));
                 if (gaspAtClient)
                     juice.Kick(new Vector3(-gustKick, UnityEngine.Random.Range(-0.5f, 0.5f) * gustKick, UnityEngine.Random.Range(-1f, 1f) * gustKick));
             }
