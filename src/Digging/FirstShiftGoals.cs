@@ -191,16 +191,16 @@ namespace WeldeRia.Digging
                         ? "Чтобы взять ведро, освободите руку [G]"
                         : "Чтобы взять ведро, выбросьте лопату: [" + (shovel + 1) + "], затем [G]";
                 case Step.BreakCoal:
-                    var picked = player.SlotOf(ItemType.Pickaxe);
-                    if (picked < 0)
+                    var pickaxe = player.SlotOf(ItemType.Pickaxe);
+                    if (pickaxe < 0)
                         return "Отбейте кусок угля";
-                    return player.SelectedSlot != picked
-                        ? "Возьмите кирку [" + (picked + 1) + "] и отбейте кусок угля"
+                    return player.SelectedSlot != pickaxe
+                        ? "Возьмите кирку [" + (pickaxe + 1) + "] и отбейте кусок угля"
                         : "Отбейте киркой кусок угля [ЛКМ]";
                 case Step.Collect:
-                    var ladle = player.SlotOf(ItemType.Bucket);
-                    return ladle >= 0 && player.SelectedSlot != ladle
-                        ? "Возьмите ведро [" + (ladle + 1) + "] и соберите куски [ЛКМ]"
+                    var bucket = player.SlotOf(ItemType.Bucket);
+                    return bucket >= 0 && player.SelectedSlot != bucket
+                        ? "Возьмите ведро [" + (bucket + 1) + "] и соберите куски [ЛКМ]"
                         : "Соберите куски угля ведром [ЛКМ]";
                 case Step.PutOnBelt:
                     return "Отнесите ведро к Мегапечи и поставьте на ленту [G]";
