@@ -551,7 +551,7 @@ namespace WeldeRia.Digging
 
             var inside = 0;
             var active = 0;
-            var idle = 0;
+            var escaped = 0;
             foreach (var player in CoopPlayer.All)
             {
                 if (!player.IsSpawned) continue;
@@ -563,11 +563,11 @@ namespace WeldeRia.Digging
                 }
                 else if (player.IsEscaped)
                 {
-                    idle++;
+                    escaped++;
                 }
             }
 
-            if (inside == 0 || idle == inside) return;
+            if (inside == 0 || escaped == inside) return;
 
             // Someone is still about inside: don't let that hold the game back forever.
             if (active > 0 && PhaseTime < endingTimeout) return;
