@@ -45,7 +45,7 @@ namespace WeldeRia.UI
             + "before it is given up.")]
         private float giveUpAfter = 3f;
 
-        private VisualElement m_Root;
+        private VisualElement m_Panel;
         private float m_Started;
         private float m_FadeStarted = -1f;
         private bool m_Over;
@@ -58,7 +58,7 @@ namespace WeldeRia.UI
             // The root never catches the pointer; only the intro panel does, until Finish turns
             // that off too.
             root.pickingMode = PickingMode.Ignore;
-            m_Root = root.Q(PanelName);
+            m_Panel = root.Q(PanelName);
 
             root.Q(ScreenName).style.backgroundImage =
                 Background.FromRenderTexture(screen);
@@ -115,7 +115,7 @@ namespace WeldeRia.UI
                 }
 
                 video.Stop();
-                m_Root.AddToClassList(HiddenClass);
+                m_Panel.AddToClassList(HiddenClass);
                 // Disabling stops Update once the intro is gone.
                 enabled = false;
                 return;
@@ -162,8 +162,8 @@ namespace WeldeRia.UI
             m_Over = true;
             m_FadeStarted = Time.unscaledTime;
             // The fading overlay lets the pointer through to the menu beneath it.
-            m_Root.pickingMode = PickingMode.Ignore;
-            m_Root.AddToClassList(FadingClass);
+            m_Panel.pickingMode = PickingMode.Ignore;
+            m_Panel.AddToClassList(FadingClass);
         }
     }
 }

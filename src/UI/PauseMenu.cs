@@ -28,7 +28,7 @@ namespace WeldeRia.UI
 
         [SerializeField] SessionMenu sessionMenu;
 
-        VisualElement m_Root, m_MenuWindow, m_SettingsWindow;
+        VisualElement m_Panel, m_MenuWindow, m_SettingsWindow;
         Slider m_Master, m_Sfx, m_Voice, m_CameraShake;
         Label m_MasterValue, m_SfxValue, m_VoiceValue, m_CameraShakeValue;
         Label m_DeviceName, m_VoiceMode, m_VoiceStatus;
@@ -57,7 +57,7 @@ namespace WeldeRia.UI
             var root = GetComponent<UIDocument>().rootVisualElement;
             root.StretchToParentSize();
             root.pickingMode = PickingMode.Ignore;
-            m_Root = root.Q("pause");
+            m_Panel = root.Q("pause");
             m_MenuWindow = root.Q("menuWindow");
             m_SettingsWindow = root.Q("settingsWindow");
             m_Master = root.Q<Slider>("master");
@@ -278,7 +278,7 @@ namespace WeldeRia.UI
         {
             IsOpen = open;
             m_FromMenu = false;
-            m_Root.EnableInClassList(HiddenClass, !open);
+            m_Panel.EnableInClassList(HiddenClass, !open);
             m_RenamedBot = null;
             m_RenameWindow.EnableInClassList(WindowHiddenClass, true);
             m_BotName.Blur();

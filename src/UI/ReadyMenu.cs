@@ -22,7 +22,7 @@ namespace WeldeRia.UI
         private const string ReadyText = "Готов (Enter)";
         private const string NotReadyText = "Не готов (Enter)";
 
-        private VisualElement m_Root;
+        private VisualElement m_Panel;
         private Label m_Title;
         private Label m_Quota;
         private Label m_Length;
@@ -43,7 +43,7 @@ namespace WeldeRia.UI
         {
             VisualElement root = GetComponent<UIDocument>().rootVisualElement;
 
-            m_Root = root.Q("ready");
+            m_Panel = root.Q("ready");
             m_Title = root.Q<Label>("readyTitle");
             m_Quota = root.Q<Label>("readyQuota");
             m_Length = root.Q<Label>("readyLength");
@@ -56,7 +56,7 @@ namespace WeldeRia.UI
 
             // Rows come from the document, so their number caps how many miners get a row; none
             // are added at runtime.
-            List<VisualElement> rows = m_Root.Query(className: "shift-ready__player").ToList();
+            List<VisualElement> rows = m_Panel.Query(className: "shift-ready__player").ToList();
             m_Rows = rows.ToArray();
             m_Names = new Label[m_Rows.Length];
             m_States = new Label[m_Rows.Length];
@@ -70,7 +70,7 @@ namespace WeldeRia.UI
             // Starts hidden with IsOpen false, so the first frame that finds the ready phase goes
             // through Show and frees the cursor.
             IsOpen = false;
-            m_Root.AddToClassList(HiddenClass);
+            m_Panel.AddToClassList(HiddenClass);
         }
 
         private void OnDisable()
@@ -220,7 +220,7 @@ namespace WeldeRia.UI
         private void Show(bool open)
         {
             IsOpen = open;
-            m_Root.EnableInClassList(HiddenClass, !open);
+            m_Panel.EnableInClassList(HiddenClass, !open);
 
             if (open)
             {
