@@ -123,7 +123,7 @@ namespace WeldeRia.UI
 
             // A missing clip counts as zero length, so the intro is given up after giveUpAfter
             // alone. A 12 s clip with giveUpAfter 3 is given up at 15 s.
-            float clip = video.clip != null ? (float)video.clip.length : 0f;
+            float clipLength = video.clip != null ? (float)video.clip.length : 0f;
 
             // Presses in the first skipAfter seconds are ignored.
             if (time - m_Started >= skipAfter && SkipPressed())
@@ -132,7 +132,7 @@ namespace WeldeRia.UI
                 return;
             }
 
-            if (time - m_Started > clip + giveUpAfter)
+            if (time - m_Started > clipLength + giveUpAfter)
             {
                 Finish();
             }
