@@ -70,8 +70,7 @@ namespace WeldeRia.UI
 
             m_SwatchName = root.Q<Label>("swatchName");
 
-            var buttons = root.Q("swatches").Query<Button>("swatch").ToList();
-            m_Swatches = buttons.ToArray();
+            m_Swatches = root.Q("swatches").Query<Button>("swatch").ToList().ToArray();
 
             // The row holds as many buttons as any palette needs; hide the extras, and
             // dress the rest in this palette's colours.

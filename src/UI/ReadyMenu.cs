@@ -56,8 +56,7 @@ namespace WeldeRia.UI
 
             // Rows come from the document, so their number caps how many miners get a row; none
             // are added at runtime.
-            List<VisualElement> rows = m_Panel.Query(className: "shift-ready__player").ToList();
-            m_Rows = rows.ToArray();
+            m_Rows = m_Panel.Query(className: "shift-ready__player").ToList().ToArray();
             m_Names = new Label[m_Rows.Length];
             m_States = new Label[m_Rows.Length];
 
