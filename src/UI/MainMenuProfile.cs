@@ -58,7 +58,7 @@ namespace WeldeRia.UI
             var root = menuDocument.rootVisualElement;
 
             m_Nickname = root.Q<TextField>("nickname");
-            m_Nickname.maxLength = 16;
+            m_Nickname.maxLength = PlayerProfile.MaxNicknameLength;
             m_Nickname.textEdition.placeholder = "Шахтёр";
             // Without notify, so filling in the saved name doesn't run the change callback and
             // write it straight back to the profile.

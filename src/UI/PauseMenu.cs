@@ -79,7 +79,7 @@ namespace WeldeRia.UI
             m_CopyCode = root.Q<Button>("copyCode");
             m_RenameWindow = root.Q("renameWindow");
             m_BotName = root.Q<TextField>("botName");
-            m_BotName.maxLength = 16;
+            m_BotName.maxLength = PlayerProfile.MaxNicknameLength;
             // Trickle-down lets Enter be handled before the text field itself reacts. Stopping
             // propagation keeps the key from reaching any other handler.
             m_BotName.RegisterCallback<KeyDownEvent>(e =>
