@@ -79,7 +79,7 @@ namespace WeldeRia.UI
             // OpenTier + 1 is the tier being worked towards. From 3 on the panel is hidden and
             // Refresh does nothing.
             var tier = m_Board != null ? m_Board.OpenTier + 1 : 0;
-            var open = m_Board != null && tier < 3
+            var open = m_Board != null && tier < ItemTypeExtensions.TierCount
                        && local != null && !local.IsSwallowed;
             m_Panel.EnableInClassList(HiddenClass, !open);
             if (Time.unscaledTime >= m_Unpop) m_Panel.RemoveFromClassList(PopClass);
@@ -119,7 +119,7 @@ namespace WeldeRia.UI
             // Skipped until the board is spawned, because its quest data is read below.
             if (m_Panel == null || m_Board == null || !m_Board.IsSpawned) return;
             var tier = m_Board.OpenTier + 1;
-            if (tier >= 3) return;
+            if (tier >= ItemTypeExtensions.TierCount) return;
 
             m_Title.text = "Задания: уровень «" + ItemTypeExtensions.TierName(tier) + "»";
             var line = 0;
