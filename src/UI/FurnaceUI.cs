@@ -219,9 +219,9 @@ namespace WeldeRia.UI
             CoopPlayer local = CoopPlayer.Local;
             // Every ending in which the local player is swallowed shows this screen. An escape is
             // one of them, with its own class and text.
-            bool missed = local != null && local.IsSwallowed;
-            m_GameOver.EnableInClassList(GameOverHiddenClass, !missed);
-            if (missed)
+            bool gameOver = local != null && local.IsSwallowed;
+            m_GameOver.EnableInClassList(GameOverHiddenClass, !gameOver);
+            if (gameOver)
             {
                 m_GameOver.EnableInClassList(GameOverEscapedClass, local.IsEscaped);
                 // An escape comes before the collapse, and the collapse before plain swallowing.
@@ -239,8 +239,8 @@ namespace WeldeRia.UI
             }
 
             // Passing the game-over state hides the report and the notices behind the verdict.
-            UpdateReport(missed);
-            UpdateNotice(missed);
+            UpdateReport(gameOver);
+            UpdateNotice(gameOver);
 
             float now = Time.unscaledTime;
             // These expiries run even when inactive, so a pop or a paid line never gets stuck when
