@@ -88,12 +88,12 @@ namespace WeldeRia.UI
 
             Roll(now);
             // A new game's player is not the one who escaped.
-            bool hasPlayer = player != null && player == m_Escaped;
+            bool hasEscapedPlayer = player != null && player == m_Escaped;
             // The hint shows only once the roll has stopped and while the escaped player still exists.
-            m_Hint.EnableInClassList(HintHiddenClass, !m_Ended || !hasPlayer);
+            m_Hint.EnableInClassList(HintHiddenClass, !m_Ended || !hasEscapedPlayer);
             // Fading out needs both the stop and the player's absence. endHold counts from the
             // stop, so a player who left earlier sees the fade endHold after the stop.
-            if (m_Ended && !hasPlayer && now - m_EndedAt >= endHold)
+            if (m_Ended && !hasEscapedPlayer && now - m_EndedAt >= endHold)
             {
                 m_Credits.RemoveFromClassList(ShownClass);
                 // The hidden class waits fadeSeconds, so the removal of the shown class has time
