@@ -114,15 +114,15 @@ namespace WeldeRia.UI
         {
             CoopPlayer player = CoopPlayer.Local;
             // Before the player spawns, startingSlots cells are unlocked but empty.
-            int visible = player != null ? player.SlotCount : startingSlots;
+            int unlocked = player != null ? player.SlotCount : startingSlots;
 
             for (int i = 0; i < m_Slots.Count; i++)
             {
                 VisualElement slot = m_Slots[i];
                 // Locked cells get the default stack, so they show no icon and no count.
-                ItemStack stack = player != null && i < visible ? player.GetSlot(i) : default;
+                ItemStack stack = player != null && i < unlocked ? player.GetSlot(i) : default;
 
-                slot.EnableInClassList(LockedClass, i >= visible);
+                slot.EnableInClassList(LockedClass, i >= unlocked);
                 slot.EnableInClassList(SelectedClass, player != null && i == player.SelectedSlot);
 
                 VisualElement icon = slot.Q("icon");
