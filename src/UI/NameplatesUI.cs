@@ -22,7 +22,7 @@ namespace WeldeRia.UI
         /// <summary>
         /// Reused every frame. It holds squared distances, which are only used for ordering.
         /// </summary>
-        private readonly List<(float distance, MinerBot bot)> m_Bots = new();
+        private readonly List<(float sqrDistance, MinerBot bot)> m_Bots = new();
 
         private Label[] m_Plates;
         private Label[] m_BotPlates;
@@ -83,7 +83,7 @@ namespace WeldeRia.UI
                         // distance itself.
                         m_Bots.Add(((bot.NameplatePosition - here).sqrMagnitude, bot));
                     }
-                    m_Bots.Sort((a, b) => a.distance.CompareTo(b.distance));
+                    m_Bots.Sort((a, b) => a.sqrDistance.CompareTo(b.sqrDistance));
 
                     foreach (var entry in m_Bots)
                     {
